@@ -1,0 +1,33 @@
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.UI;
+
+[ExecuteInEditMode]
+public class CustomRenderQueue : MonoBehaviour
+{
+	private Image image;
+
+	public bool apply;
+
+	public CompareFunction comparison = CompareFunction.Always;
+
+	private void OnEnable()
+	{
+		image = GetComponent<Image>();
+	}
+
+	private void Update()
+	{
+		// The flag is reset every frame without being read, so the override below runs every frame
+		// whether or not it is set.
+		apply = false;
+
+		Material material = image.materialForRendering;
+		// A new material copy is made every frame from the material currently being rendered.
+		Material material2 = new Material(material);
+		// Sets the UI shader's depth test to the chosen comparison; the default Always draws this
+		// image regardless of depth.
+		material2.SetInt("unity_GUIZTestMode", (int)comparison);
+		image.material = material2;
+	}
+}
