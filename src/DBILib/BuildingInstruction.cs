@@ -25,5 +25,26 @@ namespace LEGO.DBILib
 
         public string Name { get; internal set; }
 
+        /// <summary>
+        /// The bag that holds the brick, or null for a loose element.
+        /// </summary>
+        public Bag GetBagForBrick(Brick brick)
+        {
+            foreach (Bag bag in Bags.Values)
+            {
+                if (bag.Elements.Bricks.Contains(brick))
+                    return bag;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The bricks of that bag; empty when there is no such bag.
+        /// </summary>
+        public List<Brick> GetBricksForBag(uint bagNumber)
+        {
+            Bag bag;
+            return Bags.TryGetValue(bagNumber, out bag) ? bag.Elements.Bricks : new List<Brick>();
+        }
     }
 }

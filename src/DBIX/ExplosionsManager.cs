@@ -258,8 +258,8 @@ namespace LEGO.DBIX
                         item.Value.Item2.transform.GetChild(0).transform.position,
                         item.Key.Head.Offset,
                         item.Key.Tail.Offset,
-                        item.Key.Head.Tip == Arrow.TipStyle.Pointed,
-                        item.Key.Tail.Tip == Arrow.TipStyle.Pointed);
+                        item.Key.Head.Tip == Arrow.TipStyle.Arrow,
+                        item.Key.Tail.Tip == Arrow.TipStyle.Arrow);
 
                     _arrowController.AddArrow(arrowCurve);
 
