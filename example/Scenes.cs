@@ -1,0 +1,26 @@
+// The start's scene builders: what each scene the code loads holds when the engine loads it.
+// The launcher holds the project's TesterStarter; the other scenes stay empty until their parts come in.
+using LEGO;
+using UnityEngine;
+
+namespace Example
+{
+    public static class Scenes
+    {
+        public const string Launcher = "EntryPoint_Standalone";
+
+        static readonly string[] Names =
+        {
+            Launcher, "EntryPoint_AB", "EntryPoint_DBIX", "EntryPoint_JAWS", "EntryPoint_LL",
+            "BrickValidator", "AvatarBuilderMain", "DBIXMain", "DBIX_CYP", "IntegrationHub"
+        };
+
+        public static void RegisterAll()
+        {
+            foreach (string name in Names) EnginePlayer.RegisterScene(name, () => { });
+            EnginePlayer.RegisterScene(Launcher, BuildLauncher);
+        }
+
+        static void BuildLauncher() => new GameObject("TesterStarter").AddComponent<TesterStarter>();
+    }
+}

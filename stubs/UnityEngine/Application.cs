@@ -1,0 +1,36 @@
+// Stand-in for the engine's Application: paths, platform and frame-rate settings. dataPath is
+// `Assets` under the working folder unless UNITY_DATA_PATH names another folder; the stand-in plays
+// an Android device.
+using System;
+using System.IO;
+
+namespace UnityEngine
+{
+    public enum RuntimePlatform { OSXEditor, WindowsEditor, IPhonePlayer, Android, LinuxPlayer }
+
+    public enum ThreadPriority { Low, BelowNormal, Normal, High }
+
+    public static class Application
+    {
+        public static string dataPath =>
+            Path.GetFullPath(Environment.GetEnvironmentVariable("UNITY_DATA_PATH") is string p && p.Length > 0 ? p : "Assets").TrimEnd('/', '\\');
+        public static string streamingAssetsPath => dataPath + "/StreamingAssets";
+
+        // Under the system's temporary folder unless UNITY_PERSISTENT_DATA_PATH names another folder.
+        public static string persistentDataPath
+        {
+            get
+            {
+                string p = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+                p = Path.GetFullPath(string.IsNullOrEmpty(p) ? Path.Combine(Path.GetTempPath(), "engine-standin-persistent") : p);
+                Directory.CreateDirectory(p);
+                return p.TrimEnd('/', '\\');
+            }
+        }
+
+        public static RuntimePlatform platform => RuntimePlatform.Android;
+        public static bool isMobilePlatform => true;
+        public static int targetFrameRate { get; set; } = -1;
+        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
+    }
+}

@@ -1,0 +1,97 @@
+// The stand-in's host hook: what the engine's native player does around the scripts. The start
+// (example/) and the tests register scene builders here, queue input, and run frames one by one.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public static class EnginePlayer
+    {
+        internal sealed class Invocation { public MonoBehaviour owner; public string method; public float due, rate; public int frame; }
+
+        internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        internal static readonly List<Invocation> invokes = new List<Invocation>();
+        internal static readonly List<Object> pendingDestroys = new List<Object>();
+        internal static readonly Dictionary<string, Action> sceneBuilders = new Dictionary<string, Action>();
+        internal static readonly List<string> queuedClicks = new List<string>();
+        static readonly List<string> buttonsDrawn = new List<string>();
+        internal static bool deferSync;
+
+        // Registers the builder that creates a scene's root objects when the scene named `name` loads.
+        public static void RegisterScene(string name, Action builder) => sceneBuilders[name] = builder;
+
+        // Queues a click on the IMGUI button with this label; the first button drawn with it takes it.
+        public static void QueueClick(string label) => queuedClicks.Add(label);
+
+        // The labels of the IMGUI buttons drawn during the last frame, in drawing order.
+        public static IReadOnlyList<string> ButtonsDrawn { get; private set; } = new string[0];
+
+        // True when no click and no scene load waits.
+        public static bool IsIdle => queuedClicks.Count == 0 && SceneManager.pendingLoads.Count == 0;
+
+        internal static bool TakeClick(string label)
+        {
+            buttonsDrawn.Add(label);
+            return queuedClicks.Remove(label);
+        }
+
+        // One frame: scene loads, Start, Update, coroutines and invokes, LateUpdate, OnGUI,
+        // end-of-frame coroutines, then the destructions due; Time then advances by its fixed step.
+        public static void RunFrame()
+        {
+            SceneManager.ProcessLoads();
+            for (int pass = 0; pass < 10; pass++)
+            {
+                var starting = behaviours.Where(b => b.live && !b.started).ToList();
+                if (starting.Count == 0) break;
+                foreach (MonoBehaviour b in starting)
+                    if (b.live && !b.started) { b.started = true; b.SendMessageByName("Start"); }
+            }
+            Send("Update");
+            RunInvokes();
+            RunCoroutines(false);
+            Send("LateUpdate");
+            buttonsDrawn.Clear();
+            Send("OnGUI");
+            ButtonsDrawn = buttonsDrawn.ToArray();
+            RunCoroutines(true);
+            var dueNow = pendingDestroys.ToList();
+            pendingDestroys.Clear();
+            foreach (Object obj in dueNow) Object.DestroyImmediate(obj);
+            Time.Advance();
+        }
+
+        static void Send(string message)
+        {
+            foreach (MonoBehaviour b in behaviours.ToArray())
+                if (b.live && b.started) b.SendMessageByName(message);
+        }
+
+        static void RunCoroutines(bool endOfFrame)
+        {
+            foreach (Coroutine c in coroutines.ToArray())
+                if (!c.done && c.Ready(endOfFrame)) c.Step();
+        }
+
+        static void RunInvokes()
+        {
+            foreach (Invocation i in invokes.ToArray())
+            {
+                if (i.due > Time.time || i.frame >= Time.frameCount || !invokes.Contains(i)) continue;
+                if (i.rate > 0f) i.due += i.rate; else invokes.Remove(i);
+                i.owner.SendMessageByName(i.method);
+            }
+        }
+
+        // Brings every behaviour under `root` in line with its active state (Awake, OnEnable, OnDisable).
+        internal static void SyncTree(GameObject root)
+        {
+            foreach (GameObject g in root.Tree().ToList())
+                foreach (Component c in g.components.ToArray())
+                    (c as MonoBehaviour)?.Sync();
+        }
+    }
+}
