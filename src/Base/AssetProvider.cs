@@ -23,8 +23,8 @@ namespace LEGO.Base
 		{
 			Environment = environment;
 
-			// UNDEFINED is rejected, so every provider has a concrete load method.
-			if (loadMethod == LoadMethod.UNDEFINED)
+			// NONE is rejected, so every provider has a concrete load method.
+			if (loadMethod == LoadMethod.NONE)
 			{
 				throw new InvalidOperationException("LoadMethod must be specified");
 			}

@@ -1,5 +1,4 @@
 using System.Collections;
-using LEGO.Base.Tracking;
 
 namespace LEGO.Base
 {

@@ -3,7 +3,6 @@ using LEGO.Base;
 using LEGO.Base.Assets;
 using LEGO.AB;
 using LEGO.Base.Model;
-using LEGO.VX;
 using TMPro;
 
 using UnityEngine;

@@ -351,10 +351,9 @@ namespace LEGO.Base {
                 if (tier.Value.Count > 0) {
                     var toRemove = new List<Entity>();
                     foreach (var entity in tier.Value) {
-                        // The comparison is <=, so up to MaxSimultaneousAssetsInProgress + 1
-                        // assets can run at once. The count rises during this loop, so it limits
-                        // starts within a frame.
-                        if (entity.IsScheduled() && _currentAssetDownloads <= MaxSimultaneousAssetsInProgress) {
+                        // At most MaxSimultaneousAssetsInProgress assets run at once. The count
+                        // rises during this loop, so it limits starts within a frame.
+                        if (entity.IsScheduled() && _currentAssetDownloads < MaxSimultaneousAssetsInProgress) {
                             if (entity is Asset) {
                                 _currentAssetDownloads++;
                             } else if (entity is CompoundEntity) {

@@ -8,6 +8,8 @@ namespace UnityEngine
 {
     public enum RuntimePlatform { OSXEditor, WindowsEditor, IPhonePlayer, Android, LinuxPlayer }
 
+    public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+
     public enum ThreadPriority { Low, BelowNormal, Normal, High }
 
     public static class Application
@@ -29,8 +31,15 @@ namespace UnityEngine
         }
 
         public static RuntimePlatform platform => RuntimePlatform.Android;
+        public static string version => "1.0.0";
+        public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
         public static bool isMobilePlatform => true;
         public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
+    }
+
+    public static class SystemInfo
+    {
+        public static int systemMemorySize => 4096;
     }
 }

@@ -16,7 +16,10 @@ namespace UnityEngine
             : new Dictionary<string, string>();
 
         public static void SetInt(string key, int value) { Values[key] = value.ToString(); Save(); }
+        public static void SetString(string key, string value) { Values[key] = value; Save(); }
+        public static string GetString(string key, string defaultValue = "") => Values.TryGetValue(key, out string v) ? v : defaultValue;
+        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteAll() { Values.Clear(); Save(); }
-        static void Save() => File.WriteAllLines(FilePath, Values.Select(kv => kv.Key + "\t" + kv.Value));
+        public static void Save() => File.WriteAllLines(FilePath, Values.Select(kv => kv.Key + "\t" + kv.Value));
     }
 }

@@ -32,6 +32,7 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
+        public GameObject gameObject => this;
         public bool activeSelf => activeFlag;
         public bool activeInHierarchy => activeFlag && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 

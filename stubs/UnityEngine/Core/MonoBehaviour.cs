@@ -186,12 +186,18 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    // A background operation (here: a scene load); `completed` fires once it is done.
+    // A background operation (a scene load, a web request); `completed` fires once it is done.
+    // An operation finishing off the main thread sets finishedWhen: it completes when isDone is read.
     public class AsyncOperation : YieldInstruction
     {
         Action<AsyncOperation> completedHandlers;
+        bool done;
+        internal Func<bool> finishedWhen;
 
-        public bool isDone { get; private set; }
+        public bool isDone
+        {
+            get { if (!done && finishedWhen != null && finishedWhen()) Complete(); return done; }
+        }
 
         public event Action<AsyncOperation> completed
         {
@@ -201,7 +207,8 @@ namespace UnityEngine
 
         internal void Complete()
         {
-            isDone = true;
+            if (done) return;
+            done = true;
             try { completedHandlers?.Invoke(this); }
             catch (Exception e) { Debug.LogException(e); }
         }

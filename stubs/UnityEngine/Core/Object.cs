@@ -40,6 +40,7 @@ namespace UnityEngine
             if (obj) EnginePlayer.pendingDestroys.Add(obj);
         }
 
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
         public static void DestroyImmediate(Object obj)
         {
             if (!obj) return;

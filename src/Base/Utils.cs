@@ -1,0 +1,59 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+namespace LEGO.Base
+{
+    public static class Utils
+    {
+        /// <summary>
+        /// Reads "x,y,z"; anything else gives zero.
+        /// </summary>
+        public static Vector3 ReadVector3(string value)
+        {
+            string[] parts = (value ?? String.Empty).Split(',');
+            if (parts.Length != 3)
+                return Vector3.zero;
+            return new Vector3(float.Parse(parts[0], CultureInfo.InvariantCulture), float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture));
+        }
+
+        public static void ScaleDownTransform(GameObject gameObject, float scale)
+        {
+            gameObject.transform.localScale *= scale;
+        }
+
+        /// <summary>
+        /// Cuts away the fully transparent border; a texture with no visible pixel stays as it is.
+        /// </summary>
+        public static Texture2D TrimImage(Texture2D texture)
+        {
+            Color32[] pixels = texture.GetPixels32();
+            int minX = texture.width, minY = texture.height, maxX = -1, maxY = -1;
+            for (int y = 0; y < texture.height; y++)
+            {
+                for (int x = 0; x < texture.width; x++)
+                {
+                    if (pixels[y * texture.width + x].a == 0)
+                        continue;
+                    minX = Math.Min(minX, x);
+                    maxX = Math.Max(maxX, x);
+                    minY = Math.Min(minY, y);
+                    maxY = Math.Max(maxY, y);
+                }
+            }
+            if (maxX < 0 || (minX == 0 && minY == 0 && maxX == texture.width - 1 && maxY == texture.height - 1))
+                return texture;
+            var trimmed = new Texture2D(maxX - minX + 1, maxY - minY + 1);
+            trimmed.SetPixels(texture.GetPixels(minX, minY, trimmed.width, trimmed.height));
+            trimmed.Apply();
+            return trimmed;
+        }
+
+        public static Stream GenerateStreamFromString(this string value)
+        {
+            return new MemoryStream(Encoding.UTF8.GetBytes(value ?? String.Empty));
+        }
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the engine's TextAsset: a file's bytes under its name; text is the bytes read as UTF-8.
+using System.Text;
+
+namespace UnityEngine
+{
+    public class TextAsset : Object
+    {
+        readonly byte[] data;
+
+        public TextAsset(string text) : this(Encoding.UTF8.GetBytes(text ?? string.Empty), string.Empty) { }
+        internal TextAsset(byte[] data, string name) { this.data = data; this.name = name; }
+
+        public byte[] bytes => (byte[])data.Clone();
+        public string text => Encoding.UTF8.GetString(data);
+    }
+}

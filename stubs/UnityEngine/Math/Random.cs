@@ -1,0 +1,13 @@
+// Stand-in for the engine's Random: a generator with a fixed seed, so runs repeat.
+namespace UnityEngine
+{
+    public static class Random
+    {
+        static readonly System.Random generator = new System.Random(0);
+
+        // min inclusive, max inclusive.
+        public static float Range(float min, float max) => min + (float)generator.NextDouble() * (max - min);
+        // min inclusive, max exclusive (min when max <= min).
+        public static int Range(int min, int max) => max <= min ? min : generator.Next(min, max);
+    }
+}
