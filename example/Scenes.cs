@@ -1,6 +1,8 @@
 // The start's scene builders: what each scene the code loads holds when the engine loads it.
 // The launcher holds the project's TesterStarter; the other scenes stay empty until their parts come in.
 using LEGO;
+using LEGO.Base;
+using LEGO.Base.Assets;
 using UnityEngine;
 
 namespace Example
@@ -12,13 +14,24 @@ namespace Example
         static readonly string[] Names =
         {
             Launcher, "EntryPoint_AB", "EntryPoint_DBIX", "EntryPoint_JAWS", "EntryPoint_LL",
-            "BrickValidator", "AvatarBuilderMain", "DBIXMain", "DBIX_CYP", "IntegrationHub"
+            "BrickValidator", "AvatarBuilderMain", "DBIXMain", "DBIX_CYP", "IntegrationHub", ModelGeneratorTester
         };
+
+        // The developer screen over the model generator service; the scene holds the service set
+        // to load bricks from the offline files, as the scene's inspector values would.
+        public const string ModelGeneratorTester = "ModelGeneratorTester";
 
         public static void RegisterAll()
         {
             foreach (string name in Names) EnginePlayer.RegisterScene(name, () => { });
             EnginePlayer.RegisterScene(Launcher, BuildLauncher);
+            EnginePlayer.RegisterScene(ModelGeneratorTester, BuildModelGeneratorTester);
+        }
+
+        static void BuildModelGeneratorTester()
+        {
+            new GameObject("ModelGeneratorService").AddComponent<ModelGeneratorService>().MainLoadMethod = LoadMethod.FILESYSTEM;
+            new GameObject("ModelGeneratorTester").AddComponent<ModelGeneratorTester>();
         }
 
         static void BuildLauncher() => new GameObject("TesterStarter").AddComponent<TesterStarter>();

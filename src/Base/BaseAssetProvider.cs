@@ -196,6 +196,7 @@ namespace LEGO.Base
 					baseUrl = url,
 					appName = _appName,
 					ID = description.Item1,
+					cacheKey = description.Item1 + "_" + description.Item2,
 					manifest = _manifest,
 					revision = description.Item2,
 					preferredResponseType = ResponseRequestType.OCTETSTREAM,
@@ -225,6 +226,7 @@ namespace LEGO.Base
                     baseUrl = url,
                     appName = _appName,
                     ID = description.Item1,
+                    cacheKey = description.Item1 + "_" + description.Item2,
                     revision = description.Item2,
                 }, lMethod);
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LEGO.Base.Assets;
-using LEGO.Base.Datamodel;
 using LEGO.Base.Model;
 using LEGO.DBILib;
 using LEGO.Frontend;

@@ -1,5 +1,4 @@
 using LEGO.Base.Model;
-using LEGO.VX;
 using System;
 using System.Collections.Generic;
 using LEGO.Base;

@@ -51,6 +51,18 @@ namespace LEGO.Base
             return trimmed;
         }
 
+        /// <summary>
+        /// A new texture with the same name and pixels.
+        /// </summary>
+        public static Texture2D CopyTexture(Texture2D source)
+        {
+            var copy = new Texture2D(source.width, source.height);
+            copy.SetPixels(source.GetPixels());
+            copy.Apply();
+            copy.name = source.name;
+            return copy;
+        }
+
         public static Stream GenerateStreamFromString(this string value)
         {
             return new MemoryStream(Encoding.UTF8.GetBytes(value ?? String.Empty));

@@ -1,5 +1,5 @@
-// Stand-in for the engine's Screen: a fixed 1080 x 1920 device that starts in portrait; turning it to
-// a landscape side swaps width and height. AutoRotation keeps the side the device is on.
+// Stand-in for the engine's Screen: a fixed 1080 x 1920 device at 400 dpi that starts in portrait;
+// turning it to a landscape side swaps width and height. AutoRotation keeps the side the device is on.
 namespace UnityEngine
 {
     public enum ScreenOrientation { Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
@@ -19,6 +19,7 @@ namespace UnityEngine
         public static int width => Landscape ? LongSide : ShortSide;
         public static int height => Landscape ? ShortSide : LongSide;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
+        public static float dpi => 400f;
 
         public static bool autorotateToPortrait { get; set; } = true;
         public static bool autorotateToPortraitUpsideDown { get; set; } = true;

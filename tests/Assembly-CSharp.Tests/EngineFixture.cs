@@ -17,14 +17,25 @@ namespace Tests
     static class EngineFixture
     {
         /// <summary>
-        /// A new empty folder that Application.dataPath points at.
+        /// A new folder that Application.dataPath points at, holding a copy of the shipped Assets/.
         /// </summary>
         public static string NewDataPath()
         {
             string path = Path.Combine(Path.GetTempPath(), "abtests", Guid.NewGuid().ToString("N"));
+            string shipped = Path.Combine(RepositoryRoot(), "Assets");
+            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+                Write(path, Path.GetRelativePath(shipped, file), File.ReadAllBytes(file));
             Directory.CreateDirectory(path);
             Environment.SetEnvironmentVariable("UNITY_DATA_PATH", path);
             return path;
+        }
+
+        public static string RepositoryRoot()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "Project.sln")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
         }
 
         public static string Write(string root, string relative, byte[] bytes)

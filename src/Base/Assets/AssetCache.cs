@@ -92,7 +92,7 @@ namespace LEGO.Base.Assets
             return false;
         }
 
-        public static void AddResourceEntity(UnityEngine.Object newObj, bool startupObj = false)
+        public static void AddResourceEntity(UnityEngine.Object newObj, bool permanent = false)
         {
             var type = newObj.GetType();
 
@@ -106,7 +106,7 @@ namespace LEGO.Base.Assets
             // are silently ignored.
             if (!_resourceCache[type].ContainsKey(newObj.name))
             {
-                _resourceCache[type].Add(newObj.name, new Tuple<UnityEngine.Object, bool>(newObj, startupObj));
+                _resourceCache[type].Add(newObj.name, new Tuple<UnityEngine.Object, bool>(newObj, permanent));
             }
         }
 
@@ -206,9 +206,8 @@ namespace LEGO.Base.Assets
 
                 if (asset == null)
                 {
-                    // The key built above matches only when the provider's asset uses the same ID
-                    // or cache key; otherwise AddAsset stores it under another key and the next
-                    // call misses again.
+                    // The providers set this key as the asset's cache key, so AddAsset stores it
+                    // where the next call looks.
                     asset = provider.BundleAsset<T>(description);
                     AddAsset<T>(asset);
                 }

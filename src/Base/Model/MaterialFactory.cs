@@ -239,7 +239,7 @@ namespace LEGO.Base.Model
             return lookupMaterial;
         }
 
-        public Material ConstructDecorationMaterial(Texture2D decoTex, bool copyTexture = false)
+        public Material ConstructDecorationMaterial(Texture2D decoTex = null, bool copyTexture = false)
         {
             Material lookupMaterial = null;
             // Without a texture, all callers share a single key built with the shared marker.

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using LEGO.Base.Assets;
-using LEGO.Base.Materials;
 using LEGO.DBILib;
 
 namespace LEGO.Base.Model

@@ -1,5 +1,6 @@
 // The stand-in's host hook: what the engine's native player does around the scripts. The start
-// (example/) and the tests register scene builders here, queue input, and run frames one by one.
+// (example/) and the tests register scene builders here, queue input (IMGUI clicks by label, touches,
+// keys, pointer clicks, drags and typing on objects by path), and run frames one by one.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,11 +27,35 @@ namespace UnityEngine
         // Queues a click on the IMGUI button with this label; the first button drawn with it takes it.
         public static void QueueClick(string label) => queuedClicks.Add(label);
 
+        // Queues one frame of touches: the fingers that come down, move or lift that frame (each
+        // finger already down and not named stays where it was). An empty call is a frame of waiting.
+        public static void QueueTouches(params Touch[] touches) => Input.queuedTouches.Enqueue(touches);
+
+        // Queues one frame with a single finger on the screen.
+        public static void QueueTouch(int fingerId, TouchPhase phase, Vector2 position) =>
+            QueueTouches(new Touch { fingerId = fingerId, phase = phase, position = position });
+
+        // Queues a key press: down for the next frame that takes it, up the frame after.
+        public static void QueueKey(KeyCode key) => Input.queuedKeys.Enqueue(key);
+
+        // Queues a pointer click on the object at this path (as GameObject.Find takes it): pointer
+        // down one frame, then pointer up and click.
+        public static void QueueClickOn(string objectPath) => EventSystems.PointerQueue.Click(objectPath);
+
+        // Queues a drag on the object at this path: pointer down at `from`, then the drag to `to`
+        // over `frames` frames, then pointer up.
+        public static void QueueDragOn(string objectPath, Vector2 from, Vector2 to, int frames = 10) =>
+            EventSystems.PointerQueue.Drag(objectPath, from, to, frames);
+
+        // Queues typing into the text input field at this path: its text is set, then editing ends.
+        public static void QueueTextOn(string objectPath, string text) => EventSystems.PointerQueue.Text(objectPath, text);
+
         // The labels of the IMGUI buttons drawn during the last frame, in drawing order.
         public static IReadOnlyList<string> ButtonsDrawn { get; private set; } = new string[0];
 
-        // True when no click and no scene load waits.
-        public static bool IsIdle => queuedClicks.Count == 0 && SceneManager.pendingLoads.Count == 0;
+        // True when no input and no scene load waits.
+        public static bool IsIdle => queuedClicks.Count == 0 && SceneManager.pendingLoads.Count == 0
+            && Input.queuedTouches.Count == 0 && Input.queuedKeys.Count == 0 && EventSystems.PointerQueue.steps.Count == 0;
 
         internal static bool TakeClick(string label)
         {
@@ -38,8 +63,9 @@ namespace UnityEngine
             return queuedClicks.Remove(label);
         }
 
-        // One frame: scene loads, Start, Update, coroutines and invokes, LateUpdate, OnGUI,
-        // end-of-frame coroutines, then the destructions due; Time then advances by its fixed step.
+        // One frame: scene loads, Start, the frame's input and pointer events, Update, coroutines and
+        // invokes, LateUpdate, OnGUI, end-of-frame coroutines, then the destructions due; Time then
+        // advances by its fixed step.
         public static void RunFrame()
         {
             SceneManager.ProcessLoads();
@@ -50,6 +76,8 @@ namespace UnityEngine
                 foreach (MonoBehaviour b in starting)
                     if (b.live && !b.started) { b.started = true; b.SendMessageByName("Start"); }
             }
+            Input.NextFrame();
+            EventSystems.PointerQueue.NextFrame();
             Send("Update");
             RunInvokes();
             RunCoroutines(false);

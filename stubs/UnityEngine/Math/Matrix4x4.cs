@@ -105,6 +105,15 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
+        {
+            for (int i = 0; i < 16; i++) if (a[i] != b[i]) return false;
+            return true;
+        }
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
+        public override bool Equals(object o) => o is Matrix4x4 m && this == m;
+        public override int GetHashCode() => HashCode.Combine(m00, m11, m22, m03, m13, m23);
+
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var m = new Matrix4x4();

@@ -59,6 +59,15 @@ namespace UnityEngine
             return n < 1e-20f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
+        // The rotation as an angle in degrees (0..360) about a unit axis.
+        public void ToAngleAxis(out float angle, out Vector3 axis)
+        {
+            Quaternion q = Dot(this, this) > 0f ? this : identity;
+            float n = MathF.Sqrt(Dot(q, q)), w = Mathf.Clamp(q.w / n, -1f, 1f), s = MathF.Sqrt(1f - w * w);
+            angle = 2f * MathF.Acos(w) * Mathf.Rad2Deg;
+            axis = s < 1e-6f ? Vector3.right : new Vector3(q.x / n / s, q.y / n / s, q.z / n / s);
+        }
+
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t)

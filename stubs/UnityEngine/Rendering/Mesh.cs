@@ -5,7 +5,9 @@ namespace UnityEngine
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public Bounds bounds { get; private set; }
+        public int[] triangles { get; set; } = new int[0];
+        public int vertexCount => vertices.Length;
+        public Bounds bounds { get; set; }
 
         public void RecalculateBounds()
         {
@@ -13,10 +15,26 @@ namespace UnityEngine
             foreach (Vector3 v in vertices) b.Encapsulate(v);
             bounds = b;
         }
+
+        public void RecalculateTangents() { }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
+
+        // The filter's own copy of its mesh, made the first time it is asked for, as in the engine.
+        public Mesh mesh
+        {
+            get
+            {
+                if (sharedMesh != null && !ownMesh)
+                    sharedMesh = new Mesh { name = sharedMesh.name + " Instance", vertices = sharedMesh.vertices, normals = sharedMesh.normals, triangles = sharedMesh.triangles, bounds = sharedMesh.bounds };
+                ownMesh = true;
+                return sharedMesh;
+            }
+            set { sharedMesh = value; ownMesh = true; }
+        }
+        bool ownMesh;
     }
 }

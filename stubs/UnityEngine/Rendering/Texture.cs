@@ -8,10 +8,14 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
 
+    public enum TextureWrapMode { Repeat, Clamp }
+
     public class Texture : Object
     {
         public virtual int width { get; protected set; }
         public virtual int height { get; protected set; }
+        public TextureWrapMode wrapMode { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public class Texture2D : Texture
@@ -44,6 +48,13 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) pixels[i] = colors[i];
         }
 
+        // Nothing is rendered, so what is read is blank: the block is set to clear.
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            for (int j = 0; j < (int)source.height && destY + j < height; j++)
+                for (int i = 0; i < (int)source.width && destX + i < width; i++) pixels[(destY + j) * width + destX + i] = new Color32(0, 0, 0, 0);
+        }
+
         // Pixels are kept as set; nothing is uploaded or compressed.
         public void Apply() { }
         public void Compress(bool highQuality) { }
@@ -58,5 +69,11 @@ namespace UnityEngine
     {
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
         public void MarkRestoreExpected() { }
+
+        public static RenderTexture active { get; set; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer);
+        public static void ReleaseTemporary(RenderTexture temp) { }
+        public bool Create() => true;
+        public void DiscardContents() { }
     }
 }

@@ -1,0 +1,118 @@
+// Stand-in for the engine's uGUI controls (UnityEngine.UI Selectable, Button, Toggle, Slider,
+// ScrollRect). They keep their state and fire their events: a Button's onClick on a pointer click
+// (queued by the start, see EnginePlayer.QueueClickOn) while it and its canvas groups are
+// interactable; a Toggle flips on a click; Toggle and Slider fire onValueChanged when their value
+// changes. The visual state goes through DoStateTransition; nothing is drawn.
+using System;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [Serializable]
+    public struct SpriteState
+    {
+        public Sprite pressedSprite { get; set; }
+        public Sprite disabledSprite { get; set; }
+    }
+
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler
+    {
+        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+
+        bool interactableFlag = true, pressed;
+
+        public SpriteState spriteState { get; set; }
+
+        public bool interactable
+        {
+            get => interactableFlag;
+            set { if (interactableFlag == value) return; interactableFlag = value; Transition(false); }
+        }
+
+        // Interactable itself and under every canvas group above it.
+        internal bool IsInteractable()
+        {
+            if (!interactableFlag) return false;
+            foreach (CanvasGroup g in GetComponentsInParent<CanvasGroup>())
+                if (!g.interactable) return false;
+            return true;
+        }
+
+        protected override void OnEnable() => Transition(true);
+        protected override void OnDisable() { pressed = false; }
+
+        SelectionState Current => !IsInteractable() ? SelectionState.Disabled : pressed ? SelectionState.Pressed : SelectionState.Normal;
+        void Transition(bool instant) { if (isActiveAndEnabled) DoStateTransition(Current, instant); }
+
+        protected virtual void DoStateTransition(SelectionState state, bool instant) { }
+
+        public virtual void OnPointerDown(PointerEventData eventData) { pressed = IsInteractable(); Transition(false); }
+        public virtual void OnPointerUp(PointerEventData eventData) { pressed = false; Transition(false); }
+    }
+
+    public class Button : Selectable, IPointerClickHandler
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (isActiveAndEnabled && IsInteractable()) onClick.Invoke();
+        }
+    }
+
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
+
+        bool on;
+
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+
+        public bool isOn
+        {
+            get => on;
+            set { if (on == value) return; on = value; onValueChanged.Invoke(on); }
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (isActiveAndEnabled && IsInteractable()) isOn = !isOn;
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+
+        float current, max = 1f;
+
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public float maxValue { get => max; set { max = value; this.value = current; } }
+
+        // Kept within 0..maxValue; a change fires onValueChanged.
+        public float value
+        {
+            get => current;
+            set
+            {
+                float v = Mathf.Clamp(value, 0f, max);
+                if (v == current) return;
+                current = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public float verticalNormalizedPosition { get; set; }
+
+        // Nothing scrolls by itself, so there is no movement to stop.
+        public void StopMovement() { }
+    }
+}
