@@ -5,8 +5,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using LEGO.Base;
 using LEGO.Base.Assets;
-using LEGO.Base.IntegrationHub;
-using LEGO.Utils;
 using LEGO.DBIX;
 using TMPro;
 

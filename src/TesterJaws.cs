@@ -110,7 +110,7 @@ public class TesterJaws : Tester
 	void LoadModel(string submodel)
 	{
         DbixApplication.Instance.AddFranchise("Jaws", "JawsID");
-        _DbixManager.LoadPathFromSubmodel(submodelName: submodel, soundOn: _soundOn);
+        _DbixManager.LoadPathFromSubmodel(pathName: null, modelName: submodel, soundOn: _soundOn);
 	}
 
 	void InitDbixEvents()

@@ -71,7 +71,7 @@ public class TesterJawsClean : Tester
 	void LoadModel(string submodel)
 	{
 		DbixApplication.Instance.AddFranchise("Jaws", "JawsID");
-		_DbixManager.LoadPathFromSubmodel(submodelName: submodel, soundOn: _soundOn);
+		_DbixManager.LoadPathFromSubmodel(pathName: null, modelName: submodel, soundOn: _soundOn);
 	}
 
 	void OnGUI()

@@ -55,6 +55,13 @@ namespace LEGO.Base
 
         public ICacheManifest Manifest { get; protected set; }
 
+        /// <summary>
+        /// The app's settings, from the XML resource `APPNAME/AppSettings` when it has one.
+        /// </summary>
+        public Preferences AppSettings { get; private set; }
+
+        public LocalizationManager LocalizationManger { get; private set; }
+
         protected AssetProvider _provider;
 
         protected IMainCommon _main;
@@ -68,9 +75,20 @@ namespace LEGO.Base
         {
             SetupPlatformTag();
             AppVersion = new Version(Application.version);
+            LocalizationManger = new LocalizationManager(AppName);
+            TextAsset settings = Resources.Load<TextAsset>(AppName + "/AppSettings");
+            if (settings != null)
+                AppSettings = new Preferences(settings.text);
         }
 
-        protected abstract void ReadConfiguration(Asset asset, out XmlNode customValuesNode);
+        /// <summary>
+        /// Reads the app's configuration and gives back its custom values; an app without one
+        /// reads nothing.
+        /// </summary>
+        protected virtual void ReadConfiguration(Asset asset, out XmlNode customValuesNode)
+        {
+            customValuesNode = null;
+        }
 
         /// <summary>
         /// Clears the cached bundles when the configuration's clear-cache GUID differs from the one

@@ -1,14 +1,37 @@
+using System;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using UnityEngine;
 
 namespace LEGO.Base
 {
     /// <summary>
-    /// Keeps an object's public fields in PlayerPrefs as JSON under a key.
+    /// Keeps an object in PlayerPrefs as JSON under a key, as the engine's serializer writes it:
+    /// public fields only, those marked NonSerialized left out, and a class without a parameterless
+    /// constructor read back without running one.
     /// </summary>
     public static class PlayerPrefsSerializer
     {
-        static readonly JsonSerializerOptions Options = new JsonSerializerOptions { IncludeFields = true };
+        static readonly JsonSerializerOptions Options = new JsonSerializerOptions
+        {
+            IncludeFields = true,
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { AsEngineSerializes } }
+        };
+
+        static void AsEngineSerializes(JsonTypeInfo info)
+        {
+            if (info.Kind != JsonTypeInfoKind.Object)
+                return;
+            for (int i = info.Properties.Count - 1; i >= 0; i--)
+            {
+                if (!(info.Properties[i].AttributeProvider is FieldInfo field) || field.IsNotSerialized)
+                    info.Properties.RemoveAt(i);
+            }
+            if (info.Type.GetConstructor(Type.EmptyTypes) == null)
+                info.CreateObject = () => RuntimeHelpers.GetUninitializedObject(info.Type);
+        }
 
         /// <summary>
         /// The object saved under the key, or null when nothing is.

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
@@ -61,6 +63,60 @@ namespace LEGO.Base
             copy.Apply();
             copy.name = source.name;
             return copy;
+        }
+
+        /// <summary>
+        /// "true" or "1", ignoring case; anything else is false.
+        /// </summary>
+        public static bool ConvertStringToBool(string value)
+        {
+            return String.Equals(value, "true", StringComparison.OrdinalIgnoreCase) || value == "1";
+        }
+
+        /// <summary>
+        /// Pairs keys and values by position.
+        /// </summary>
+        public static Dictionary<string, string> PackToDictionary(string[] keys, string[] values)
+        {
+            var result = new Dictionary<string, string>();
+            for (int i = 0; i < keys.Length && i < values.Length; i++)
+                result[keys[i]] = values[i];
+            return result;
+        }
+
+        /// <summary>
+        /// Maps value from the range from1..to1 onto from2..to2, without clamping.
+        /// </summary>
+        public static float Remap(float value, float from1, float to1, float from2, float to2)
+        {
+            return (value - from1) / (to1 - from1) * (to2 - from2) + from2;
+        }
+
+        /// <summary>
+        /// The screen's dots per inch, or 160 when the device does not tell.
+        /// </summary>
+        public static float GetScreenDpi()
+        {
+            return Screen.dpi > 0 ? Screen.dpi : 160f;
+        }
+
+        /// <summary>
+        /// The screen's diagonal in inches.
+        /// </summary>
+        public static float GetPhysicalScreenDiagonalSize()
+        {
+            return Mathf.Sqrt(Screen.width * Screen.width + Screen.height * Screen.height) / GetScreenDpi();
+        }
+
+        public static IEnumerator WaitCO(float seconds)
+        {
+            yield return new WaitForSeconds(seconds);
+        }
+
+        public static IEnumerator WaitAndActionCo(float seconds, Action action)
+        {
+            yield return new WaitForSeconds(seconds);
+            action?.Invoke();
         }
 
         public static Stream GenerateStreamFromString(this string value)

@@ -132,9 +132,8 @@ namespace LEGO.DBIX
 
             GameObject tailTangent = new GameObject();
             tailTangent.name = "TailTangent";
-            // The tail tangent uses StartTangent, and SetupArrowLine reads this position for the
-            // end tangent.
-            tailTangent.transform.position = arrow.StartTangent;
+            // SetupArrowLine reads this position for the end tangent.
+            tailTangent.transform.position = arrow.EndTangent;
             tailTangent.transform.SetParent(arrowRenderer.gameObject.transform, true);
             tailTangent.layer = arrowsLayer;
         }

@@ -159,7 +159,7 @@ namespace LEGO.DBIX
         /// Can be used to preload the DBIX scene.
         /// </summary>
         /// <param name="doneCallback">This is called when the DBIX scene is loaded</param>
-        public void LoadDbix(Action doneCallback)
+        public void LoadDbix(Action doneCallback = null)
         {
             // Back is disabled while the scene loads, so the user cannot leave halfway through.
             _loadingScreen.BackButtonInteractable(false);
@@ -356,12 +356,12 @@ namespace LEGO.DBIX
                     _loadingScreen.CloseLoadingScreen(true);
 
                     DbixApplication.Instance.PopupGUI.ShowPopUpPanel(
-                    popupName: LEGO.Base.Constants.INTERNET_LOST_POPUP_NAME,
-                    closedAsSuccess: true,
-                    primaryAction: DbixApplication.Instance.ExitToParentApp,
-                    secondaryAction: null,
-                    thirdAction: null,
-                    onMainButtonPressed: null);
+                    panelName: LEGO.Base.Constants.INTERNET_LOST_POPUP_NAME,
+                    ignoreSleepTimer: true,
+                    interfaceLockHandler: DbixApplication.Instance.ExitToParentApp,
+                    first: null,
+                    second: null,
+                    third: null);
 
                     LEGOLogger.LogWarning("Lost internet connection");
                     Tracking.Instance.TrackStateMissingInternetConnection("_", "_");

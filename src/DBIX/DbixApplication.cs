@@ -174,7 +174,7 @@ namespace LEGO.DBIX
 
             if (DbixAppConfig.ShowLoadingScreen)
             {
-                loadingScreen.ShowLoadingScreen(SkuDraft);
+                loadingScreen.ShowLoadingScreen(SkuDraft, true);
             }
             
             bool onlyTextureFailed = true;
@@ -184,14 +184,14 @@ namespace LEGO.DBIX
             // than by equality.
             RequestOperator.Instance.ScheduleSingle(SkuDraft, OnLoadedSkuDraft, 1);
 
-            // A status of Complete saves progress and raises OnSkuDraftLoaded here, and then still
-            // walks the entities below, so a fully successful load can reach SaveComplete a second
-            // time.
+            // A status of Complete saves progress and raises OnSkuDraftLoaded here; otherwise the
+            // entities below are walked for failed textures.
             void OnLoadedSkuDraft(EntityStatus status, Entity caller)
             {
                 if (status == EntityStatus.Complete)
                 {
                     SaveComplete(skuNr);
+                    return;
                 }
 
                 //Check if the entire assetBundle failed to load.
@@ -334,7 +334,7 @@ namespace LEGO.DBIX
         {
             // Without standalone mode these assets are told not to load from local resources, so
             // they must come from the provider or from the XML the host passes.
-            LoadMethod standaloneResourceMode = StandaloneMode ? LoadMethod.LoadResource : LoadMethod.DontLoad;
+            LoadMethod standaloneResourceMode = StandaloneMode ? LoadMethod.RESOURCES : LoadMethod.NONE;
             Asset configurationAsset = Provider.ConfigurationAsset(Main?.GetDBIXConfigurationXml(), standaloneResourceMode);
 
             // The configuration is read first because ReadConfiguration registers the endpoints
@@ -355,8 +355,8 @@ namespace LEGO.DBIX
                             manifestAsset, exceptionListAsset, stickerRotationsAsset
                         };
 
-                    RequestOperator.Instance.ScheduleMany(secondaryEntities,
-                        onResult: secondaryAssetsStatus =>
+                    RequestOperator.Instance.ScheduleMany(secondaryEntities, null, 1,
+                        onFinishAllCb: secondaryAssetsStatus =>
                         {
                             if (secondaryAssetsStatus == EntityStatus.Complete)
                             {
@@ -423,7 +423,7 @@ namespace LEGO.DBIX
                 // Nodes without attributes, such as text or comment nodes, are skipped; an element
                 // must then carry both sheet and sticker attributes and integer inner text, or
                 // this throws.
-                if (node.Attributes.Count > 0)
+                if (node.Attributes?.Count > 0)
                 {
                     string sheetName = node.Attributes["sheet"].Value;
                     string stickerName = node.Attributes["sticker"].Value;

@@ -7,6 +7,7 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float time => frameCount * deltaTime;
         public static float realtimeSinceStartup => time;
+        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance() => frameCount++;
     }

@@ -108,7 +108,7 @@ namespace LEGO.Base.Assets
                 // Child nodes without attributes, such as whitespace or comments, are skipped.
                 // Elements with attributes must have both sheet and sticker, and numeric inner
                 // text, or parsing throws.
-                if (node.Attributes.Count > 0)
+                if (node.Attributes?.Count > 0)
                 {
                     var decoSheet = node.Attributes["sheet"].Value;
                     var sticker = node.Attributes["sticker"].Value;

@@ -97,6 +97,7 @@ namespace LEGO.DBIX.Model
                 }
 
                 Submodels.Add(submodel);
+                index++;
             }
         }
 

@@ -195,6 +195,7 @@ namespace LEGO.DBIX.UI
 
 		private void ToggleMoreButtonsPanel(bool toggle = true)
 		{
+			moreButtonsChoosePath.ToggleOnOff(toggle);
 		}
 		public void SetFranchiseColors()
 		{
@@ -396,7 +397,7 @@ namespace LEGO.DBIX.UI
 					// loadedSubmodelIndex holds the path index from GetPathIndex while a path
 					// loads, so it doubles as the path to return focus to.
 					_lastSelectedPathIndex = loadedSubmodelIndex;
-					DisplayPaths(loadedSubmodel, loadedSubmodelIndex, true);
+					DisplayPaths(loadedSubmodel, _lastSelectedSubmodelIndex, true);
 					// The path's main image stays hidden until ShowBackFromLoadingCoroutine
 					// finishes, and the callback shows it again.
 					pathElements[_lastSelectedPathIndex].ShowMainImage(false);

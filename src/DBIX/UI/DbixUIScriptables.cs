@@ -1,5 +1,4 @@
 using LEGO.Base;
-using TesterDBIX.SkuListing;
 using UnityEngine;
 
 namespace LEGO.DBIX.UI

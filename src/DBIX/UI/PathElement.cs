@@ -1,6 +1,6 @@
 using System;
 using LEGO.Base;
-using LEGO.DBIX.Model.Submodel;
+using static LEGO.DBIX.Model.Submodel;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

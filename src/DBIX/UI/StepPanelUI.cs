@@ -3,11 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using LEGO.Base;
-using LEGO.DBIX.BUILDING;
 using LEGO.DBIX.Model;
 using LEGO.DBIX.UI.EOP;
 using LEGO.DBILib;
-using LEGO.DBIX.Utils;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -170,7 +168,7 @@ namespace LEGO.DBIX.UI
             if (!DbixApplication.Instance.DbixAppConfig.HasOnboarding || !onboarding.gameObject.activeInHierarchy)
             {
                 MoreButtonSetting moreButtonSetting = new MoreButtonSetting();
-                LEGO.Base.UserSettings userSettings = LEGO.Base.PlayerPrefsSerializer.Load<MoreButtonSetting>(moreButtonSetting.featurePath);
+                UserSettings userSettings = LEGO.Base.PlayerPrefsSerializer.Load<MoreButtonSetting>(moreButtonSetting.featurePath);
                 if ((userSettings != null && !userSettings.IsFeatureOn()) || userSettings == null)
                 {
                     ToggleMoreButtonsPanel(true);
@@ -539,7 +537,7 @@ namespace LEGO.DBIX.UI
 		// All input is locked for the whole sequence and released 0.4 s after the checkmark
 		// appears.
 		InputManager.Instance.SetLockedZones(InputManager.Zone.ALL);
-		DbixApplication.Instance.AudioManager.PlayOnModelCompleteSound(playOneShot: false);
+		DbixApplication.Instance.AudioManager.PlayOnModelCompleteSound(isShort: false);
 		yield return LEGO.Base.Utils.WaitCO(1f);
 		pathCompleteConfetti.gameObject.SetActive(true);
 		// Waits until the last particle dies: for example a 0.5 s delay plus a 2 s duration plus a
@@ -663,7 +661,7 @@ namespace LEGO.DBIX.UI
             {
                 shouldShowEOPThisStep = false;
                 _eopManager.SetActive(true);
-                _eopManager.ShowFullscreenEop(autoManaged: false);
+                _eopManager.ShowFullscreenEop(playSound: false);
             }
             else
             {

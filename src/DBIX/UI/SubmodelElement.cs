@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using System;
-using LEGO.DBIX.BI;
 using UnityEngine.Events;
 using LEGO.DBIX.Model;
 

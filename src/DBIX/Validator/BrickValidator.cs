@@ -127,7 +127,7 @@ namespace LEGO.DBIX.Validator {
                         brickAsset.UnloadResources();
                         AssetCache.ClearCache();
                     }
-                }, HP: 1);
+                }, priority: 1);
             }
         }
         /// <summary>

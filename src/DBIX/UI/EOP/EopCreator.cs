@@ -115,7 +115,7 @@ namespace LEGO.DBIX.UI.EOP
                     var stickerSheetId = sticker.GetStickerSheetID();
                     var stickerNumber = sticker.StickerNumber;
                     float angleInDegreesInDesigner = 0f;
-                    var angleExists = sticker.GetLocalRotation(stickerSheetId, stickerNumber, out angleInDegreesInDesigner);
+                    var angleExists = sticker.GetLocalRotation(stickerSheetId, stickerNumber, ref angleInDegreesInDesigner);
                     if (angleExists)
                     {
                         // A stored designer rotation is turned by a half turn; without one, the

@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using LEGO.BI.Core.Stats;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

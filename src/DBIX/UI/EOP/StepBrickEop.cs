@@ -132,7 +132,7 @@ namespace LEGO.DBIX.UI.EOP
 			}
 		}
 
-		public void ResetRotation(bool animated)
+		public void ResetRotation(bool animated = false)
 		{
 			float duration = animated ? 0.4f : 0;
 
