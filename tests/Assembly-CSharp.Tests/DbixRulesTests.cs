@@ -17,7 +17,7 @@ namespace Tests
             Tracking.Instance.OnCustomTracked += record;
             try
             {
-                Tracking.Instance.StoreMissingError(DATA_ISSUES_TYPE.CUSTOM, "note");
+                Tracking.Instance.StoreMissingError(Tracking.DATA_ISSUES_TYPE.CUSTOM, "note");
                 Tracking.Instance.RecordMissingAssetError(typeof(BrickGeometryAsset), new AssetArgs { ID = "3001" });
                 Tracking.Instance.RecordMissingAssetError(typeof(DecorationAsset), new AssetArgs { ID = "77" });
                 Tracking.Instance.RecordMissingAssetError(typeof(XmlAsset), new AssetArgs { ID = "", queries = new Dictionary<string, string> { { "ProductNumber", "75253" } } });
