@@ -7,6 +7,7 @@ using UnityEngine.SceneManagement;
 using LEGO.Base;
 using LEGO.AB;
 using LEGO.AB.Model;
+using Assets = LEGO.Base.Assets;
 
 namespace LEGO
 {

@@ -70,8 +70,8 @@ namespace LEGO.AB
 
 			Themes = new Dictionary<AvatarType, List<string>>()
 			{
-				{ AvatarType.BUILD, new List<string>{"Friends"} },
-				{ AvatarType.MINIFIGURE, new List<string>{"Mini Figures"} }
+				{ AvatarType.Minidoll, new List<string>{"Friends"} },
+				{ AvatarType.Minifigure, new List<string>{"Mini Figures"} }
 			};
 
 			ModelCreator.DecoCutoutMaterial = decoCutoutMaterial;
@@ -188,10 +188,8 @@ namespace LEGO.AB
 						}
 						else
 						{
-							// On failure, success(false) is called here and again from the popup's
-							// close callback.
+							// On failure, the popup's close callback calls success(false).
 							OnInitFailedShowPopup(success);
-							success(false);
 						}
 					}, true);
 				}
@@ -199,7 +197,6 @@ namespace LEGO.AB
 				{
 					LEGOLogger.LogWarning("Couldn't download Avatar Builder configuration");
 					OnInitFailedShowPopup(success);
-					success(false);
 				}
 			
 			}, 1);
@@ -222,7 +219,7 @@ namespace LEGO.AB
 
 					OutfitProcedures.ValidateFirstAvatar(_profileOutfitAsset, (statuss, entity) =>
 					{
-						if (status == EntityStatus.Complete)
+						if (statuss == EntityStatus.Complete)
 						{
 							EventManager.Instance?.TriggerEvent(new ChangeStateEvent<AvatarBuilderState>(AvatarBuilderState.INIT_USER));
 							success(true);

@@ -60,7 +60,7 @@ namespace LEGO.AB
         /// </summary>
         /// <param name="action">unique identifier key of action</param>
         /// <param name="value">value packed as key<value pairs separated by [], of the custom action</param>
-        void OnTrackCustom(string action, string value);
+        void OnTrackCustom(string action, string value = "");
 
         /// <summary>
         /// report to the native app that builder changer got closed

@@ -3,7 +3,7 @@ using UnityEngine;
 using LEGO.AB;
 using LEGO.Base;
 using LEGO.AB.Model;
-using LEGO.AB.Preload;
+using Assets = LEGO.Base.Assets;
 using System;
 using Avatar = LEGO.AB.Model.Avatar;
 

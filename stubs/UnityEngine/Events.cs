@@ -1,8 +1,12 @@
 // Stand-in for the engine's UnityEngine.Events: the callback delegate types and UnityEvent, a list of
-// listeners added at run time and called in order. Instantiate gives the copy no listeners, as the
-// engine copies only listeners set up in the editor (there are none here).
+// listeners added at run time and called in order, after the listeners set up in the editor (a
+// method of an object with its fixed arguments; the start sets these up through EnginePlayer).
+// Instantiate gives the copy only the editor's listeners, pointed at the copy of their object when
+// it is in the copied hierarchy, as the engine does.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -15,12 +19,21 @@ namespace UnityEngine.Events
     {
         [NonSerialized] List<Delegate> calls;
         internal List<Delegate> Calls => calls ??= new List<Delegate>();
+        [NonSerialized] List<(Object target, string method, object[] args)> persistent;
 
         public void RemoveAllListeners() => Calls.Clear();
 
         // Each listener in turn on a copy of the list; an exception is logged and the others still run.
         internal void Call(Action<Delegate> invoke)
         {
+            foreach (var (target, method, args) in persistent?.ToArray() ?? new (Object, string, object[])[0])
+            {
+                if (!target) continue;
+                MethodInfo m = target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .First(x => x.Name == method && x.GetParameters().Length == args.Length);
+                try { m.Invoke(target, args); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
             foreach (Delegate d in Calls.ToArray())
             {
                 try { invoke(d); }
@@ -28,7 +41,15 @@ namespace UnityEngine.Events
             }
         }
 
-        internal UnityEventBase CopyWithoutListeners() => (UnityEventBase)Activator.CreateInstance(GetType(), true);
+        internal void AddPersistent(Object target, string method, object[] args) =>
+            (persistent ??= new List<(Object, string, object[])>()).Add((target, method, args));
+
+        internal UnityEventBase CopyForClone(Func<Object, Object> map)
+        {
+            var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
+            if (persistent != null) copy.persistent = persistent.Select(p => (map(p.target), p.method, p.args)).ToList();
+            return copy;
+        }
     }
 
     [Serializable]

@@ -21,6 +21,7 @@ namespace UnityEngine
     {
         public static GUISkin skin { get; set; } = new GUISkin();
         public static bool Button(Rect position, string text) => EnginePlayer.TakeClick(text);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
     }
 
     public static class GUILayout
@@ -39,4 +40,6 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
     }
+
+    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the engine's Input (touches and keys), Touch, TouchPhase and KeyCode. There is no
 // device: the start queues input through EnginePlayer (QueueTouches, QueueKey) and each frame takes
 // the next queued set of touches and the next queued key. A finger stays on the screen, Stationary,
-// where it was last, until a queued touch ends it.
+// where it was last, until a queued touch ends it. Touch is the device: touchSupported is true and
+// the mouse stays at the origin with no button pressed.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -16,7 +17,7 @@ namespace UnityEngine
         public TouchPhase phase { get; set; }
     }
 
-    public enum KeyCode { None = 0, Return = 13, Escape = 27, KeypadEnter = 271 }
+    public enum KeyCode { None = 0, Return = 13, Escape = 27, C = 99, KeypadEnter = 271 }
 
     public static class Input
     {
@@ -29,6 +30,13 @@ namespace UnityEngine
         public static bool multiTouchEnabled { get; set; } = true;
         public static Touch[] touches => (Touch[])current.Clone();
         public static int touchCount => current.Length;
+        public static bool touchSupported => true;
+        public static Touch GetTouch(int index) => current[index];
+
+        public static Vector3 mousePosition => Vector3.zero;
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
 
         // A queued key is down for one frame: GetKeyDown that frame, GetKeyUp the next.
         public static bool GetKeyDown(KeyCode key) => key != KeyCode.None && down == key;

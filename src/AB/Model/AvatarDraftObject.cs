@@ -8,7 +8,7 @@ namespace LEGO.AB.Model
     /// <summary>
     /// Abstract base for a saved draft. It holds the save metadata, and subclasses supply the
     /// thumbnail, asset population, recipe reading and progress. The base is always constructed
-    /// with loadAsync set to true.
+    /// with interruptOnFail set to true.
     /// </summary>
     public abstract class AvatarDraftObject : CompoundEntity
     {
@@ -20,7 +20,7 @@ namespace LEGO.AB.Model
         /// <param name="provider">The provider.</param>
         protected AvatarDraftObject(AssetProvider provider, string guid, DateTime timeStamp, AvatarType figureType, bool externalIP, string imagePath)
             : base(provider
-            , loadAsync: true)
+            , interruptOnFail: true)
         {
             // Theme and IncludeThumbnail are not set here, so Theme starts as null and
             // IncludeThumbnail as false until someone assigns them.

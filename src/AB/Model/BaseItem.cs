@@ -4,7 +4,6 @@ using UnityEngine;
 using LEGO.Base;
 using LEGO.AB.Storage;
 using System.Xml;
-using SimpleJSON;
 
 namespace LEGO.AB.Model
 {

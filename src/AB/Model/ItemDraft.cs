@@ -56,7 +56,7 @@ namespace LEGO.AB.Model
             if (this.itemData == null)
             {
                 this.itemData = AvatarBuilder.Instance.Provider.ItemBundleAsset(this.GUID, this.serverPath) as ItemAsset;
-                AssetCache.AddAsset(this.itemData);
+                AssetCache.AddAsset<ItemAsset>(this.itemData);
             }
 
             baseEntities =

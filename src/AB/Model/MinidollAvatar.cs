@@ -445,8 +445,9 @@ namespace LEGO.AB.Model
             break;
         }
         // Offsets from transform effects are skipped for heads, whose effects were already applied
-        // to the head mesh above. For other types, equippedItem must be non-null here; the Waist,
-        // default, Cape and missing-HeadAccessory paths leave it null.
+        // to the head mesh above. The Waist, default, Cape and missing-HeadAccessory paths leave
+        // equippedItem null, and then no offset applies.
+        if (equippedItem != null)
         foreach (KeyValuePair<BaseItem, Dictionary<GameObject, ItemDraft.TransformEffect>> transformEffect in transformEffects)
         {
           if (itemType != ItemType.Head && transformEffect.Value.ContainsKey(equippedItem.bi.baseConnection.gameObject))

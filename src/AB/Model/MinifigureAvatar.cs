@@ -5,7 +5,7 @@ namespace LEGO.AB.Model
 	using System.Collections.Generic;
 	using LEGO.Base;
 	using LEGO.Base.Assets;
-	using LEGO.AB.Lxfml;
+	using static LEGO.AB.Lxfml;
 	
 	public class MinifigureAvatar : Avatar
 	{

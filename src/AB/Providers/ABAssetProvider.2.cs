@@ -1,6 +1,7 @@
 using System.IO;
 using System.Xml;
 using LEGO.AB.Model;
+using LEGO.AB.Storage;
 using LEGO.Base;
 using LEGO.Base.Assets;
 

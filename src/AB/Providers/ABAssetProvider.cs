@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Xml;
 using LEGO.AB.Model;
-using LEGO.AB.SelfDescriptionChunks;
 using LEGO.Base;
 using LEGO.Base.Assets;
 using UnityEngine;

@@ -2,7 +2,6 @@ using System;
 using LEGO.AB.Model;
 using LEGO.Base;
 using LEGO.Base.Assets;
-using LEGO.Base.Events;
 using UnityEngine;
 
 namespace LEGO.AB.Storage

@@ -3,7 +3,6 @@ using System.Xml;
 using UnityEngine;
 using LEGO.AB.Model;
 using LEGO.Base;
-using LEGO.Base.Events;
 using LEGO.Base.Assets;
 
 namespace LEGO.AB.Storage

@@ -28,20 +28,6 @@ namespace LEGO.AB.UI
 			}
 		}
 
-        /// <summary>
-        /// Start this instance.
-        /// </summary>
-        private void Start()
-		{
-			// Start calls OnEnable again when active, so two AnimationRoutine coroutines can run
-			// at once.
-			if (gameObject.activeSelf)
-			{
-				OnEnable();
-			}
-		}
-
-
 		/// <summary>
 		/// Raises the enable event.
 		/// </summary>

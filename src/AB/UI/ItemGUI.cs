@@ -6,7 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using LEGO.AB.Model;
-using LEGO.AB.Model.Decorations;
 using LEGO.Base;
 using LEGO.AB.Storage;
 
@@ -885,7 +884,7 @@ namespace LEGO.AB.UI
 					}
 					if (avatar.SkinnedAnimationPlayer != null)
 					{
-						avatar.SkinnedAnimationPlayer.PlayCustomAnimationType(SkinnedAnimationPlayer.AnimationType.Idle, false,
+						avatar.SkinnedAnimationPlayer.PlayCustomAnimationType(0, false,
 							BaseItem.ItemType.Torso, BaseItem.ItemType.Legs);
 					}
 					UnloadUnusedAvatarResources();

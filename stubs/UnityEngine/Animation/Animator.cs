@@ -1,4 +1,4 @@
-// Stand-in for the engine's Animator: plain state, nothing is animated. Triggers and the state
+// Stand-in for the engine's Animator and Animation: plain state, nothing is animated. Triggers and the state
 // asked for by Play are kept as set; names become numbers with StringToHash (a fixed hash, the same
 // every run).
 using System.Collections.Generic;
@@ -28,8 +28,46 @@ namespace UnityEngine
     }
 }
 
-// The namespace of the engine's animation constraints; none is called yet beyond this marker.
+namespace UnityEngine
+{
+    // The legacy Animation component, plain as well: a state asked for by name is made on first
+    // use and keeps its speed and normalizedTime as set; nothing plays, so time does not advance.
+    public class Animation : Behaviour
+    {
+        readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
+
+        public bool playAutomatically { get; set; } = true;
+        public AnimationState this[string name] => states.TryGetValue(name, out var s) ? s : states[name] = new AnimationState { name = name };
+
+        public bool Play(string animation) { this[animation].enabled = true; return true; }
+        public void CrossFade(string animation, float fadeLength) => Play(animation);
+        public void Stop() { foreach (var s in states.Values) s.enabled = false; }
+    }
+
+    public class AnimationState
+    {
+        public string name { get; set; }
+        public bool enabled { get; set; }
+        public float speed { get; set; } = 1f;
+        public float normalizedTime { get; set; }
+    }
+}
+
+// The engine's animation constraints: the sources are kept; nothing is moved.
 namespace UnityEngine.Animations
 {
-    public class PositionConstraint : Behaviour { }
+    public struct ConstraintSource
+    {
+        public Transform sourceTransform { get; set; }
+        public float weight { get; set; }
+    }
+
+    public class PositionConstraint : Behaviour
+    {
+        readonly List<ConstraintSource> sources = new List<ConstraintSource>();
+
+        public int AddSource(ConstraintSource source) { sources.Add(source); return sources.Count - 1; }
+        public ConstraintSource GetSource(int index) => sources[index];
+        public void SetSource(int index, ConstraintSource source) => sources[index] = source;
+    }
 }

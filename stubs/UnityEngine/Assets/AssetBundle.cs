@@ -51,6 +51,7 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => Load<T>(entry => Matches(entry, name)).FirstOrDefault();
         public T[] LoadAllAssets<T>() where T : Object => Load<T>(entry => true).ToArray();
+        public Object[] LoadAllAssets() => LoadAllAssets<Object>();
 
         IEnumerable<T> Load<T>(Func<string, bool> match) where T : Object =>
             entries.Where(e => AssetFiles.KindOf(e.entry) is Type kind && typeof(T).IsAssignableFrom(kind) && match(e.entry))

@@ -31,6 +31,13 @@ namespace UnityEngine
                 }
             }
             finally { EnginePlayer.deferSync = deferred; }
+            return Detach(root);
+        }
+
+        // Takes a hierarchy built with its scripts not yet woken out of every scene: it becomes a
+        // prefab asset whose scripts never run.
+        internal static GameObject Detach(GameObject root)
+        {
             foreach (GameObject g in root.Tree())
             {
                 GameObject.all.Remove(g);

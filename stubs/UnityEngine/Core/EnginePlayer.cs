@@ -24,6 +24,23 @@ namespace UnityEngine
         // Registers the builder that creates a scene's root objects when the scene named `name` loads.
         public static void RegisterScene(string name, Action builder) => sceneBuilders[name] = builder;
 
+        // A prefab asset built by `build` on a new object of this name: the hierarchy is outside every
+        // scene and its scripts never run; Instantiate makes live copies.
+        public static GameObject BuildPrefab(string name, Action<GameObject> build)
+        {
+            bool deferred = deferSync;
+            deferSync = true;
+            var root = new GameObject(name);
+            try { build(root); }
+            finally { deferSync = deferred; }
+            return Prefab.Detach(root);
+        }
+
+        // Sets up a listener as the editor does: the event calls this method of the target with these
+        // fixed arguments, in the scene and in copies made by Instantiate.
+        public static void AddPersistentListener(Events.UnityEventBase unityEvent, Object target, string method, params object[] args) =>
+            unityEvent.AddPersistent(target, method, args);
+
         // Queues a click on the IMGUI button with this label; the first button drawn with it takes it.
         public static void QueueClick(string label) => queuedClicks.Add(label);
 

@@ -83,7 +83,7 @@ namespace UnityEngine
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out Object mapped) ? mapped : o;
                 case string _: return v;
-                case Events.UnityEventBase e: return e.CopyWithoutListeners();
+                case Events.UnityEventBase e: return e.CopyForClone(t => t != null && map.TryGetValue(t, out Object m) ? m : t);
                 case Array a:
                     var arr = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                     for (int i = 0; i < a.Length; i++) arr.SetValue(CopyValue(a.GetValue(i), map), i);

@@ -1,5 +1,5 @@
-// Stand-in for the engine's Transform and RectTransform: the hierarchy and the local and world
-// placement of a GameObject. World values are computed through the parent chain.
+// Stand-in for the engine's Transform, RectTransform and RectTransformUtility: the hierarchy and the
+// local and world placement of a GameObject. World values are computed through the parent chain.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -141,8 +141,16 @@ namespace UnityEngine
     {
         public Vector2 anchorMin = new Vector2(0.5f, 0.5f), anchorMax = new Vector2(0.5f, 0.5f), pivot = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta = new Vector2(100f, 100f);
+        public Vector2 offsetMin, offsetMax;
 
         public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+    }
+
+    // The UI is taken to be on a screen-space canvas, where world units are pixels.
+    public static class RectTransformUtility
+    {
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
+            rect.rect.Contains(rect.InverseTransformPoint(screenPoint));
     }
 }

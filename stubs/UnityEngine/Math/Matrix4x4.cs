@@ -35,6 +35,17 @@ namespace UnityEngine
 
         public Vector4 GetColumn(int c) => new Vector4(this[0, c], this[1, c], this[2, c], this[3, c]);
         public void SetColumn(int c, Vector4 v) { this[0, c] = v.x; this[1, c] = v.y; this[2, c] = v.z; this[3, c] = v.w; }
+        public void SetRow(int r, Vector4 v) { this[r, 0] = v.x; this[r, 1] = v.y; this[r, 2] = v.z; this[r, 3] = v.w; }
+
+        public Matrix4x4 transpose
+        {
+            get
+            {
+                var t = new Matrix4x4();
+                for (int i = 0; i < 16; i++) t[i / 4, i % 4] = this[i % 4, i / 4];
+                return t;
+            }
+        }
 
         public static Matrix4x4 Rotate(Quaternion q)
         {

@@ -5,6 +5,9 @@ namespace UnityEngine
     {
         static readonly System.Random generator = new System.Random(0);
 
+        // 0 inclusive, 1 inclusive.
+        public static float value => (float)generator.NextDouble();
+
         // min inclusive, max inclusive.
         public static float Range(float min, float max) => min + (float)generator.NextDouble() * (max - min);
         // min inclusive, max exclusive (min when max <= min).

@@ -39,6 +39,11 @@ namespace UnityEngine
                 float w = targetTexture != null ? targetTexture.width : Screen.width, h = targetTexture != null ? targetTexture.height : Screen.height;
                 return new Rect(rect.x * w, rect.y * h, rect.width * w, rect.height * h);
             }
+            set
+            {
+                float w = targetTexture != null ? targetTexture.width : Screen.width, h = targetTexture != null ? targetTexture.height : Screen.height;
+                rect = new Rect(value.x / w, value.y / h, value.width / w, value.height / h);
+            }
         }
 
         // Width over height of the pixel rect unless set.

@@ -57,12 +57,16 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public void SetInt(string name, int value) => SetFloat(Id(name), value);
         public void SetColor(int nameID, Color value) => values[nameID] = value;
+        public void SetColor(string name, Color value) => SetColor(Id(name), value);
         public Color GetColor(int nameID) => Get(nameID, Color.white);
         public void SetTexture(int nameID, Texture value) => values[nameID] = value;
+        public void SetTexture(string name, Texture value) => SetTexture(Id(name), value);
         public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
 
         public Color color { get => GetColor(Id("_Color")); set => SetColor(Id("_Color"), value); }
         public Texture mainTexture { get => GetTexture(Id("_MainTex")); set => SetTexture(Id("_MainTex"), value); }
+        public Vector2 mainTextureOffset { get; set; }
+        public Vector2 mainTextureScale { get; set; } = Vector2.one;
 
         public string[] shaderKeywords { get => keywords.ToArray(); set => keywords = new List<string>(value); }
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }

@@ -1,5 +1,6 @@
-// Stand-in for the engine's UnityEngine.EventSystems: UIBehaviour, the pointer event data
-// and the handler interfaces, and PhysicsRaycaster (its mask is kept). Nothing is raycast: the start
+// Stand-in for the engine's UnityEngine.EventSystems: UIBehaviour, EventSystem, the pointer event
+// data and the handler interfaces, and PhysicsRaycaster (its mask is kept). Nothing is raycast, so
+// EventSystem finds no object under a pointer (EventSystem.current is the last one enabled): the start
 // names the object a pointer acts on (EnginePlayer.QueueClickOn, QueueDragOn, QueueTextOn), and each
 // event goes, as in the engine, to the handlers of that interface on the object or on its nearest
 // parent that has one. The object must be active, and no CanvasGroup above it may have
@@ -17,8 +18,27 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDisable() { }
     }
 
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+
+        protected override void OnEnable() => current = this;
+        protected override void OnDisable() { if (current == this) current = null; }
+
+        public bool IsPointerOverGameObject() => false;
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) { }
+    }
+
+    public struct RaycastResult
+    {
+        public GameObject gameObject { get; set; }
+    }
+
     public class PointerEventData
     {
+        public PointerEventData() { }
+        public PointerEventData(EventSystem eventSystem) { }
+
         public Vector2 position { get; set; }
     }
 

@@ -1,5 +1,5 @@
 // Stand-in for the engine's UI graphics and canvases (Canvas, CanvasGroup, UnityEngine.UI Graphic,
-// Image, RawImage, Mask, layout groups, CanvasScaler): they keep their values; nothing is laid out
+// Image, RawImage, Text, Mask, layout groups, CanvasScaler): they keep their values; nothing is laid out
 // or drawn. A canvas covers the whole screen.
 using UnityEngine.EventSystems;
 
@@ -57,9 +57,18 @@ namespace UnityEngine.UI
         public Texture texture { get; set; }
     }
 
+    public class Text : MaskableGraphic
+    {
+        public string text { get; set; } = string.Empty;
+        public Font font { get; set; }
+    }
+
     public class Mask : UIBehaviour { }
 
     public class HorizontalLayoutGroup : UIBehaviour { }
 
-    public class CanvasScaler : UIBehaviour { }
+    public class CanvasScaler : UIBehaviour
+    {
+        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+    }
 }

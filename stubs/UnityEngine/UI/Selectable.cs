@@ -1,8 +1,8 @@
 // Stand-in for the engine's uGUI controls (UnityEngine.UI Selectable, Button, Toggle, Slider,
 // ScrollRect). They keep their state and fire their events: a Button's onClick on a pointer click
 // (queued by the start, see EnginePlayer.QueueClickOn) while it and its canvas groups are
-// interactable; a Toggle flips on a click; Toggle and Slider fire onValueChanged when their value
-// changes. The visual state goes through DoStateTransition; nothing is drawn.
+// interactable; a Toggle flips on a click, and turning one on turns the others of its ToggleGroup
+// off; Toggle and Slider fire onValueChanged when their value changes. The visual state goes through DoStateTransition; nothing is drawn.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -68,19 +68,40 @@ namespace UnityEngine.UI
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
 
         bool on;
+        ToggleGroup inGroup;
 
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+
+        public ToggleGroup group
+        {
+            get => inGroup;
+            set { inGroup?.toggles.Remove(this); inGroup = value; inGroup?.toggles.Add(this); }
+        }
 
         public bool isOn
         {
             get => on;
-            set { if (on == value) return; on = value; onValueChanged.Invoke(on); }
+            set
+            {
+                if (on == value) return;
+                on = value;
+                if (on && inGroup != null)
+                    foreach (Toggle other in inGroup.toggles.ToArray()) if (other != this) other.isOn = false;
+                onValueChanged.Invoke(on);
+            }
         }
+
+        public void Set(bool value) => isOn = value;
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (isActiveAndEnabled && IsInteractable()) isOn = !isOn;
         }
+    }
+
+    public class ToggleGroup : UIBehaviour
+    {
+        internal readonly System.Collections.Generic.List<Toggle> toggles = new System.Collections.Generic.List<Toggle>();
     }
 
     public class Slider : Selectable
@@ -111,6 +132,7 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public float verticalNormalizedPosition { get; set; }
+        public float horizontalNormalizedPosition { get; set; }
 
         // Nothing scrolls by itself, so there is no movement to stop.
         public void StopMovement() { }
