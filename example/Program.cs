@@ -1,41 +1,68 @@
 // The start: plays the engine for the project's code. It registers the scene builders, loads the
 // first scene (EntryPoint_Standalone, the launcher, unless [start] names another), then queues the
 // inputs that the options ask for one at a time, each once the run has settled after the one
-// before, and stops when all are taken and the run has settled, or at the frame limit. It prints
-// each scene loaded, the IMGUI buttons shown, screen changes and the root objects when they change.
+// before (no input, scene load or web request waiting for a while), and stops when all are taken and
+// the run has settled, or at the frame limit. It prints each scene loaded, the IMGUI buttons shown,
+// screen changes, the root objects when they change, each input as it is given, and the viewer's
+// steps as they are reached.
 // With --data DIR, the engine's dataPath is a fresh folder holding the shipped Assets/ with DIR laid
 // over it (DIR is laid out like Assets/: OfflineFiles, StreamingAssets, Resources).
-//   dotnet run --project example -- [start] [--click LABEL]... [--frames N] [--data DIR]
+//   dotnet run --project example -- [start] [--click LABEL] [--press PATH] [--slide PATH VALUE]
+//       [--tap X,Y] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR]
+//       [--backend DIR] [--sign-in-fails]
+// --click presses an IMGUI button by its label; --press clicks the uGUI object at PATH (as
+// GameObject.Find takes it; PATH#N is the N-th of several, from 0); --slide drags the slider at PATH
+// from its value to VALUE; --tap touches the screen at a point; --key presses a key (Escape is the
+// device's back key); --type types TEXT into the input field at PATH; --choose picks the option
+// OPTION of the dropdown at PATH. --backend DIR starts the web services' stand-in (stubs/Backend) on
+// the data folder DIR (port: the setting BACKEND_PORT, else a free one) and sends the run's https
+// requests to it (UNITY_WEB_BASE); --sign-in-fails makes the sign-in stand-in fail.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace Example
 {
     static class Program
     {
-        const int SettleFrames = 30;
+        const int SettleFrames = 120;
+
+        const string Usage = "usage: example [start scene] [--click LABEL] [--press PATH] [--slide PATH VALUE] [--tap X,Y] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR] [--backend DIR] [--sign-in-fails]";
 
         static int Main(string[] args)
         {
             string start = Scenes.Launcher;
             int frames = 600;
-            var inputs = new Queue<string>();
-            for (int i = 0; i < args.Length; i++)
+            var inputs = new Queue<(string what, Action give)>();
+            Backend.BackendServer backend = null;
+            try
             {
-                string a = args[i];
-                if (a == "--click" && i + 1 < args.Length) inputs.Enqueue(args[++i]);
-                else if (a == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
-                else if (a == "--data" && i + 1 < args.Length) UseDataFolder(args[++i]);
-                else if (!a.StartsWith("--")) start = a;
-                else
+                for (int i = 0; i < args.Length; i++)
                 {
-                    Console.Error.WriteLine("usage: example [start scene] [--click LABEL]... [--frames N] [--data DIR]");
-                    return 2;
+                    string a = args[i];
+                    if (a == "--click" && i + 1 < args.Length) { string label = args[++i]; inputs.Enqueue(("click " + label, () => EnginePlayer.QueueClick(label))); }
+                    else if (a == "--press" && i + 1 < args.Length) { string path = args[++i]; inputs.Enqueue(("press " + path, () => Press(path))); }
+                    else if (a == "--slide" && i + 2 < args.Length) { string path = args[++i], to = args[++i]; inputs.Enqueue(($"slide {path} to {to}", () => Slide(path, float.Parse(to)))); }
+                    else if (a == "--tap" && i + 1 < args.Length) { string at = args[++i]; inputs.Enqueue(("tap " + at, () => Tap(at))); }
+                    else if (a == "--key" && i + 1 < args.Length) { var key = Enum.Parse<KeyCode>(args[++i]); inputs.Enqueue(("key " + key, () => EnginePlayer.QueueKey(key))); }
+                    else if (a == "--type" && i + 2 < args.Length) { string path = args[++i], text = args[++i]; inputs.Enqueue(($"type '{text}' into {path}", () => WebScenes.Type(Find(path), text))); }
+                    else if (a == "--choose" && i + 2 < args.Length) { string path = args[++i], option = args[++i]; inputs.Enqueue(($"choose {option} in {path}", () => WebScenes.Choose(Find(path), option))); }
+                    else if (a == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
+                    else if (a == "--data" && i + 1 < args.Length) UseDataFolder(args[++i]);
+                    else if (a == "--backend" && i + 1 < args.Length) backend = WebScenes.StartBackend(args[++i]);
+                    else if (a == "--sign-in-fails") IntegrationHubStandIn.FailSignIn = true;
+                    else if (!a.StartsWith("--")) start = a;
+                    else throw new ArgumentException(a);
                 }
+            }
+            catch (Exception e) when (e is ArgumentException || e is FormatException)
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
             }
 
             Scenes.RegisterAll();
@@ -48,6 +75,9 @@ namespace Example
             for (int frame = 1; frame <= frames; frame++)
             {
                 EnginePlayer.RunFrame();
+                // Requests run on the clock, not on frames: a busy run gives them a moment each frame.
+                if (!EnginePlayer.IsIdle) System.Threading.Thread.Sleep(1);
+                DbixScenes.PrintSteps();
                 string b = string.Join(" | ", EnginePlayer.ButtonsDrawn);
                 if (b != buttons && b.Length > 0) Console.WriteLine("Buttons: " + b);
                 buttons = b;
@@ -64,11 +94,60 @@ namespace Example
                     Console.WriteLine($"Done after {frame} frames.");
                     return 0;
                 }
-                EnginePlayer.QueueClick(inputs.Dequeue());
+                var (what, give) = inputs.Dequeue();
+                Console.WriteLine("> " + what);
+                give();
                 settled = 0;
             }
             Console.WriteLine($"Frame limit {frames} reached." + (EnginePlayer.IsIdle ? "" : " Input not taken or a scene load pending."));
             return EnginePlayer.IsIdle && inputs.Count == 0 ? 0 : 1;
+        }
+
+        // The active objects at a path as GameObject.Find takes it (names from the leaf up), in
+        // creation order.
+        static GameObject[] FindAll(string path)
+        {
+            string[] parts = path.Trim('/').Split('/');
+            return UnityEngine.Object.FindObjectsOfType<Transform>().Where(t =>
+            {
+                Transform at = t;
+                for (int i = parts.Length - 1; i >= 0; i--, at = at.parent)
+                    if (at == null || at.name != parts[i]) return false;
+                return !path.StartsWith("/") || at == null;
+            }).Select(t => t.gameObject).ToArray();
+        }
+
+        // PATH#N picks the N-th of the objects at PATH.
+        static GameObject Find(string path)
+        {
+            int hash = path.LastIndexOf('#');
+            int n = hash > 0 ? int.Parse(path.Substring(hash + 1)) : 0;
+            GameObject[] found = FindAll(hash > 0 ? path.Substring(0, hash) : path);
+            if (n < found.Length) return found[n];
+            Console.WriteLine($"Nothing active at '{path}'.");
+            return null;
+        }
+
+        static void Press(string path)
+        {
+            GameObject target = Find(path);
+            if (target != null) EnginePlayer.QueueClickOn(target);
+        }
+
+        static void Slide(string path, float to)
+        {
+            Slider slider = Find(path)?.GetComponent<Slider>();
+            if (slider == null) { Console.WriteLine($"No slider at '{path}'."); return; }
+            EnginePlayer.QueueDragOn(path.Split('#')[0], EnginePlayer.PointOnSlider(slider, slider.value), EnginePlayer.PointOnSlider(slider, to));
+        }
+
+        // A finger down and up at a point of the screen.
+        static void Tap(string at)
+        {
+            float[] xy = at.Split(',').Select(float.Parse).ToArray();
+            var point = new Vector2(xy[0], xy[1]);
+            EnginePlayer.QueueTouch(0, TouchPhase.Began, point);
+            EnginePlayer.QueueTouch(0, TouchPhase.Ended, point);
         }
 
         // The root objects of every scene, kept ones included, with their child counts.

@@ -1,5 +1,6 @@
 // The start's scene builders: what each scene the code loads holds when the engine loads it.
-// The launcher holds the project's TesterStarter; the other scenes stay empty until their parts come in.
+// The launcher holds the project's TesterStarter; the viewer's scenes are built in DbixScenes; the
+// other scenes stay empty until their parts come in.
 using LEGO;
 using LEGO.Base;
 using LEGO.Base.Assets;
@@ -26,6 +27,8 @@ namespace Example
             foreach (string name in Names) EnginePlayer.RegisterScene(name, () => { });
             EnginePlayer.RegisterScene(Launcher, BuildLauncher);
             EnginePlayer.RegisterScene(ModelGeneratorTester, BuildModelGeneratorTester);
+            DbixScenes.Register();
+            WebScenes.Register();
         }
 
         static void BuildModelGeneratorTester()

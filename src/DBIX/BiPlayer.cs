@@ -401,7 +401,7 @@ namespace LEGO.DBIX
 
             if (_initialStep)
             {
-                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: true);
+                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: false);
                 EMTManager.ApplyEMTTransformation(Matrix4x4.identity, TargetBiStep.ModelTransformation.ToTRSMatrix4x4());
 
                 // The load callback fires only once, on the first step change after loading.
@@ -435,7 +435,7 @@ namespace LEGO.DBIX
                     if (prevSubbuildStep != null && !_initialStep)
                     {
                         bool prevEMT = EMTManager.ApplyEMTTransformationToPreviousSubbuild(prevSubbuildStep);
-                        _stepCamera.PlaceBiCamera(prevSubbuildStep, playAnimation: true);
+                        _stepCamera.PlaceBiCamera(prevSubbuildStep, playAnimation: false);
                         bool cameraWillMove = _stepCamera.WillMove(TargetBiStep.Camera, prevSubbuildStep.Camera);
 
                         playAnimation = cameraWillMove || prevEMT;
@@ -487,7 +487,7 @@ namespace LEGO.DBIX
             bool emtMatrixChanged = CurrentBiStep.ModelTransformation.ToTRSMatrix4x4() != TargetBiStep.ModelTransformation.ToTRSMatrix4x4();
             if (cameraMoved && !emtMatrixChanged)
             {
-                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: true);
+                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: false);
                 onCompleted?.Invoke();
             }
             else if (playAnimation)
@@ -499,14 +499,14 @@ namespace LEGO.DBIX
                 // They are then detached, keeping the new world pose as the start of the tween
                 // back.
                 BricksRoot.transform.SetParent(_stepCamera.transform, true);
-                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: true);
+                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: false);
                 BricksRoot.transform.SetParent(null, true);
 
                 EMTManager.StartTweenEMTTransform(prevLocPos, prevLocRot, onCompleted);
             }
             else
             {
-                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: true);
+                _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: false);
                 EMTManager.ApplyEMTTransformation(onCompleted);
             }
         }

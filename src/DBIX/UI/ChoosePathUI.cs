@@ -259,7 +259,9 @@ namespace LEGO.DBIX.UI
 			backgroundImage.gameObject.SetActive(true);
 			CheckShowDeleteProgressButton();
 
-			// pathElements must already exist here; this runs only after paths were shown.
+			// A path the host opened itself (DBIXManager.LoadPathFromSubmodel) comes back to the
+			// paths of its submodel, which the list may not have shown yet.
+			DisplayPaths(DbixApplication.Instance.Submodel, DbixApplication.Instance.Submodel.Index);
 			for (int i = 0; i < pathElements.Count; i++)
 			{
 				pathElements[i].ShowTrashcanCleanup();

@@ -1,6 +1,8 @@
 // Stand-in for the engine's Animator and Animation: plain state, nothing is animated. Triggers and the state
 // asked for by Play are kept as set; names become numbers with StringToHash (a fixed hash, the same
-// every run).
+// every run). An Animator's animation events (set up by the start through EnginePlayer, as a clip
+// holds them) call a function of the scripts on its object, so many seconds after the trigger they
+// belong to is set or their state is played.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -20,11 +22,22 @@ namespace UnityEngine
             return (int)h;
         }
 
-        public void SetTrigger(int id) => triggers.Add(id);
+        internal readonly List<(int id, float seconds, string function)> events = new List<(int, float, string)>();
+
+        public void SetTrigger(int id) { triggers.Add(id); Fire(id); }
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => triggers.Remove(id);
         public bool GetBool(int id) => false; // no bool parameter is ever set
-        public void Play(int stateNameHash, int layer, float normalizedTime) => playing = (stateNameHash, layer, normalizedTime);
+        public void Play(int stateNameHash, int layer, float normalizedTime) { playing = (stateNameHash, layer, normalizedTime); Fire(stateNameHash); }
+
+        void Fire(int id)
+        {
+            if (!isActiveAndEnabled) return;
+            foreach (var (eventId, seconds, function) in events)
+                if (eventId == id)
+                    foreach (MonoBehaviour mb in gameObject.GetComponents<MonoBehaviour>())
+                        if (MonoBehaviour.FindMethod(mb.GetType(), function) != null) mb.Invoke(function, seconds);
+        }
     }
 }
 

@@ -41,6 +41,11 @@ namespace UnityEngine
         public static void AddPersistentListener(Events.UnityEventBase unityEvent, Object target, string method, params object[] args) =>
             unityEvent.AddPersistent(target, method, args);
 
+        // Sets up an animation event as a clip holds it: once the trigger or state of this name is set
+        // or played, the function of the animator's scripts is called that many seconds later.
+        public static void AddAnimationEvent(Animator animator, string triggerOrState, float seconds, string function) =>
+            animator.events.Add((Animator.StringToHash(triggerOrState), seconds, function));
+
         // Queues a click on the IMGUI button with this label; the first button drawn with it takes it.
         public static void QueueClick(string label) => queuedClicks.Add(label);
 
@@ -59,6 +64,13 @@ namespace UnityEngine
         // down one frame, then pointer up and click.
         public static void QueueClickOn(string objectPath) => EventSystems.PointerQueue.Click(objectPath);
 
+        // Queues a pointer click on this object (one of several of the same path, say).
+        public static void QueueClickOn(GameObject target) =>
+            EventSystems.PointerQueue.Click(() => EventSystems.PointerQueue.Reachable(target, target.name));
+
+        // The point of the screen where a pointer sets this slider to this value (to aim a drag).
+        public static Vector2 PointOnSlider(UI.Slider slider, float value) => slider.PointAt(value);
+
         // Queues a drag on the object at this path: pointer down at `from`, then the drag to `to`
         // over `frames` frames, then pointer up.
         public static void QueueDragOn(string objectPath, Vector2 from, Vector2 to, int frames = 10) =>
@@ -70,8 +82,8 @@ namespace UnityEngine
         // The labels of the IMGUI buttons drawn during the last frame, in drawing order.
         public static IReadOnlyList<string> ButtonsDrawn { get; private set; } = new string[0];
 
-        // True when no input and no scene load waits.
-        public static bool IsIdle => queuedClicks.Count == 0 && SceneManager.pendingLoads.Count == 0
+        // True when no input, no scene load and no web request waits.
+        public static bool IsIdle => queuedClicks.Count == 0 && SceneManager.pendingLoads.Count == 0 && Networking.UnityWebRequest.inFlight == 0
             && Input.queuedTouches.Count == 0 && Input.queuedKeys.Count == 0 && EventSystems.PointerQueue.steps.Count == 0;
 
         internal static bool TakeClick(string label)

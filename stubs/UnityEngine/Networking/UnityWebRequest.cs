@@ -46,10 +46,14 @@ namespace UnityEngine.Networking
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
 
+        // Requests sent and not answered yet.
+        internal static int inFlight;
+
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its state cannot be changed");
             operation = new UnityWebRequestAsyncOperation { webRequest = this, finishedWhen = () => done };
+            Interlocked.Increment(ref inFlight);
             Task.Run(Run);
             return operation;
         }
@@ -69,7 +73,7 @@ namespace UnityEngine.Networking
             }
             catch (OperationCanceledException) { Fail(abort.IsCancellationRequested ? "Request aborted" : "Request timeout"); }
             catch (Exception e) { Fail("Cannot connect to destination host (" + e.Message + ")"); }
-            finally { done = true; }
+            finally { done = true; Interlocked.Decrement(ref inFlight); }
         }
 
         void Fail(string message) { isNetworkError = true; error = message; }

@@ -1,6 +1,6 @@
 // Stand-in for TextMeshPro (namespace TMPro): the text components keep their text and size, and no
 // mesh is built, so a text's bounds are empty; the input field keeps its text (the start types into
-// it with EnginePlayer.QueueTextOn) and the dropdown its options.
+// it with EnginePlayer.QueueTextOn) and the dropdown its options and the one picked.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -34,11 +34,22 @@ namespace TMPro
     {
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
 
-        internal readonly List<string> options = new List<string>();
+        public class OptionData { public string text; }
+
+        int picked;
+
+        public List<OptionData> options { get; } = new List<OptionData>();
 
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
 
+        // The option picked; picking another raises onValueChanged.
+        public int value
+        {
+            get => picked;
+            set { if (value == picked) return; picked = value; onValueChanged.Invoke(value); }
+        }
+
         public void ClearOptions() => options.Clear();
-        public void AddOptions(List<string> texts) => options.AddRange(texts);
+        public void AddOptions(List<string> texts) => options.AddRange(texts.ConvertAll(t => new OptionData { text = t }));
     }
 }

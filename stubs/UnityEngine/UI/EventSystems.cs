@@ -59,13 +59,15 @@ namespace UnityEngine.EventSystems
     {
         internal static readonly Queue<Action> steps = new Queue<Action>();
 
-        internal static void Click(string path)
+        internal static void Click(string path) => Click(() => Find(path));
+
+        internal static void Click(Func<GameObject> find)
         {
             var data = new PointerEventData();
             GameObject target = null;
             steps.Enqueue(() =>
             {
-                target = Find(path);
+                target = find();
                 if (target == null) return;
                 data.position = target.transform.position;
                 Send<IPointerDownHandler>(target, h => h.OnPointerDown(data));
@@ -117,12 +119,15 @@ namespace UnityEngine.EventSystems
             field.onEndEdit.Invoke(text);
         });
 
-        static GameObject Find(string path)
+        static GameObject Find(string path) => Reachable(GameObject.Find(path), path);
+
+        // The object if pointer events can reach it.
+        internal static GameObject Reachable(GameObject g, string path)
         {
-            GameObject g = GameObject.Find(path);
-            if (g == null) Debug.LogError($"No active object at '{path}' to send pointer events to.");
+            if (g == null || !g.activeInHierarchy) Debug.LogError($"No active object at '{path}' to send pointer events to.");
             else if (g.GetComponentsInParent<CanvasGroup>().Any(c => c.enabled && !c.blocksRaycasts)) { Debug.Log($"Pointer events to '{path}' are blocked."); return null; }
-            return g;
+            else return g;
+            return null;
         }
 
         static void Send<T>(GameObject target, Action<T> call) where T : class

@@ -2,7 +2,8 @@
 // ScrollRect). They keep their state and fire their events: a Button's onClick on a pointer click
 // (queued by the start, see EnginePlayer.QueueClickOn) while it and its canvas groups are
 // interactable; a Toggle flips on a click, and turning one on turns the others of its ToggleGroup
-// off; Toggle and Slider fire onValueChanged when their value changes. The visual state goes through DoStateTransition; nothing is drawn.
+// off; a Slider's value follows the pointer across its rect; Toggle and Slider fire onValueChanged when
+// their value changes. The visual state goes through DoStateTransition; nothing is drawn.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -104,11 +105,34 @@ namespace UnityEngine.UI
         internal readonly System.Collections.Generic.List<Toggle> toggles = new System.Collections.Generic.List<Toggle>();
     }
 
-    public class Slider : Selectable
+    // Pressing or dragging sets the value from where the pointer is across the slider's rect, left
+    // end 0, right end maxValue.
+    public class Slider : Selectable, IDragHandler
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
         float current, max = 1f;
+
+        public override void OnPointerDown(PointerEventData eventData)
+        {
+            base.OnPointerDown(eventData);
+            OnDrag(eventData);
+        }
+
+        public void OnDrag(PointerEventData eventData)
+        {
+            if (!isActiveAndEnabled || !IsInteractable() || !(transform is RectTransform rt)) return;
+            Rect r = rt.rect;
+            value = Mathf.Clamp01((rt.InverseTransformPoint(eventData.position).x - r.x) / r.width) * max;
+        }
+
+        // Where on the screen the pointer sets this value.
+        internal Vector2 PointAt(float v)
+        {
+            var rt = (RectTransform)transform;
+            Rect r = rt.rect;
+            return rt.TransformPoint(new Vector3(r.x + r.width * (max > 0f ? v / max : 0f), r.y + r.height / 2f, 0f));
+        }
 
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
         public float maxValue { get => max; set { max = value; this.value = current; } }

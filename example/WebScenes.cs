@@ -1,0 +1,211 @@
+// The start's web parts: the backend stand-in started on a data folder (with UNITY_WEB_BASE pointed at
+// it), the builder of EntryPoint_DBIX (the web tester with its uGUI, as the scene file sets it, the
+// rest filled as SceneWiring does) and the stand-in of the IntegrationHub scene (the sign-in service,
+// not rebuilt): it signs the tester in at once with a test account through the tester's hooks, and
+// carries the tester's authenticated requests to the backend. Input helpers for the start's options
+// --type (an input field) and --choose (a dropdown option).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Reflection;
+using System.Text;
+using Backend;
+using LEGO;
+using LEGO.Base;
+using LEGO.DBIX;
+using LEGO.DBIX.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using static Example.SceneWiring;
+
+namespace Example
+{
+    public static class WebScenes
+    {
+        public const string EntryDbix = "EntryPoint_DBIX";
+
+        // The quick-load list of the web tester, as its scene lists it.
+        public static readonly TesterDBIX.SkuListing[] QuickLoad =
+        {
+            new TesterDBIX.SkuListing { name = "Sample set", id = "10001", franchise = TesterDBIX.SkuListing.Franchise.City },
+            new TesterDBIX.SkuListing { name = "Second set", id = "10002", franchise = TesterDBIX.SkuListing.Franchise.Technic },
+        };
+
+        public static void Register()
+        {
+            EnginePlayer.RegisterScene(EntryDbix, BuildEntryPointDbix);
+            EnginePlayer.RegisterScene(LEGO.DBIX.Scenes.SCENE_INTEGRATION_HUB, () => new GameObject("IntegrationHub").AddComponent<IntegrationHubStandIn>());
+        }
+
+        // Starts the backend on the folder (port: the setting BACKEND_PORT, else a free one) and sends
+        // the run's https requests to it.
+        public static BackendServer StartBackend(string folder)
+        {
+            int.TryParse(Environment.GetEnvironmentVariable("BACKEND_PORT"), out int port);
+            var server = new BackendServer(folder, port);
+            Environment.SetEnvironmentVariable("UNITY_WEB_BASE", server.Base);
+            Console.WriteLine($"Backend: serving {server.DataFolder} at {server.Base}");
+            return server;
+        }
+
+        static void BuildEntryPointDbix()
+        {
+            var root = new GameObject("TesterDBIX", typeof(RectTransform));
+            root.SetActive(false);
+            root.AddComponent<Canvas>();
+            var ui = Child(root, "TesterUI");
+            Control<TMP_Dropdown>(ui, "EnvironmentDropdown");
+            Control<TMP_Dropdown>(ui, "FranchiseDropdown");
+            Control<TMP_InputField>(ui, "SkuInputField");
+            Control<TextMeshProUGUI>(ui, "ErrorText");
+            foreach (string b in new[] { "SearchButton", "RevisionsButton", "InterruptOnFailButton", "ClearSavedDataButton", "ClearAssetsCacheButton", "AdvancedPanelButton", "BackButton" })
+                Control<Button>(ui, b, true);
+            var content = Child(Child(ui, "QuickLoad"), "Content");
+            var advanced = Child(root, "AdvancedPanel");
+            advanced.AddComponent<Animator>();
+            advanced.SetActive(false);
+            Control<TMP_InputField>(advanced, "TokenInputField");
+            foreach (string b in new[] { "DebugButton", "StatsButton", "CloseButton" }) Control<Button>(advanced, b, true);
+            var loading = Child(root, "LoadingScreen");
+            Add<LoadingScreen>(loading);
+
+            DBIXAppSettings settings = DbixScenes.Settings();
+            var environments = new[] { WebBackend.LIVE, WebBackend.WEBQA, WebBackend.DEV }.Select(e => Named<EnvironmentUI_SO>(e.ToString(), so => so.backendEnv = e)).ToList();
+            var franchises = Enum.GetValues<TesterDBIX.SkuListing.Franchise>().Select(f => Named<FranchiseUI_SO>(f.ToString(), so => so.franchise = f)).ToList();
+            var tester = root.AddComponent<TesterDBIX>();
+            tester.UseIntegrationHub = true;
+            tester.loadingScreenGo = loading;
+            tester.skuList = QuickLoad.ToList();
+            T Find<T>(string path) where T : Component => root.transform.Find(path).GetComponent<T>();
+            Add<TesterDBIX>(root, "testerUI", ui, "environmentDropDown", Find<TMP_Dropdown>("TesterUI/EnvironmentDropdown"), "environmentUIList", environments,
+                "franchiseDropDown", Find<TMP_Dropdown>("TesterUI/FranchiseDropdown"), "franchiseUIList", franchises,
+                "skuIDInputField", Find<TMP_InputField>("TesterUI/SkuInputField"), "errorTextUI", Find<TextMeshProUGUI>("TesterUI/ErrorText"),
+                "searchButton", Find<Button>("TesterUI/SearchButton"), "revisionsButton", Find<Button>("TesterUI/RevisionsButton"),
+                "revisionsOffColor", new Color(0.6f, 0.6f, 0.6f), "revisionsOnColor", new Color(0.2f, 0.8f, 0.2f),
+                "interruptOnFailButton", Find<Button>("TesterUI/InterruptOnFailButton"), "clearSavedDataButton", Find<Button>("TesterUI/ClearSavedDataButton"),
+                "clearAssetsCacheButton", Find<Button>("TesterUI/ClearAssetsCacheButton"), "advancedPanelButton", Find<Button>("TesterUI/AdvancedPanelButton"),
+                "backButton", Find<Button>("TesterUI/BackButton"), "advancedPanel", advanced, "tokenInputField", Find<TMP_InputField>("AdvancedPanel/TokenInputField"),
+                "debugButton", Find<Button>("AdvancedPanel/DebugButton"), "statsButton", Find<Button>("AdvancedPanel/StatsButton"),
+                "closeButton", Find<Button>("AdvancedPanel/CloseButton"), "scrollviewContentTransform", content.transform,
+                "quickLoadSkuButtonPrefab", Prefab("QuickLoadSku", go => { go.AddComponent<RectTransform>(); Control<Button>(go, null, true); }),
+                "DbixAppConfig", settings, "DbixApplication", settings.DbixApplicationPrefab);
+            root.AddComponent<TextsPrinted>();
+            root.SetActive(true);
+        }
+
+        // Prints the tester's texts (error, button labels) as they change, for the run's output.
+        class TextsPrinted : MonoBehaviour
+        {
+            readonly Dictionary<TextMeshProUGUI, string> shown = new Dictionary<TextMeshProUGUI, string>();
+
+            void LateUpdate()
+            {
+                foreach (TextMeshProUGUI t in GetComponentsInChildren<TextMeshProUGUI>(true))
+                {
+                    if (shown.TryGetValue(t, out string was) && was != t.text && !(t.text ?? "").StartsWith("Searching"))
+                        Console.WriteLine($"TesterDBIX: {(t.name == "Text" ? t.transform.parent.name : t.name)} shows '{t.text}'");
+                    shown[t] = t.text;
+                }
+            }
+        }
+
+        // A uGUI control on a new child (or on the object itself when name is null), with a text child.
+        static T Control<T>(GameObject parent, string name, bool text = false) where T : Component
+        {
+            GameObject go = name == null ? parent : Child(parent, name);
+            if (text) Child(go, "Text").AddComponent<TextMeshProUGUI>().text = name?.Replace("Button", "");
+            return Add<T>(go);
+        }
+
+        static T Named<T>(string name, Action<T> set) where T : ScriptableObject
+        {
+            var so = ScriptableObject.CreateInstance<T>();
+            so.name = name;
+            set(so);
+            return so;
+        }
+
+        // --type: the text typed into the input field at the path, editing then ends.
+        public static void Type(GameObject target, string text)
+        {
+            var field = target?.GetComponent<TMP_InputField>();
+            if (field == null) { Console.WriteLine("No input field there."); return; }
+            EnginePlayer.QueueTextOn(Path(target), text);
+        }
+
+        // --choose: the option of that text picked in the dropdown at the path.
+        public static void Choose(GameObject target, string option)
+        {
+            var dropdown = target?.GetComponent<TMP_Dropdown>();
+            int index = dropdown == null ? -1 : dropdown.options.FindIndex(o => o.text == option);
+            if (index < 0) { Console.WriteLine($"No dropdown option '{option}' there."); return; }
+            dropdown.value = index;
+        }
+
+        static string Path(GameObject go)
+        {
+            string path = go.name;
+            for (Transform t = go.transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
+            return "/" + path;
+        }
+    }
+
+    // Stand-in for the IntegrationHub scene's sign-in service: when it loads it fills the tester's
+    // hooks. Rig signs in with the test account at once (or fails when FailSignIn is set) and calls
+    // the tester's OnUserLoggedIn_… (OnLogInFailed_…) handler where it has one, then calls back;
+    // PerformRequest sends the request (a POST when there is data, else a GET; https through
+    // UNITY_WEB_BASE) and hands the answer back through OnFinishRESTRequest on the engine's thread.
+    public class IntegrationHubStandIn : MonoBehaviour
+    {
+        public const string TestAccount = "test-account";
+        public static bool FailSignIn;
+        static readonly HttpClient client = new HttpClient();
+        readonly ConcurrentQueue<Action> answers = new ConcurrentQueue<Action>();
+
+        void Awake()
+        {
+            Tester tester = FindObjectOfType<Tester>();
+            if (tester == null) return;
+            tester.ABBridge = gameObject;
+            tester.Rig = done => SignIn(tester, done);
+            tester.PerformRequest = (guid, url, type, data) => Perform(tester, guid, url, data);
+            tester.ToggleActiveBridge = on => Console.WriteLine("IntegrationHub: bridge " + (on ? "on" : "off"));
+            tester.TrackNavigationEvent = (state, values) => Console.WriteLine("IntegrationHub: track " + state);
+            tester.TrackActionEvent = (action, values) => Console.WriteLine($"IntegrationHub: track {action} {string.Join(",", values.Select(v => v.Key + "=" + v.Value))}");
+        }
+
+        void SignIn(Tester tester, Action done)
+        {
+            Console.WriteLine(FailSignIn ? "IntegrationHub: sign-in failed" : "IntegrationHub: signed in as " + TestAccount);
+            string handler = FailSignIn ? "OnLogInFailed_" : "OnUserLoggedIn_";
+            foreach (MethodInfo m in tester.GetType().GetMethods().Where(m => m.Name.StartsWith(handler) && m.GetParameters().Length == 0))
+                m.Invoke(tester, null);
+            if (!FailSignIn) done?.Invoke();
+        }
+
+        async void Perform(Tester tester, string guid, string url, string data)
+        {
+            string webBase = Environment.GetEnvironmentVariable("UNITY_WEB_BASE");
+            if (!string.IsNullOrEmpty(webBase) && url.StartsWith("https://")) url = webBase.TrimEnd('/') + "/" + url.Substring("https://".Length);
+            string status = RESTHelper.FailedStatus, body = string.Empty;
+            try
+            {
+                using HttpResponseMessage response = string.IsNullOrEmpty(data)
+                    ? await client.GetAsync(url)
+                    : await client.PostAsync(url, new StringContent(data, Encoding.UTF8, "text/xml"));
+                body = await response.Content.ReadAsStringAsync();
+                if (response.IsSuccessStatusCode) status = "OK";
+            }
+            catch (Exception e) { Console.WriteLine("IntegrationHub: " + e.Message); }
+            answers.Enqueue(() => tester.OnFinishRESTRequest(guid, status, body));
+        }
+
+        void Update()
+        {
+            while (answers.TryDequeue(out Action answer)) answer();
+        }
+    }
+}
