@@ -8,15 +8,19 @@
 // With --data DIR, the engine's dataPath is a fresh folder holding the shipped Assets/ with DIR laid
 // over it (DIR is laid out like Assets/: OfflineFiles, StreamingAssets, Resources).
 //   dotnet run --project example -- [start] [--click LABEL] [--press PATH] [--slide PATH VALUE]
-//       [--tap X,Y] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR]
-//       [--backend DIR] [--sign-in-fails]
+//       [--tap X,Y] [--swipe X,Y X,Y] [--pan X,Y X,Y] [--pinch X,Y FROM TO] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR]
+//       [--backend DIR] [--sign-in-fails] [--init-dbix ARGS] [--init-ab ARGS]
 // --click presses an IMGUI button by its label; --press clicks the uGUI object at PATH (as
 // GameObject.Find takes it; PATH#N is the N-th of several, from 0); --slide drags the slider at PATH
-// from its value to VALUE; --tap touches the screen at a point; --key presses a key (Escape is the
+// from its value to VALUE; --tap touches the screen at a point; --swipe drags one finger from a
+// point to another, --pan two fingers side by side, --pinch moves two fingers about a point from
+// FROM to TO pixels apart (each over ten frames); --key presses a key (Escape is the
 // device's back key); --type types TEXT into the input field at PATH; --choose picks the option
 // OPTION of the dropdown at PATH. --backend DIR starts the web services' stand-in (stubs/Backend) on
 // the data folder DIR (port: the setting BACKEND_PORT, else a free one) and sends the run's https
-// requests to it (UNITY_WEB_BASE); --sign-in-fails makes the sign-in stand-in fail.
+// requests to it (UNITY_WEB_BASE); --sign-in-fails makes the sign-in stand-in fail. With the start
+// scene EntryPoint_LL the native app's stand-in (NativeAppStandIn) serves the bridges, and once the
+// engine is ready sends --init-dbix ARGS to Main.InitDBIX and --init-ab ARGS to Main.InitializeAB.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,7 +35,7 @@ namespace Example
     {
         const int SettleFrames = 120;
 
-        const string Usage = "usage: example [start scene] [--click LABEL] [--press PATH] [--slide PATH VALUE] [--tap X,Y] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR] [--backend DIR] [--sign-in-fails]";
+        const string Usage = "usage: example [start scene] [--click LABEL] [--press PATH] [--slide PATH VALUE] [--tap X,Y] [--swipe X,Y X,Y] [--pan X,Y X,Y] [--pinch X,Y FROM TO] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR] [--backend DIR] [--sign-in-fails] [--init-dbix ARGS] [--init-ab ARGS]";
 
         static int Main(string[] args)
         {
@@ -48,6 +52,8 @@ namespace Example
                     else if (a == "--press" && i + 1 < args.Length) { string path = args[++i]; inputs.Enqueue(("press " + path, () => Press(path))); }
                     else if (a == "--slide" && i + 2 < args.Length) { string path = args[++i], to = args[++i]; inputs.Enqueue(($"slide {path} to {to}", () => Slide(path, float.Parse(to)))); }
                     else if (a == "--tap" && i + 1 < args.Length) { string at = args[++i]; inputs.Enqueue(("tap " + at, () => Tap(at))); }
+                    else if ((a == "--swipe" || a == "--pan") && i + 2 < args.Length) { string from = args[++i], to = args[++i]; int n = a == "--pan" ? 2 : 1; inputs.Enqueue(($"{a.Substring(2)} {from} to {to}", () => RemainingStarts.Drag(n, RemainingStarts.Point(from), RemainingStarts.Point(to)))); }
+                    else if (a == "--pinch" && i + 3 < args.Length) { string at = args[++i], from = args[++i], to = args[++i]; inputs.Enqueue(($"pinch at {at} from {from} to {to}", () => RemainingStarts.Pinch(RemainingStarts.Point(at), float.Parse(from), float.Parse(to)))); }
                     else if (a == "--key" && i + 1 < args.Length) { var key = Enum.Parse<KeyCode>(args[++i]); inputs.Enqueue(("key " + key, () => EnginePlayer.QueueKey(key))); }
                     else if (a == "--type" && i + 2 < args.Length) { string path = args[++i], text = args[++i]; inputs.Enqueue(($"type '{text}' into {path}", () => WebScenes.Type(Find(path), text))); }
                     else if (a == "--choose" && i + 2 < args.Length) { string path = args[++i], option = args[++i]; inputs.Enqueue(($"choose {option} in {path}", () => WebScenes.Choose(Find(path), option))); }
@@ -55,6 +61,8 @@ namespace Example
                     else if (a == "--data" && i + 1 < args.Length) UseDataFolder(args[++i]);
                     else if (a == "--backend" && i + 1 < args.Length) backend = WebScenes.StartBackend(args[++i]);
                     else if (a == "--sign-in-fails") IntegrationHubStandIn.FailSignIn = true;
+                    else if (a == "--init-dbix" && i + 1 < args.Length) NativeAppStandIn.Messages.Enqueue(("InitDBIX", args[++i]));
+                    else if (a == "--init-ab" && i + 1 < args.Length) NativeAppStandIn.Messages.Enqueue(("InitializeAB", args[++i]));
                     else if (!a.StartsWith("--")) start = a;
                     else throw new ArgumentException(a);
                 }
@@ -66,6 +74,7 @@ namespace Example
             }
 
             Scenes.RegisterAll();
+            if (start == LlScenes.EntryLl) NativeAppStandIn.Install();
             SceneManager.sceneLoaded += (scene, mode) => Console.WriteLine("Scene loaded: " + scene.name);
             SceneManager.LoadScene(start);
 

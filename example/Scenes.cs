@@ -29,6 +29,7 @@ namespace Example
             EnginePlayer.RegisterScene(ModelGeneratorTester, BuildModelGeneratorTester);
             DbixScenes.Register();
             WebScenes.Register();
+            RemainingStarts.Register();
         }
 
         static void BuildModelGeneratorTester()

@@ -256,6 +256,7 @@ namespace LEGO
 
 		private void ToggleDebug()
 		{
+			EnableDebug();
 		}
 
 		private void EditToken(string arg0)

@@ -1,4 +1,5 @@
-// Stand-in for the engine's TextAsset: a file's bytes under its name; text is the bytes read as UTF-8.
+// Stand-in for the engine's TextAsset: a file's bytes under its name; text is the bytes read as UTF-8,
+// a byte order mark dropped.
 using System.Text;
 
 namespace UnityEngine
@@ -11,6 +12,6 @@ namespace UnityEngine
         internal TextAsset(byte[] data, string name) { this.data = data; this.name = name; }
 
         public byte[] bytes => (byte[])data.Clone();
-        public string text => Encoding.UTF8.GetString(data);
+        public string text => new System.IO.StreamReader(new System.IO.MemoryStream(data), Encoding.UTF8, true).ReadToEnd();
     }
 }
