@@ -29,6 +29,8 @@ namespace Example
             EnginePlayer.RegisterScene(ModelGeneratorTester, BuildModelGeneratorTester);
             DbixScenes.Register();
             WebScenes.Register();
+            AbScenes.Register();
+            LlScenes.Register();
             RemainingStarts.Register();
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for the engine's Application: paths, platform and frame-rate settings. dataPath is
 // `Assets` under the working folder unless UNITY_DATA_PATH names another folder; the stand-in plays
-// an Android device.
+// an Android device, or the platform that the setting UNITY_PLATFORM names (LinuxPlayer: a desktop).
 using System;
 using System.IO;
 
@@ -30,10 +30,11 @@ namespace UnityEngine
             }
         }
 
-        public static RuntimePlatform platform => RuntimePlatform.Android;
+        public static RuntimePlatform platform =>
+            Enum.TryParse(Environment.GetEnvironmentVariable("UNITY_PLATFORM"), out RuntimePlatform p) ? p : RuntimePlatform.Android;
         public static string version => "1.0.0";
         public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-        public static bool isMobilePlatform => true;
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static int targetFrameRate { get; set; } = -1;
         public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
     }
