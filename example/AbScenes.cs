@@ -29,10 +29,35 @@ namespace Example
             WardrobeGUI.INTERNET_LOSS_DELETE_AVATAR, WardrobeGUI.MAX_AVATARS, WardrobeGUI.DELETE_AVATAR, WardrobeGUI.SHARE_AVATAR
         };
 
+        // The tester's EnableABTutorial as its scene sets it (the start's --tutorial).
+        public static bool Tutorial;
+
         public static void Register()
         {
             EnginePlayer.RegisterScene(LEGO.AB.Scenes.SCENE_ENTRY_AB, BuildEntryPointAb);
             EnginePlayer.RegisterScene(LEGO.AB.Scenes.SCENE_AB_MAIN, BuildAvatarBuilderMain);
+            EnginePlayer.RegisterScene(StaticAvatarMaker, BuildStaticAvatarMaker);
+        }
+
+        // The static avatar maker's scene: the builder singleton with its event manager and request
+        // operator, and StaticAvatarMakerMain holding it, the avatar prefab and, as its outfit XML,
+        // the data folder's OfflineFiles/Text/StaticAvatarMaker/Outfit.xml (C builds it).
+        public const string StaticAvatarMaker = "StaticAvatarMaker";
+
+        static void BuildStaticAvatarMaker()
+        {
+            var app = new GameObject("AvatarBuilder");
+            app.SetActive(false);
+            app.AddComponent<EventManager>();
+            Add<RequestOperator>(app, "NumberOfQueues", 3, "MaxSimultaneousAssetsInProgress", 5);
+            var builder = app.AddComponent<AvatarBuilder>();
+            Set(builder, "decoCutoutMaterial", new Material(Shader.Find("DecoCutout")), "overloadVertexLitShader", Shader.Find("VertexLit"),
+                "blitColorShader", Shader.Find("BlitColor"), "blitDecoShader", Shader.Find("BlitDeco"));
+            app.SetActive(true);
+            string outfit = System.IO.Path.Combine(Application.dataPath, "OfflineFiles", "Text", "StaticAvatarMaker", "Outfit.xml");
+            Set(new GameObject("StaticAvatarMaker").AddComponent<LEGO.AvatarBuilding.StaticAvatarMakerMain>(), "AB", builder,
+                "_outfitXML", System.IO.File.Exists(outfit) ? System.IO.File.ReadAllText(outfit) : "", "_userAvatarPrefab", Prefab("UserAvatar", UserAvatar));
+            new GameObject("ABPrinter").AddComponent<AbPrinter>();
         }
 
         static void BuildEntryPointAb()
@@ -55,7 +80,7 @@ namespace Example
             root.SetActive(false);
             var loading = Child(root, "LoadingScreen");
             loading.SetActive(false);
-            Set(root.AddComponent<TesterAB>(), "StatusBarHeight", "0", "NavigationBarHeight", "0", "loadingScreenGo", loading);
+            Set(root.AddComponent<TesterAB>(), "StatusBarHeight", "0", "NavigationBarHeight", "0", "loadingScreenGo", loading, "EnableABTutorial", Tutorial);
             root.SetActive(true);
         }
 
@@ -100,6 +125,7 @@ namespace Example
                 "OutfitBackgroundPrefab", Prefab("OutfitBackground", OutfitBackground),
                 "UserAvatarPrefab", Prefab("UserAvatar", UserAvatar),
                 "OutfitPlaneActiveMats", new[] { new Material((Shader)null), new Material((Shader)null) });
+            ItemPanels(itemGo, items);
             Add<ItemGUI>(itemGo, "avatarGUI", abGui, "avatarCamera", camera, "wardrobeGUI", wardrobe, "popupGUI", popups);
             var topBar = Child(screen, "TopBarText");
             topBar.AddComponent<Text>();
@@ -108,10 +134,50 @@ namespace Example
             var done = Child(screen, "DoneButton");
             Add<Button>(done).onClick.AddListener(abGui.DoneButtonHandler);
 
+            // The tutorial's canvas: its arrows follow position constraints with one source each.
+            var tutorial = Add<ABTutorial>(Child(ui, "Tutorial"));
+            foreach (var constraint in tutorial.GetComponentsInChildren<UnityEngine.Animations.PositionConstraint>(true))
+                constraint.AddSource(new UnityEngine.Animations.ConstraintSource());
+
             Add<SharedFXManager>(new GameObject("SharedFXManager"));
             var events = new GameObject("EventSystem");
             events.AddComponent<EventSystem>();
             new GameObject("ABPrinter").AddComponent<AbPrinter>();
+        }
+
+        // The item editor's panels (phone layout, as the screen is portrait): a category toggle
+        // per item type, the belt's list, the skin tones and the randomize button, wired to
+        // ItemGUI's handlers as the scene's listeners are; the belt items and field buttons are
+        // prefabs it instantiates. Categories/TYPE, Items/BeltItem(Clone)#N, SkinTones_Minifigure/
+        // SkinTone_ID and RandomizeButton are the paths to press.
+        static void ItemPanels(GameObject itemGo, ItemGUI items)
+        {
+            itemGo.AddComponent<CanvasGroup>();
+            var phone = Child(itemGo, "ItemGUIPhone");
+            var categories = Child(phone, "Categories");
+            foreach (var type in BaseItem.AllItemTypes.Where(t => t != BaseItem.ItemType.Undefined))
+            {
+                var category = Child(categories, type.ToString());
+                Add<Toggle>(category);
+                category.AddComponent<ItemCategoryEventHelper>().itemGUI = items;
+            }
+            var list = Child(phone, "Items");
+            list.AddComponent<ToggleGroup>();
+            var skins = Child(itemGo, "SkinTones_Minifigure");
+            var skinGroup = skins.AddComponent<ToggleGroup>();
+            foreach (int id in new[] { 18, 283, 24 })
+            {
+                var tone = Add<Toggle>(Child(skins, "SkinTone_" + id));
+                tone.group = skinGroup;
+                tone.onValueChanged.AddListener(_ => items.ChangeSkinColorButtonHandler(id));
+            }
+            var randomize = Child(itemGo, "RandomizeButton");
+            Add<Button>(randomize).onClick.AddListener(items.RandomizeOutfitButtonHandler);
+            Set(items, "itemGUIRootRectT", itemGo.transform, "itemGUIRectT_Phone", phone.transform, "itemGUICategoriesContentRectT_Phone", categories.transform,
+                "itemGUIItemListContentRectT_Phone", list.transform, "AllSkintonesToggleGroups", new[] { (RectTransform)skins.transform },
+                "randomizeButtonT", randomize.transform, "panelSlideDuration", 0.3f, "panelFadeDuration", 0.2f,
+                "beltItemPrefab", Prefab("BeltItem", go => { Add<Toggle>(go); Child(Child(Child(go, "Background"), "Active"), "ItemImage").AddComponent<Image>(); }),
+                "connectionFieldButtonPrefab", Prefab("ConnectionFieldButton", go => { Add<Button>(go); go.AddComponent<ConnectionFieldButton>(); }));
         }
 
         // A popup panel with the children its code looks up and its buttons.
@@ -176,7 +242,39 @@ namespace Example
             string p = shown?.PanelName ?? "";
             if (p != popup && p.Length > 0) Console.WriteLine("Popup: " + p);
             popup = p;
+            Report(ref outfit, "Outfit", Describe(LEGO.AB.Model.Avatar.Active));
+            // A rig left on its own in the scene (the static maker's) and what is equipped on it.
+            Report(ref rigs, "Rig", string.Join(" | ", FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name.StartsWith("AnimatedAvatar"))
+                .Select(t => t.name + ": " + string.Join(", ", t.GetComponentsInChildren<EquippedItem>().Select(e => e.name)))));
+            var tutorial = FindObjectOfType<ABTutorial>();
+            Report(ref tutorialState, "Tutorial", tutorial ? TutorialState.GetValue(tutorial).ToString() : "");
+            var tester = FindObjectOfType<TesterAB>();
+            Report(ref testerTutorial, "Tester", tester ? "EnableABTutorial " + tester.EnableABTutorial : "");
+            var gui = AvatarBuilder.Instance ? AvatarBuilder.Instance.AvatarBuilderGUI : null;
+            Transform phone = gui ? gui.ItemGUI.transform.Find("ItemGUIPhone") : null;
+            Report(ref categories, "Categories", phone == null || AvatarBuilder.AppState != AvatarBuilder.AvatarBuilderState.ITEM_EDITTING ? "" : string.Join(", ",
+                phone.Find("Categories").Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name + (t.GetComponent<Toggle>().isOn ? " (on)" : ""))));
+            Report(ref belt, "Belt", phone == null ? "" : string.Join(" | ", phone.Find("Items").GetComponentsInChildren<BeltItemEventHelper>()
+                .Select(b => b.ci.bi.draft.itemName + (b.GetComponent<Toggle>().isOn ? " (on)" : ""))));
         }
+
+        string outfit = "", rigs = "", categories = "", belt = "", tutorialState = "", testerTutorial = "";
+
+        static readonly System.Reflection.FieldInfo TutorialState = typeof(ABTutorial).GetField("_tutorialState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+
+        static void Report(ref string last, string what, string now)
+        {
+            if (now != last && now.Length > 0) Console.WriteLine(what + ": " + now);
+            last = now;
+        }
+
+        // The active avatar's outfit: its items as they hang on each other, its skin, and whether
+        // its rig is built.
+        static string Describe(LEGO.AB.Model.Avatar a) => a == null || a.ItemTree == null || a.ItemTree.Value == null ? "" :
+            $"{a.Outfit?.Name}: {Items(a.ItemTree)}, skin {a.CurrentSkinMat}" + (a.AnimatedGO ? ", rig " + a.AnimatedGO.name : "");
+
+        static string Items(Node<BaseItem> node) => node.Value.draft.itemName +
+            (node.Children.Count() > 0 ? " [" + string.Join(", ", node.Children.Select(Items)) + "]" : "");
 
         static readonly System.Reflection.FieldInfo ActivePopup = typeof(PopupGUIBase).GetField("_activePopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
     }

@@ -1,28 +1,25 @@
 // The avatar builder's jobs from the start: TesterAB's screen in the start's EntryPoint_AB scene
-// opens the builder through ABManager, as the tester joins it, on small offline data of the test's
-// own (configuration shipped in Assets/, connectome, items and outfits here).
+// opens the builder through ABManager, as the tester joins it, on the small offline data of AbData/
+// (connectome, item list, outfits, item bundles, brick bundles; the configuration, rig prefab and
+// settings are shipped in Assets/).
 using System;
 using System.IO;
 using System.Linq;
+using LEGO;
+using LEGO.AB;
 using LEGO.AB.Model;
 using LEGO.AB.Storage;
+using LEGO.AB.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Tests
 {
     public class AvatarBuilderStartTests
     {
-        const string Items = @"<Items>
-  <Item id='t1' name='Torso1' type='Torso' figureType='Minifigure' externalIP='false' timeStamp='2020-01-01T00:00:00Z' url='t1' thumbnail='t1.png'/>
-  <Item id='l1' name='Legs1' type='Legs' figureType='Minifigure' externalIP='false' timeStamp='2020-01-01T00:00:00Z' url='l1' thumbnail='l1.png'/>
-  <Item id='h1' name='Head1' type='Head' figureType='Minifigure' externalIP='false' timeStamp='2020-01-01T00:00:00Z' url='h1' thumbnail='h1.png'/>
-</Items>";
-
-        static string Outfit(string id, string name, string created) =>
-            $"<Outfit><OutfitId>{id}</OutfitId><ImageUrl>{id}.png</ImageUrl><Created>{created}</Created><IsCustom>true</IsCustom><Items><![CDATA[" +
-            $"<OutfitDraft name='{name}' theme='Mini Figures' type='Minifigure' skinMaterial='24'><Item slot='Torso' itemID='t1'><Item slot='Legs' itemID='l1'/><Item slot='Head' itemID='h1'/></Item></OutfitDraft>]]></Items></Outfit>";
+        const string ItemPanel = "UI/ScreenSpaceUI/ItemGUI/";
 
         /// <summary>
         /// Presses an IMGUI button of the tester once it is drawn, and runs until the run is idle.
@@ -33,20 +30,49 @@ namespace Tests
             EngineFixture.RunUntil(() => EnginePlayer.IsIdle);
         }
 
-        [Fact]
-        public void OfflineShowListsTheUsersOutfitsTellsTheHostAndDoneReturnsToTheTester()
+        static void Press(string path)
+        {
+            EnginePlayer.QueueClickOn(path);
+            EngineFixture.RunUntil(() => EnginePlayer.IsIdle);
+            EngineFixture.RunUntil(() => !AvatarBuilderGUI.InterfaceLock);
+        }
+
+        /// <summary>
+        /// A data folder with AbData laid over the shipped Assets/, and no items, outfits or
+        /// cached assets of earlier runs.
+        /// </summary>
+        static void NewData()
         {
             string data = EngineFixture.NewDataPath();
-            EngineFixture.Write(data, "OfflineFiles/Text/AvatarConnectome.xml", "<Connectome><FieldConnectome/><ItemConnectome/></Connectome>");
-            EngineFixture.Write(data, "OfflineFiles/Text/PublicItemList_Full.xml", Items);
-            EngineFixture.Write(data, "OfflineFiles/Text/PublicOutfitList.xml",
-                "<Outfits>" + Outfit("o1", "First", "2020-01-02T00:00:00Z") + Outfit("o2", "Second", "2020-01-01T00:00:00Z") + "</Outfits>");
-            EngineFixture.Write(data, "OfflineFiles/Text/UserOutfit.xml", "<Outfit><OutfitId>o2</OutfitId></Outfit>");
+            string ours = Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "AbData");
+            foreach (string file in Directory.GetFiles(ours, "*", SearchOption.AllDirectories))
+                EngineFixture.Write(data, Path.GetRelativePath(ours, file), File.ReadAllBytes(file));
+            DestroyAll();
+            // Random choices repeat whatever ran before.
+            UnityEngine.Random.InitState(0);
+        }
+
+        // Every object and the builder's item, outfit and asset stores go, so the next run starts
+        // on an empty scene.
+        static void DestroyAll()
+        {
+            foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>(true).Where(t => t.parent == null).ToList())
+                if (root) UnityEngine.Object.DestroyImmediate(root.gameObject);
+            LEGO.Base.Assets.AssetCache.ClearCache();
+            ItemStorage.ClearItemMap();
             OutfitStorage.ClearStorage();
-            // The builder's scene brings its own request operator and event manager; ones kept by
-            // earlier runs go first.
-            if (LEGO.Base.RequestOperator.Instance) UnityEngine.Object.DestroyImmediate(LEGO.Base.RequestOperator.Instance.gameObject);
-            if (LEGO.Base.EventManager.Instance) UnityEngine.Object.DestroyImmediate(LEGO.Base.EventManager.Instance.gameObject);
+            // the connectome and endpoints are kept for the process: none from earlier runs
+            ConnectivityDatabase.partConnections.Clear();
+            LEGO.AB.Storage.ABEndpoints.endpoints.Clear();
+        }
+
+        /// <summary>
+        /// OFFLINE, Start, Show on the test's data, until the host hears the wardrobe is ready; then
+        /// the job, with the run's output; the builder's kept objects go after.
+        /// </summary>
+        static void InWardrobe(Action<StringWriter, TesterAB> job, bool tutorial = false)
+        {
+            NewData();
             var output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
@@ -56,38 +82,70 @@ namespace Tests
             {
                 Example.Scenes.RegisterAll();
                 SceneManager.LoadScene(LEGO.AB.Scenes.SCENE_ENTRY_AB);
+                EngineFixture.RunUntil(() => UnityEngine.Object.FindObjectOfType<TesterAB>() != null);
+                var tester = UnityEngine.Object.FindObjectOfType<TesterAB>();
+                tester.EnableABTutorial = tutorial;
                 Click("OFFLINE");
                 Click("Start");
                 Click("Show");
-                try { EngineFixture.RunUntil(() => output.ToString().Contains("Wardrobe is ready")); }
+                try { EngineFixture.RunUntil(() => output.ToString().Contains("Wardrobe is ready") && Avatar.Active?.AnimatedGO != null); }
                 catch (TimeoutException) { throw new TimeoutException("No wardrobe; the run printed:\n" + output); }
-
-                // Configuration, connectome and item list were read; the wardrobe lists both
-                // outfits, newest first, with the user's own as the profile and active one.
-                Assert.NotNull(ItemStorage.GetDraft("h1"));
-                var avatars = UnityEngine.Object.FindObjectsOfType<Avatar>().OrderBy(a => a.transform.position.x).ToList();
-                Assert.Equal(new[] { "First", "Second" }, avatars.Select(a => a.Outfit.Name));
-                Assert.Equal("o2", Avatar.Profile.Outfit.GUID);
-                Assert.Same(Avatar.Profile, Avatar.Active);
-                Assert.Contains("New Path o2.png", output.ToString());
-
-                // Done in the wardrobe closes the builder, back to the tester's screen.
-                EnginePlayer.QueueClickOn("UI/ScreenSpaceUI/DoneButton");
-                EngineFixture.RunUntil(() => SceneManager.GetActiveScene().name == LEGO.AB.Scenes.SCENE_ENTRY_AB && EnginePlayer.ButtonsDrawn.Contains("Show"));
-                Assert.Empty(UnityEngine.Object.FindObjectsOfType<Avatar>());
-
-                // Back, then back again to the launcher: the tester leaves with its screen.
-                Click("<-");
-                Click("<-");
-                Assert.Equal("EntryPoint_Standalone", SceneManager.GetActiveScene().name);
-                Assert.Null(UnityEngine.Object.FindObjectOfType<LEGO.TesterAB>());
+                try { job(output, tester); }
+                catch (TimeoutException) { throw new TimeoutException("Timed out; the run printed:\n" + output); }
             }
             finally
             {
-                // The builder's kept objects go too, so later tests start without them.
-                if (LEGO.AB.AvatarBuilder.Instance) UnityEngine.Object.DestroyImmediate(LEGO.AB.AvatarBuilder.Instance.gameObject);
+                DestroyAll();
                 Environment.SetEnvironmentVariable("UNITY_PLATFORM", null);
                 Console.SetOut(console);
+            }
+        }
+
+        [Fact]
+        public void OfflineShowListsTheUsersOutfitsTellsTheHostAndDoneReturnsToTheTester() => InWardrobe((output, _) =>
+        {
+            // Configuration, connectome and item list were read; the wardrobe lists both
+            // outfits, newest first, with the user's own as the profile and active one, drawn.
+            Assert.NotNull(ItemStorage.GetDraft("h1"));
+            var avatars = UnityEngine.Object.FindObjectsOfType<Avatar>().OrderBy(a => a.transform.position.x).ToList();
+            Assert.Equal(new[] { "First", "Second" }, avatars.Select(a => a.Outfit.Name));
+            Assert.Equal("o2", Avatar.Profile.Outfit.GUID);
+            Assert.Same(Avatar.Profile, Avatar.Active);
+            Assert.Contains("New Path o2.png", output.ToString());
+            Assert.Contains("Outfit: Second: torso2 [legs1, head1 [hat2]], skin 24, rig AnimatedAvatarMinifigure", output.ToString());
+
+            // Done in the wardrobe closes the builder, back to the tester's screen.
+            EnginePlayer.QueueClickOn("UI/ScreenSpaceUI/DoneButton");
+            EngineFixture.RunUntil(() => SceneManager.GetActiveScene().name == LEGO.AB.Scenes.SCENE_ENTRY_AB && EnginePlayer.ButtonsDrawn.Contains("Show"));
+            Assert.Empty(UnityEngine.Object.FindObjectsOfType<Avatar>());
+
+            // Back, then back again to the launcher: the tester leaves with its screen.
+            Click("<-");
+            Click("<-");
+            Assert.Equal("EntryPoint_Standalone", SceneManager.GetActiveScene().name);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<TesterAB>());
+        });
+
+        [Fact]
+        public void TheStaticMakerBuildsTheOutfitsAvatarOnCAndLeavesItsRig()
+        {
+            NewData();
+            Example.Scenes.RegisterAll();
+            SceneManager.LoadScene(Example.AbScenes.StaticAvatarMaker);
+            GameObject Rig() => UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.parent == null && t.name == "AnimatedAvatar")?.gameObject;
+            try
+            {
+                // The static provider's item list was read; C builds the outfit XML's figure.
+                EngineFixture.RunUntil(() => ItemStorage.GetDraft("a1") != null && EnginePlayer.IsIdle);
+                Assert.Null(Rig());
+                EnginePlayer.QueueKey(KeyCode.C);
+                EngineFixture.RunUntil(() => Rig() != null);
+                EngineFixture.RunUntil(() => UnityEngine.Object.FindObjectsOfType<Avatar>().Length == 0);
+                Assert.Equal(new[] { "hat1", "3626", "Torso", "Legs" }, Rig().GetComponentsInChildren<EquippedItem>().Select(e => e.name));
+            }
+            finally
+            {
+                DestroyAll();
             }
         }
     }

@@ -3,7 +3,9 @@ namespace UnityEngine
 {
     public static class Random
     {
-        static readonly System.Random generator = new System.Random(0);
+        static System.Random generator = new System.Random(0);
+
+        public static void InitState(int seed) => generator = new System.Random(seed);
 
         // 0 inclusive, 1 inclusive.
         public static float value => (float)generator.NextDouble();
