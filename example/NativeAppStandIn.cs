@@ -29,7 +29,6 @@ namespace Example
         // The messages to send to Main once the engine is ready: (method, argument string).
         public static readonly Queue<(string method, string args)> Messages = new Queue<(string, string)>();
 
-        static readonly HttpClient client = new HttpClient();
         static readonly ConcurrentQueue<Task<Action>> answers = new ConcurrentQueue<Task<Action>>();
         static bool engineReady;
 
@@ -61,18 +60,7 @@ namespace Example
 
         static async Task<Action> Perform(string guid, string url, string data)
         {
-            string webBase = Environment.GetEnvironmentVariable("UNITY_WEB_BASE");
-            if (!string.IsNullOrEmpty(webBase) && url.StartsWith("https://")) url = webBase.TrimEnd('/') + "/" + url.Substring("https://".Length);
-            string status = RESTHelper.FailedStatus, body = string.Empty;
-            try
-            {
-                using HttpResponseMessage response = string.IsNullOrEmpty(data)
-                    ? await client.GetAsync(url)
-                    : await client.PostAsync(url, new StringContent(data, Encoding.UTF8, "text/xml"));
-                body = await response.Content.ReadAsStringAsync();
-                if (response.IsSuccessStatusCode) status = "OK";
-            }
-            catch (Exception e) { Console.WriteLine("Native app: " + e.Message); }
+            var (status, body) = await WebScenes.SendRequest(url, data, "Native app");
             return () =>
             {
                 Console.WriteLine($"Native app: answers {guid} {status} ({body.Length} chars)");

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Text;
+using System.Threading.Tasks;
 using Backend;
 using LEGO;
 using LEGO.Base;
@@ -38,6 +39,28 @@ namespace Example
         {
             EnginePlayer.RegisterScene(EntryDbix, BuildEntryPointDbix);
             EnginePlayer.RegisterScene(LEGO.DBIX.Scenes.SCENE_INTEGRATION_HUB, () => new GameObject("IntegrationHub").AddComponent<IntegrationHubStandIn>());
+        }
+
+        static readonly HttpClient client = new HttpClient();
+
+        // Sends an authenticated request as the native app or the sign-in service would: a POST when
+        // there is data, else a GET, https through UNITY_WEB_BASE; gives back the status the apps
+        // read ("OK" or RESTHelper's failed status) and the body.
+        public static async Task<(string status, string body)> SendRequest(string url, string data, string who)
+        {
+            string webBase = Environment.GetEnvironmentVariable("UNITY_WEB_BASE");
+            if (!string.IsNullOrEmpty(webBase) && url.StartsWith("https://")) url = webBase.TrimEnd('/') + "/" + url.Substring("https://".Length);
+            string status = RESTHelper.FailedStatus, body = string.Empty;
+            try
+            {
+                using HttpResponseMessage response = string.IsNullOrEmpty(data)
+                    ? await client.GetAsync(url)
+                    : await client.PostAsync(url, new StringContent(data, Encoding.UTF8, "text/xml"));
+                body = await response.Content.ReadAsStringAsync();
+                if (response.IsSuccessStatusCode) status = "OK";
+            }
+            catch (Exception e) { Console.WriteLine(who + ": " + e.Message); }
+            return (status, body);
         }
 
         // Starts the backend on the folder (port: the setting BACKEND_PORT, else a free one) and sends
@@ -162,7 +185,6 @@ namespace Example
     {
         public const string TestAccount = "test-account";
         public static bool FailSignIn;
-        static readonly HttpClient client = new HttpClient();
         readonly ConcurrentQueue<Action> answers = new ConcurrentQueue<Action>();
 
         void Awake()
@@ -188,18 +210,7 @@ namespace Example
 
         async void Perform(Tester tester, string guid, string url, string data)
         {
-            string webBase = Environment.GetEnvironmentVariable("UNITY_WEB_BASE");
-            if (!string.IsNullOrEmpty(webBase) && url.StartsWith("https://")) url = webBase.TrimEnd('/') + "/" + url.Substring("https://".Length);
-            string status = RESTHelper.FailedStatus, body = string.Empty;
-            try
-            {
-                using HttpResponseMessage response = string.IsNullOrEmpty(data)
-                    ? await client.GetAsync(url)
-                    : await client.PostAsync(url, new StringContent(data, Encoding.UTF8, "text/xml"));
-                body = await response.Content.ReadAsStringAsync();
-                if (response.IsSuccessStatusCode) status = "OK";
-            }
-            catch (Exception e) { Console.WriteLine("IntegrationHub: " + e.Message); }
+            var (status, body) = await WebScenes.SendRequest(url, data, "IntegrationHub");
             answers.Enqueue(() => tester.OnFinishRESTRequest(guid, status, body));
         }
 
