@@ -131,6 +131,13 @@ namespace Example
             topBar.AddComponent<Text>();
             Add<AvatarBuilderGUI>(ui, "ItemGUI", items, "WardrobeGUI", wardrobe, "PopupGUI", popups, "AvatarCamera", camera,
                 "TopBarTextT", topBar.transform, "WardrobeFullRectT", wardrobeGo.transform, "ItemGUIRectT", itemGo.transform);
+            // Where a finger drags the wardrobe: the whole screen.
+            var scrollArea = (RectTransform)Child(wardrobeGo, "ScrollArea").transform;
+            scrollArea.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+            scrollArea.sizeDelta = new Vector2(Screen.width, Screen.height);
+            Set(wardrobe, "WardrobeScrollAreaRect", scrollArea);
+            // The wardrobe's button for a new random minifigure.
+            Add<Button>(Child(wardrobeGo, "NewMinifigureButton")).onClick.AddListener(() => wardrobe.CreateNewRandomOutfit("Minifigure"));
             var done = Child(screen, "DoneButton");
             Add<Button>(done).onClick.AddListener(abGui.DoneButtonHandler);
 
@@ -188,6 +195,9 @@ namespace Example
             Child(panel, "TextTitle").AddComponent<Text>().text = name;
             Child(panel, "OutfitImage").AddComponent<Image>();
             Child(panel, "SharedAvatarImage").AddComponent<RawImage>();
+            // its buttons: the first action (cancel, OK) and the second (confirm, share)
+            Add<Button>(Child(panel, "FirstButton")).onClick.AddListener(() => popups.GetComponent<ABPopupGUI>().FirstActionHandler(true));
+            Add<Button>(Child(panel, "SecondButton")).onClick.AddListener(() => popups.GetComponent<ABPopupGUI>().SecondActionHandler(true));
             return panel;
         }
 

@@ -191,6 +191,9 @@ namespace Example
         {
             Tester tester = FindObjectOfType<Tester>();
             if (tester == null) return;
+            // The sign-in service outlives scene loads (the builder's scene is loaded Single); the
+            // testers destroy it, their ABBridge, as they leave.
+            DontDestroyOnLoad(gameObject);
             tester.ABBridge = gameObject;
             tester.Rig = done => SignIn(tester, done);
             tester.PerformRequest = (guid, url, type, data) => Perform(tester, guid, url, data);
