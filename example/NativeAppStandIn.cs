@@ -70,11 +70,7 @@ namespace Example
 
         void Update()
         {
-            while (answers.TryDequeue(out Task<Action> answer))
-            {
-                answer.Wait(TimeSpan.FromSeconds(30));
-                if (answer.IsCompletedSuccessfully) answer.Result();
-            }
+            WebScenes.HandAnswersOn(answers);
             if (!engineReady || Messages.Count == 0) return;
             var (method, args) = Messages.Dequeue();
             Main main = FindObjectOfType<Main>();

@@ -147,9 +147,10 @@ namespace Example
 
         static void Slide(string path, float to)
         {
-            Slider slider = Find(path)?.GetComponent<Slider>();
+            GameObject target = Find(path);
+            Slider slider = target?.GetComponent<Slider>();
             if (slider == null) { Console.WriteLine($"No slider at '{path}'."); return; }
-            EnginePlayer.QueueDragOn(path.Split('#')[0], EnginePlayer.PointOnSlider(slider, slider.value), EnginePlayer.PointOnSlider(slider, to));
+            EnginePlayer.QueueDragOn(target, EnginePlayer.PointOnSlider(slider, slider.value), EnginePlayer.PointOnSlider(slider, to));
         }
 
         // A finger down and up at a point of the screen.

@@ -43,13 +43,23 @@ namespace Example
 
         static readonly HttpClient client = new HttpClient();
 
+        // The answers of requests sent, each handed on in the frame that finds it, which waits for
+        // it, so a run settles only after them.
+        public static void HandAnswersOn(ConcurrentQueue<Task<Action>> answers)
+        {
+            while (answers.TryDequeue(out Task<Action> answer))
+            {
+                answer.Wait(TimeSpan.FromSeconds(30));
+                if (answer.IsCompletedSuccessfully) answer.Result();
+            }
+        }
+
         // Sends an authenticated request as the native app or the sign-in service would: a POST when
         // there is data, else a GET, https through UNITY_WEB_BASE; gives back the status the apps
         // read ("OK" or RESTHelper's failed status) and the body.
         public static async Task<(string status, string body)> SendRequest(string url, string data, string who)
         {
-            string webBase = Environment.GetEnvironmentVariable("UNITY_WEB_BASE");
-            if (!string.IsNullOrEmpty(webBase) && url.StartsWith("https://")) url = webBase.TrimEnd('/') + "/" + url.Substring("https://".Length);
+            url = UnityEngine.Networking.UnityWebRequest.Route(url);
             string status = RESTHelper.FailedStatus, body = string.Empty;
             try
             {
@@ -156,7 +166,7 @@ namespace Example
         {
             var field = target?.GetComponent<TMP_InputField>();
             if (field == null) { Console.WriteLine("No input field there."); return; }
-            EnginePlayer.QueueTextOn(Path(target), text);
+            EnginePlayer.QueueTextOn(target, text);
         }
 
         // --choose: the option of that text picked in the dropdown at the path.
@@ -167,25 +177,19 @@ namespace Example
             if (index < 0) { Console.WriteLine($"No dropdown option '{option}' there."); return; }
             dropdown.value = index;
         }
-
-        static string Path(GameObject go)
-        {
-            string path = go.name;
-            for (Transform t = go.transform.parent; t != null; t = t.parent) path = t.name + "/" + path;
-            return "/" + path;
-        }
     }
 
     // Stand-in for the IntegrationHub scene's sign-in service: when it loads it fills the tester's
     // hooks. Rig signs in with the test account at once (or fails when FailSignIn is set) and calls
     // the tester's OnUserLoggedIn_… (OnLogInFailed_…) handler where it has one, then calls back;
     // PerformRequest sends the request (a POST when there is data, else a GET; https through
-    // UNITY_WEB_BASE) and hands the answer back through OnFinishRESTRequest on the engine's thread.
+    // UNITY_WEB_BASE) and hands the answer back through OnFinishRESTRequest on the engine's thread,
+    // in the next frame (the frame waits for the answer, so a run settles only after it).
     public class IntegrationHubStandIn : MonoBehaviour
     {
         public const string TestAccount = "test-account";
         public static bool FailSignIn;
-        readonly ConcurrentQueue<Action> answers = new ConcurrentQueue<Action>();
+        readonly ConcurrentQueue<Task<Action>> answers = new ConcurrentQueue<Task<Action>>();
 
         void Awake()
         {
@@ -211,15 +215,14 @@ namespace Example
             if (!FailSignIn) done?.Invoke();
         }
 
-        async void Perform(Tester tester, string guid, string url, string data)
+        void Perform(Tester tester, string guid, string url, string data) => answers.Enqueue(Answer(tester, guid, url, data));
+
+        static async Task<Action> Answer(Tester tester, string guid, string url, string data)
         {
             var (status, body) = await WebScenes.SendRequest(url, data, "IntegrationHub");
-            answers.Enqueue(() => tester.OnFinishRESTRequest(guid, status, body));
+            return () => tester.OnFinishRESTRequest(guid, status, body);
         }
 
-        void Update()
-        {
-            while (answers.TryDequeue(out Action answer)) answer();
-        }
+        void Update() => WebScenes.HandAnswersOn(answers);
     }
 }

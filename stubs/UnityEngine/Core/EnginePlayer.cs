@@ -62,11 +62,13 @@ namespace UnityEngine
 
         // Queues a pointer click on the object at this path (as GameObject.Find takes it): pointer
         // down one frame, then pointer up and click.
-        public static void QueueClickOn(string objectPath) => EventSystems.PointerQueue.Click(objectPath);
+        public static void QueueClickOn(string objectPath) => EventSystems.PointerQueue.Click(Reach(objectPath));
 
         // Queues a pointer click on this object (one of several of the same path, say).
-        public static void QueueClickOn(GameObject target) =>
-            EventSystems.PointerQueue.Click(() => EventSystems.PointerQueue.Reachable(target, target.name));
+        public static void QueueClickOn(GameObject target) => EventSystems.PointerQueue.Click(Reach(target));
+
+        static Func<GameObject> Reach(GameObject target) => () => EventSystems.PointerQueue.Reachable(target, target.name);
+        static Func<GameObject> Reach(string objectPath) => () => EventSystems.PointerQueue.Find(objectPath);
 
         // The point of the screen where a pointer sets this slider to this value (to aim a drag).
         public static Vector2 PointOnSlider(UI.Slider slider, float value) => slider.PointAt(value);
@@ -74,10 +76,15 @@ namespace UnityEngine
         // Queues a drag on the object at this path: pointer down at `from`, then the drag to `to`
         // over `frames` frames, then pointer up.
         public static void QueueDragOn(string objectPath, Vector2 from, Vector2 to, int frames = 10) =>
-            EventSystems.PointerQueue.Drag(objectPath, from, to, frames);
+            EventSystems.PointerQueue.Drag(Reach(objectPath), from, to, frames);
+
+        public static void QueueDragOn(GameObject target, Vector2 from, Vector2 to, int frames = 10) =>
+            EventSystems.PointerQueue.Drag(Reach(target), from, to, frames);
 
         // Queues typing into the text input field at this path: its text is set, then editing ends.
-        public static void QueueTextOn(string objectPath, string text) => EventSystems.PointerQueue.Text(objectPath, text);
+        public static void QueueTextOn(string objectPath, string text) => EventSystems.PointerQueue.Text(Reach(objectPath), text);
+
+        public static void QueueTextOn(GameObject target, string text) => EventSystems.PointerQueue.Text(Reach(target), text);
 
         // The labels of the IMGUI buttons drawn during the last frame, in drawing order.
         public static IReadOnlyList<string> ButtonsDrawn { get; private set; } = new string[0];

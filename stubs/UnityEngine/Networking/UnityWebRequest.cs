@@ -78,7 +78,9 @@ namespace UnityEngine.Networking
 
         void Fail(string message) { isNetworkError = true; error = message; }
 
-        static string Route(string url)
+        // https://HOST/PATH as sent: Base/HOST/PATH when UNITY_WEB_BASE names a base (the services'
+        // stand-in), for the start's own requests too.
+        public static string Route(string url)
         {
             const string https = "https://";
             string webBase = Environment.GetEnvironmentVariable("UNITY_WEB_BASE");

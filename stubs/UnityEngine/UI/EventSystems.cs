@@ -59,8 +59,6 @@ namespace UnityEngine.EventSystems
     {
         internal static readonly Queue<Action> steps = new Queue<Action>();
 
-        internal static void Click(string path) => Click(() => Find(path));
-
         internal static void Click(Func<GameObject> find)
         {
             var data = new PointerEventData();
@@ -81,13 +79,13 @@ namespace UnityEngine.EventSystems
         }
 
         // Down at `from`, the drag to `to` over `frames` frames, then up there (no click).
-        internal static void Drag(string path, Vector2 from, Vector2 to, int frames)
+        internal static void Drag(Func<GameObject> find, Vector2 from, Vector2 to, int frames)
         {
             var data = new PointerEventData { position = from };
             GameObject target = null;
             steps.Enqueue(() =>
             {
-                target = Find(path);
+                target = find();
                 if (target != null) Send<IPointerDownHandler>(target, h => h.OnPointerDown(data));
             });
             for (int i = 1; i <= Math.Max(frames, 1); i++)
@@ -111,15 +109,15 @@ namespace UnityEngine.EventSystems
         }
 
         // Types text into the input field at the path: its text changes, then editing ends.
-        internal static void Text(string path, string text) => steps.Enqueue(() =>
+        internal static void Text(Func<GameObject> find, string text) => steps.Enqueue(() =>
         {
-            TMPro.TMP_InputField field = Find(path)?.GetComponent<TMPro.TMP_InputField>();
-            if (field == null) { Debug.LogError($"No input field to type into at '{path}'."); return; }
+            TMPro.TMP_InputField field = find()?.GetComponent<TMPro.TMP_InputField>();
+            if (field == null) { Debug.LogError("No input field to type into there."); return; }
             field.text = text;
             field.onEndEdit.Invoke(text);
         });
 
-        static GameObject Find(string path) => Reachable(GameObject.Find(path), path);
+        internal static GameObject Find(string path) => Reachable(GameObject.Find(path), path);
 
         // The object if pointer events can reach it.
         internal static GameObject Reachable(GameObject g, string path)
