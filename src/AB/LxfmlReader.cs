@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
-using UnityEngine;
 
 using LEGO.Base;
 
@@ -82,32 +81,12 @@ namespace LEGO.AB
 
         static Lxfml.Brick.Part.Bone ReadBone(XmlNode boneNode)
         {
-            Vector3 position;
-            Quaternion rotation;
-            string transformation = Attribute(boneNode, "transformation");
-            if (transformation != null)
-            {
-                // The rows are the images of the axes (row vectors), so the engine's column-vector
-                // matrix is their transpose.
-                float[] m = Floats(transformation);
-                Matrix4x4 matrix = Matrix4x4.identity;
-                for (int row = 0; row < 3; row++)
-                    for (int column = 0; column < 3; column++)
-                        matrix[column, row] = m[row * 3 + column];
-                rotation = matrix.rotation;
-                position = new Vector3(m[9], m[10], m[11]);
-            }
-            else
-            {
-                float[] p = Floats(Attribute(boneNode, "position") ?? "0,0,0");
-                float[] r = Floats(Attribute(boneNode, "rotation") ?? "0,0,0,1");
-                position = new Vector3(p[0], p[1], p[2]);
-                rotation = new Quaternion(r[0], r[1], r[2], r[3]);
-            }
+            // The instruction reader's pose; UnityValue mirrors it along X.
+            LEGO.DBILib.Transformation transformation = LEGO.DBILib.Internal.GenericParser.ReadTransformation(boneNode);
             return new Lxfml.Brick.Part.Bone
             {
-                position = new Vector3(-position.x, position.y, position.z),
-                rotation = new Quaternion(rotation.x, -rotation.y, -rotation.z, rotation.w)
+                position = transformation.Position.UnityValue.ToUnityVector3(),
+                rotation = transformation.Rotation.UnityValue.ToUnityQuaternion()
             };
         }
 
@@ -123,11 +102,6 @@ namespace LEGO.AB
         {
             string value = Attribute(node, attributeName);
             return value == null ? null : Tokens(value).Select(t => int.Parse(t.Split(':')[0], CultureInfo.InvariantCulture)).ToArray();
-        }
-
-        static float[] Floats(string value)
-        {
-            return Tokens(value).Select(t => float.Parse(t, CultureInfo.InvariantCulture)).ToArray();
         }
 
         static IEnumerable<string> Tokens(string value)

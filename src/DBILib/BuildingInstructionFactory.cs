@@ -155,7 +155,7 @@ namespace LEGO.DBILib
             }
             foreach (Brick brick in instruction.RootSubBuild.GetSubBuildBricks())
             {
-                if (instruction.GetBagForBrick(brick) == null && !instruction.LooseElements.Bricks.Contains(brick))
+                if (brick != null && instruction.GetBagForBrick(brick) == null && !instruction.LooseElements.Bricks.Contains(brick))
                     instruction.LooseElements.Bricks.Add(brick);
             }
         }

@@ -206,8 +206,9 @@ namespace LEGO.Base.Assets
 
                 if (asset == null)
                 {
-                    // The providers set this key as the asset's cache key, so AddAsset stores it
-                    // where the next call looks.
+                    // The key built above matches only when the provider's asset uses the same ID
+                    // or cache key; otherwise AddAsset stores it under another key and the next
+                    // call misses again.
                     asset = provider.BundleAsset<T>(description);
                     AddAsset<T>(asset);
                 }

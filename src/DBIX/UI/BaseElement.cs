@@ -46,7 +46,7 @@ namespace LEGO.DBIX.UI
 
         protected Sprite CreateSpriteFromTexture(Texture2D texture)
         {
-            return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+            return LEGO.Base.Utils.CreateSpriteFromTexture(texture);
         }
 
         /// <summary>

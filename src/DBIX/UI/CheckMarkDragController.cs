@@ -14,7 +14,6 @@ namespace LEGO.DBIX.UI
         public event Action<CheckMarkDragController> CheckMarkClickUpEvent;
         public event Action<PointerEventData> CheckMarkDragEvent;
 
-        private bool _dragMode;
         private bool _dragAllowed = true;
         private bool _pressed;
 
@@ -25,7 +24,6 @@ namespace LEGO.DBIX.UI
 
         public void DragMode(bool on)
         {
-            _dragMode = on;
             enabled = on;
         }
 
@@ -34,7 +32,7 @@ namespace LEGO.DBIX.UI
             _dragAllowed = allow;
         }
 
-        bool Active => _dragMode && _dragAllowed && enabled;
+        bool Active => _dragAllowed && enabled;
 
         public void OnPointerDown(PointerEventData eventData)
         {

@@ -260,8 +260,9 @@ namespace LEGO.DBIX.UI
 			CheckShowDeleteProgressButton();
 
 			// A path the host opened itself (DBIXManager.LoadPathFromSubmodel) comes back to the
-			// paths of its submodel, which the list may not have shown yet.
-			DisplayPaths(DbixApplication.Instance.Submodel, DbixApplication.Instance.Submodel.Index);
+			// paths of its submodel, which the list has not shown yet.
+			if (_loadedSubmodel != DbixApplication.Instance.Submodel)
+				DisplayPaths(DbixApplication.Instance.Submodel, DbixApplication.Instance.Submodel.Index);
 			for (int i = 0; i < pathElements.Count; i++)
 			{
 				pathElements[i].ShowTrashcanCleanup();
