@@ -55,9 +55,7 @@ namespace Tests
         static void NewData()
         {
             string data = EngineFixture.NewDataPath();
-            string ours = Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "AbData");
-            foreach (string file in Directory.GetFiles(ours, "*", SearchOption.AllDirectories))
-                EngineFixture.Write(data, Path.GetRelativePath(ours, file), File.ReadAllBytes(file));
+            EngineFixture.CopyTree(Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "AbData"), data);
             DestroyAll();
             // Random choices repeat whatever ran before; the device is held upright, as a run starts
             // (the viewer's testers turn it to landscape, where the builder takes it for a tablet).
@@ -69,8 +67,7 @@ namespace Tests
         // on an empty scene.
         static void DestroyAll()
         {
-            foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>(true).Where(t => t.parent == null).ToList())
-                if (root) UnityEngine.Object.DestroyImmediate(root.gameObject);
+            EngineFixture.DestroyAll();
             LEGO.Base.Assets.AssetCache.ClearCache();
             ItemStorage.ClearItemMap();
             OutfitStorage.ClearStorage();
@@ -128,11 +125,8 @@ namespace Tests
         {
             string tests = Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests"), data = Path.Combine(Path.GetTempPath(), "abtests", Guid.NewGuid().ToString("N"));
             foreach (var (from, to) in new[] { ("AbData", ""), ("AbWebData", ""), ("AbData/OfflineFiles/BrickData", "avatar.example/bricks/v2.2_android") })
-                foreach (string file in Directory.GetFiles(Path.Combine(tests, from), "*", SearchOption.AllDirectories))
-                    EngineFixture.Write(data, Path.Combine(to, Path.GetRelativePath(Path.Combine(tests, from), file)), File.ReadAllBytes(file));
-            var server = new Backend.BackendServer(data);
-            Environment.SetEnvironmentVariable("UNITY_WEB_BASE", server.Base);
-            return server;
+                EngineFixture.CopyTree(Path.Combine(tests, from), Path.Combine(data, to));
+            return Example.WebScenes.StartBackend(data);
         }
 
         static string Stored(string file) => File.ReadAllText(Path.Combine(Services.DataFolder, "avatar.example", "outfits", file));

@@ -2,7 +2,6 @@
 // transformations, the item LXFML, the outfit XML, an item's meta, and an item's collision volumes.
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Xml;
 using LEGO.AB;
@@ -238,16 +237,13 @@ namespace Tests
         [Fact]
         public void CollisionItemBuildsBoxesAndSpheresFromTheBrickMetaAndTestsThemAgainstALayer()
         {
-            var bytes = new MemoryStream();
-            using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create, true))
-            using (var writer = new StreamWriter(zip.CreateEntry("93815_meta.txt").Open()))
-                writer.Write(@"<LEGOPrimitive><Collision>
+            byte[] bundle = EngineFixture.Bundle(("93815_meta.txt", @"<LEGOPrimitive><Collision>
   <Box sX=""0.5"" sY=""1"" sZ=""0.25"" angle=""90"" ax=""0"" ay=""1"" az=""0"" tx=""1"" ty=""2"" tz=""3""/>
   <Custom/>
   <Sphere radius=""0.5"" tx=""-1"" ty=""0"" tz=""0""/>
-</Collision></LEGOPrimitive>");
+</Collision></LEGOPrimitive>"));
             var draft = new TestDraft(BaseItem.ItemType.Torso);
-            draft.SetDataEntities(new BrickGeometryAsset(new AssetArgs { ID = "93815" }, AssetBundle.LoadFromMemory(bytes.ToArray())));
+            draft.SetDataEntities(new BrickGeometryAsset(new AssetArgs { ID = "93815" }, AssetBundle.LoadFromMemory(bundle)));
             BaseItem item = Item(draft, ("93815", new Vector3(10f, 0f, 0f)));
 
             item.SetupCollisionItem();

@@ -24,10 +24,10 @@ namespace Tests
   <model name='Shark' biUrl='shark.lxfml' vxId='vx2' imageUrl='shark.png'><path name='Fin' imageUrl='fin.png'/></model>
 </models></sku>";
 
-        static string Brick(int i, int design) =>
+        internal static string Brick(int i, int design) =>
             $"<Brick refID='{i}' designID='{design};1'><Part refID='{i}' designID='{design};1' materials='21:0'><Bone refID='{i}' position='{8 * i},0,0' rotation='0,0,0,1'/></Part></Brick>";
 
-        static string Lxfml(string name, string bricks, string paths, string more = "") =>
+        internal static string Lxfml(string name, string bricks, string paths, string more = "") =>
             $"<LXFML versionMajor='5' versionMinor='5' name='{name}'>{more}<Bricks>{bricks}</Bricks>" +
             $"<BuildingInstruction name='{name}' cameraType='Standard' cameraDistance='80'><Steps><Step refID='0'>{paths}</Step></Steps></BuildingInstruction></LXFML>";
 
@@ -42,58 +42,50 @@ namespace Tests
             "<SubBuild refID='0' name='Fin'><Step refID='1'><In brickRef='0'/></Step><Step refID='2'><In brickRef='1'/></Step></SubBuild>");
 
         /// <summary>
+        /// SKU 75253 in StreamingAssets of the data folder: its recipe, its submodels' LXFML files,
+        /// its covers (4×4 PNGs) and the bundles of its bricks' designs.
+        /// </summary>
+        internal static void WriteSku(string data, string recipe, string[] covers, string[] designs, params (string model, string lxfml)[] models)
+        {
+            const string sku = "StreamingAssets/Skus/75253/";
+            EngineFixture.Write(data, sku + "75253.xml", recipe);
+            foreach (string cover in covers)
+                EngineFixture.Write(data, sku + cover + ".png", new Texture2D(4, 4).EncodeToPNG());
+            foreach (var (model, lxfml) in models)
+                EngineFixture.Write(data, sku + "75253_" + model + ".xml", lxfml);
+            foreach (string design in designs)
+                EngineFixture.Write(data, "StreamingAssets/AssetBundles/BrickGeometryAsset/android/" + design + "_1",
+                    EngineFixture.Bundle((design + ".prefab", "Shell +UnityEngine.MeshRenderer\n")));
+        }
+
+        /// <summary>
         /// A fresh start of EntryPoint_JAWS on a new instruction set, run until the tester lists the
         /// submodels; saved progress is kept unless asked otherwise.
         /// </summary>
         static void Start(bool keepProgress = false, bool damagedShark = false)
         {
-            foreach (Transform root in Object.FindObjectsOfType<Transform>().Where(t => t.parent == null).ToList())
-                Object.DestroyImmediate(root.gameObject);
+            EngineFixture.DestroyAll();
             AssetCache.ClearCache();
             if (!keepProgress) PlayerPrefs.DeleteAll();
-            string data = EngineFixture.NewDataPath(), sku = "StreamingAssets/Skus/75253/";
-            EngineFixture.Write(data, sku + "75253.xml", Recipe);
-            foreach (string cover in new[] { "boat", "hull", "cabin", "shark", "fin" })
-                EngineFixture.Write(data, sku + cover + ".png", new Texture2D(4, 4).EncodeToPNG());
-            EngineFixture.Write(data, sku + "75253_Boat.xml", Boat);
-            EngineFixture.Write(data, sku + "75253_Shark.xml", damagedShark ? Shark.Substring(0, Shark.Length / 2) : Shark);
-            foreach (string design in new[] { "3001", "3020", "3003" })
-                EngineFixture.Write(data, "StreamingAssets/AssetBundles/BrickGeometryAsset/android/" + design + "_1",
-                    EngineFixture.Bundle((design + ".prefab", "Shell +UnityEngine.MeshRenderer\n")));
+            WriteSku(EngineFixture.NewDataPath(), Recipe, new[] { "boat", "hull", "cabin", "shark", "fin" }, new[] { "3001", "3020", "3003" },
+                ("Boat", Boat), ("Shark", damagedShark ? Shark.Substring(0, Shark.Length / 2) : Shark));
             Example.Scenes.RegisterAll();
             SceneManager.LoadScene("EntryPoint_JAWS");
             EngineFixture.RunUntil(() => EnginePlayer.ButtonsDrawn.Contains("Shark"));
         }
 
-        /// <summary>
-        /// Runs until nothing has waited (input, scene load, request) for two seconds of the
-        /// viewer's time, its waits and animations.
-        /// </summary>
-        static void Settle()
-        {
-            int quiet = 0;
-            EngineFixture.RunUntil(() => (quiet = EnginePlayer.IsIdle ? quiet + 1 : 0) >= 120);
-        }
-
         static void Click(string label)
         {
             EnginePlayer.QueueClick(label);
-            Settle();
+            EngineFixture.Settle();
         }
 
-        static void Press(string path) => Press(GameObject.Find(path));
-
-        static void Press(GameObject target)
-        {
-            Assert.NotNull(target);
-            EnginePlayer.QueueClickOn(target);
-            Settle();
-        }
+        static void Press(string path) => EngineFixture.Press(GameObject.Find(path));
 
         static void Key(KeyCode key)
         {
             EnginePlayer.QueueKey(key);
-            Settle();
+            EngineFixture.Settle();
         }
 
         static GameObject Card(string name) => Object.FindObjectsOfType<BaseElement>()
@@ -136,7 +128,7 @@ namespace Tests
             Press("exitBiButton");
             Assert.Equal(new[] { "Hull", "Cabin" }, Cards());
             Key(KeyCode.Escape);
-            Press(Card("Shark"));
+            EngineFixture.Press(Card("Shark"));
             Assert.Equal(new[] { "Fin" }, Cards());
         }
 
@@ -158,7 +150,7 @@ namespace Tests
             Assert.Equal(0, Player.CurrentStep);
             EnginePlayer.QueueTouch(0, TouchPhase.Began, new Vector2(540, 900));
             EnginePlayer.QueueTouch(0, TouchPhase.Ended, new Vector2(540, 900));
-            Settle();
+            EngineFixture.Settle();
             Assert.Equal((1, 2), (Player.CurrentStep, Placed));
             Assert.True(DbixApplication.Instance.BiProgressTracker.IsBagOpened(1));
 
@@ -174,7 +166,7 @@ namespace Tests
             // the slider shows the steps it passes, then goes back to the step reached
             Slider slider = GameObject.Find("stepsSlider").GetComponent<Slider>();
             EnginePlayer.QueueDragOn("stepsSlider", EnginePlayer.PointOnSlider(slider, 1), EnginePlayer.PointOnSlider(slider, 0));
-            Settle();
+            EngineFixture.Settle();
             Assert.Equal(new[] { 1, 2, 1, 0, 1 }, reached);
         }
 
@@ -186,7 +178,7 @@ namespace Tests
             Press("nextStepButton");
             EnginePlayer.QueueTouch(0, TouchPhase.Began, new Vector2(540, 900));
             EnginePlayer.QueueTouch(0, TouchPhase.Ended, new Vector2(540, 900));
-            Settle();
+            EngineFixture.Settle();
             Press("nextStepButton");
 
             // a second run resumes there
@@ -215,7 +207,7 @@ namespace Tests
             Click("Boat");
             Press("exitBiButton");
             Assert.Null(Object.FindObjectOfType<StepPanelUI>());
-            Press(Card("Cabin"));
+            EngineFixture.Press(Card("Cabin"));
             Assert.Equal(("Cabin", 0, 1), (Player.CurrentPathName, Player.CurrentStep, Placed));
 
             Press("exitBiButton");
@@ -235,7 +227,7 @@ namespace Tests
             Click("Shark");
             Assert.Null(Player.PathDraft);
 
-            Press(Card("Shark"));
+            EngineFixture.Press(Card("Shark"));
             DBIXPopupGUI popups = DbixApplication.Instance.PopupGUI;
             Assert.Equal(1f, popups.PopupsCanvasGroup.alpha);
             Assert.True(popups.PopupsCanvasGroup.blocksRaycasts);

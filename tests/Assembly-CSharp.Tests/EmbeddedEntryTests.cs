@@ -23,12 +23,8 @@ namespace Tests
     {
         const string InitDbix = "STREAMING_ASSETS|NONE|en-US|75253|Jaws|true";
 
-        static string Brick(int i, int design) =>
-            $"<Brick refID='{i}' designID='{design};1'><Part refID='{i}' designID='{design};1' materials='21:0'><Bone refID='{i}' position='{8 * i},0,0' rotation='0,0,0,1'/></Part></Brick>";
-
-        static readonly string Boat = $"<LXFML versionMajor='5' versionMinor='5' name='Boat'><Bricks>{Brick(0, 3001) + Brick(1, 3003)}</Bricks>" +
-            "<BuildingInstruction name='Boat' cameraType='Standard' cameraDistance='80'><Steps><Step refID='0'><SubBuild refID='0' name='Hull'>" +
-            "<Step refID='1'><In brickRef='0'/></Step><Step refID='2'><In brickRef='1'/></Step></SubBuild></Step></Steps></BuildingInstruction></LXFML>";
+        static readonly string Boat = DbixOfflineTests.Lxfml("Boat", DbixOfflineTests.Brick(0, 3001) + DbixOfflineTests.Brick(1, 3003),
+            "<SubBuild refID='0' name='Hull'><Step refID='1'><In brickRef='0'/></Step><Step refID='2'><In brickRef='1'/></Step></SubBuild>");
 
         static List<string> Heard => NativeAppStandIn.Heard;
 
@@ -38,20 +34,14 @@ namespace Tests
         /// </summary>
         static void Start(params (string method, string args)[] messages)
         {
-            foreach (Transform root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null).ToList())
-                UnityEngine.Object.DestroyImmediate(root.gameObject);
+            EngineFixture.DestroyAll();
             AssetCache.ClearCache();
             PlayerPrefs.DeleteAll();
             // The tracking singleton lives as long as the process; a fresh one for each run of Main.
             typeof(Tracking).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
-            string data = EngineFixture.NewDataPath(), sku = "StreamingAssets/Skus/75253/";
-            EngineFixture.Write(data, sku + "75253.xml", "<sku><models><model name='Boat' biUrl='boat.lxfml' vxId='vx1' imageUrl='boat.png'><path name='Hull' imageUrl='hull.png'/></model></models></sku>");
-            EngineFixture.Write(data, sku + "75253_Boat.xml", Boat);
-            foreach (string cover in new[] { "boat", "hull" })
-                EngineFixture.Write(data, sku + cover + ".png", new Texture2D(4, 4).EncodeToPNG());
-            foreach (string design in new[] { "3001", "3003" })
-                EngineFixture.Write(data, "StreamingAssets/AssetBundles/BrickGeometryAsset/android/" + design + "_1",
-                    EngineFixture.Bundle((design + ".prefab", "Shell +UnityEngine.MeshRenderer\n")));
+            string data = EngineFixture.NewDataPath();
+            DbixOfflineTests.WriteSku(data, "<sku><models><model name='Boat' biUrl='boat.lxfml' vxId='vx1' imageUrl='boat.png'><path name='Hull' imageUrl='hull.png'/></model></models></sku>",
+                new[] { "boat", "hull" }, new[] { "3001", "3003" }, ("Boat", Boat));
             EngineFixture.Write(data, "StreamingAssets/Text/DBIXConfigurationOFFLINE", File.ReadAllBytes(Path.Combine(data, "Resources/DBIXConfigurationOFFLINE.xml")));
             Example.Scenes.RegisterAll();
             foreach (var message in messages) NativeAppStandIn.Messages.Enqueue(message);
@@ -64,38 +54,23 @@ namespace Tests
         {
             NativeApp.Call = null;
             NativeAppStandIn.Messages.Clear();
-            foreach (Transform root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null).ToList())
-                UnityEngine.Object.DestroyImmediate(root.gameObject);
+            EngineFixture.DestroyAll();
             LEGOApplication.StandaloneMode = true;
-        }
-
-        static void Settle()
-        {
-            int quiet = 0;
-            EngineFixture.RunUntil(() => (quiet = EnginePlayer.IsIdle ? quiet + 1 : 0) >= 120);
-        }
-
-        static void Press(GameObject target)
-        {
-            Assert.NotNull(target);
-            EnginePlayer.QueueClickOn(target);
-            Settle();
         }
 
         static BiPlayer Player => DbixApplication.Instance.BiPlayer;
 
         /// <summary>
-        /// The viewer opened by InitDBIX: the path Hull played to its end, then out of the viewer.
+        /// The viewer opened by InitDBIX, settled: the path Hull played to its end, then out of the viewer.
         /// </summary>
         static void PlayHullAndLeave()
         {
-            Settle();
-            Press(UnityEngine.Object.FindObjectOfType<PathElement>().transform.Find("button").gameObject);
+            EngineFixture.Press(UnityEngine.Object.FindObjectOfType<PathElement>().transform.Find("button").gameObject);
             Assert.Equal(("Hull", 0, 1), (Player.CurrentPathName, Player.CurrentStep, Player.StepBricksList.Count(b => b.gameObject.activeSelf)));
-            Press(GameObject.Find("nextStepButton"));
+            EngineFixture.Press(GameObject.Find("nextStepButton"));
             Assert.Equal(1, Player.CurrentStep);
-            Press(GameObject.Find("exitBiButton"));
-            Press(GameObject.Find("ChoosePathUI/backButton"));
+            EngineFixture.Press(GameObject.Find("exitBiButton"));
+            EngineFixture.Press(GameObject.Find("ChoosePathUI/backButton"));
         }
 
         [Fact]
@@ -105,39 +80,32 @@ namespace Tests
             Assert.Equal(new[] { "OnUnityEngineReadyInterop()" }, Heard);
             Assert.NotNull(DbixApplication.Instance);
             Assert.IsType<LEGO.AB.ABManager>(LEGO.AB.AvatarBuilder.Instance.Main);
-            Settle();
+            EngineFixture.Settle();
             Assert.Equal(new[] { "OnUnityEngineReadyInterop()" }, Heard);
         }
 
         [Fact]
-        public void InitDbixLoadsTheSkuPlaysAPathAndTheNativeAppHearsTheExitOnce()
-        {
-            Start(("InitDBIX", InitDbix));
-            Settle();
-            Assert.Equal(new[] { "GetDBIXConfigurationXml()", "GetDBIXBundleManifestXml()", "GetDBIXSKUExceptionXml()" }, Heard.Where(c => c.StartsWith("Get")));
-            Assert.Equal("75253", DbixApplication.Instance.SkuDraft.SkuId);
-            Assert.Equal(new[] { "Hull" }, UnityEngine.Object.FindObjectsOfType<PathElement>().Select(p => p.SubmodelPath.PathName));
-
-            PlayHullAndLeave();
-            Assert.False(SceneManager.GetSceneByName("DBIXMain").IsValid());
-            Assert.Single(Heard, "OnDBIXExit()");
-            // a second exit of the viewer is not passed on
-            DbixApplication.Instance.ExitToParentApp();
-            Settle();
-            Assert.Single(Heard, "OnDBIXExit()");
-        }
-
-        [Fact]
-        public void EachTrackedStateAndCustomEventReachesTheNativeAppPacked()
+        public void InitDbixLoadsTheSkuPlaysAPathAndTheNativeAppHearsEachTrackedEventPackedAndTheExitOnce()
         {
             var tracked = new List<string>();
             Start(("InitDBIX", InitDbix));
             Tracking.Instance.OnStateTracked += state => tracked.Add($"TrackState({state})");
             Tracking.Instance.OnCustomTracked += (state, keys, values) => tracked.Add($"TrackCustom({state}, {string.Join(",", keys)}, {string.Join(",", values)})");
+            EngineFixture.Settle();
+            Assert.Equal(new[] { "GetDBIXConfigurationXml()", "GetDBIXBundleManifestXml()", "GetDBIXSKUExceptionXml()" }, Heard.Where(c => c.StartsWith("Get")));
+            Assert.Equal("75253", DbixApplication.Instance.SkuDraft.SkuId);
+            Assert.Equal(new[] { "Hull" }, UnityEngine.Object.FindObjectsOfType<PathElement>().Select(p => p.SubmodelPath.PathName));
+
             PlayHullAndLeave();
             Assert.Equal(tracked, Heard.Where(c => c.StartsWith("Track")));
             Assert.Contains("TrackState(dbix:stepview:75253:Boat:Hull:2)", tracked);
             Assert.Contains("TrackCustom(dbix:stepviewclosed, productNumber,modelName,pathName,stepNumber,stepsNumber, 75253,Boat,Hull,1,2)", tracked);
+            Assert.False(SceneManager.GetSceneByName("DBIXMain").IsValid());
+            Assert.Single(Heard, "OnDBIXExit()");
+            // a second exit of the viewer is not passed on
+            DbixApplication.Instance.ExitToParentApp();
+            EngineFixture.Settle();
+            Assert.Single(Heard, "OnDBIXExit()");
         }
 
         static string Outfit(string id, string name) =>
@@ -160,8 +128,7 @@ namespace Tests
                 $"<Item id='{i[0]}' name='{i[1]}1' type='{i[1]}' figureType='Minifigure' externalIP='false' timeStamp='2020-01-01T00:00:00Z' url='{i[0]}' thumbnail='{i[0]}.png'/>")) + "</Items>");
             EngineFixture.Write(web, "avatar.example/outfits/list", "<Outfits>" + Outfit("o2", "First") + Outfit("o1", "Second") + "</Outfits>");
             EngineFixture.Write(web, "avatar.example/outfits/active", Outfit("o1", "Second"));
-            using var server = new Backend.BackendServer(web);
-            Environment.SetEnvironmentVariable("UNITY_WEB_BASE", server.Base);
+            using var server = WebScenes.StartBackend(web);
             try
             {
                 try { EngineFixture.RunUntil(() => Heard.Contains("OnABWardrobeReady()")); }
@@ -172,9 +139,9 @@ namespace Tests
                 Assert.Equal(new[] { "First", "Second" }, UnityEngine.Object.FindObjectsOfType<LEGO.AB.Model.Avatar>().OrderBy(a => a.transform.position.x).Select(a => a.Outfit.Name));
                 Assert.Equal("o1", LEGO.AB.Model.Avatar.Profile.Outfit.GUID);
 
-                Settle();
-                Press(GameObject.Find("UI/ScreenSpaceUI/DoneButton"));
-                Press(GameObject.Find("UI/ScreenSpaceUI/DoneButton"));
+                EngineFixture.Settle();
+                EngineFixture.Press(GameObject.Find("UI/ScreenSpaceUI/DoneButton"));
+                EngineFixture.Press(GameObject.Find("UI/ScreenSpaceUI/DoneButton"));
                 Assert.Single(Heard, "OnABExit()");
             }
             finally { Environment.SetEnvironmentVariable("UNITY_WEB_BASE", null); }
@@ -184,7 +151,7 @@ namespace Tests
         public void TooFewFieldsFailAsMainDoes()
         {
             Start(("InitDBIX", "STREAMING_ASSETS|NONE|en-US"));
-            Settle();
+            EngineFixture.Settle();
             // the engine logged what the message threw; nothing was loaded
             Assert.Equal(new[] { "OnUnityEngineReadyInterop()" }, Heard);
             Main main = UnityEngine.Object.FindObjectOfType<Main>();

@@ -1,16 +1,19 @@
-// Test helpers: a fresh data folder for the engine's dataPath, frames run until a condition holds,
-// a fresh RequestOperator, and a small HTTP listener on 127.0.0.1 that records what it is asked.
+// Test helpers: a fresh data folder for the engine's dataPath, folders copied, bundles, an empty
+// scene, frames run until a condition holds or the run settles, a press, a fresh RequestOperator,
+// and a small HTTP listener on 127.0.0.1 that records what it is asked.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using LEGO.Base;
 using UnityEngine;
+using Xunit;
 
 namespace Tests
 {
@@ -23,8 +26,7 @@ namespace Tests
         {
             string path = Path.Combine(Path.GetTempPath(), "abtests", Guid.NewGuid().ToString("N"));
             string shipped = Path.Combine(RepositoryRoot(), "Assets");
-            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-                Write(path, Path.GetRelativePath(shipped, file), File.ReadAllBytes(file));
+            CopyTree(shipped, path);
             Directory.CreateDirectory(path);
             Environment.SetEnvironmentVariable("UNITY_DATA_PATH", path);
             return path;
@@ -49,20 +51,41 @@ namespace Tests
         public static string Write(string root, string relative, string text) => Write(root, relative, Encoding.UTF8.GetBytes(text));
 
         /// <summary>
+        /// Every file under the folder from, copied to the same place under the folder to.
+        /// </summary>
+        public static void CopyTree(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+                Write(to, Path.GetRelativePath(from, file), File.ReadAllBytes(file));
+        }
+
+        /// <summary>
         /// A bundle in the stand-in's format: a zip of named entries.
         /// </summary>
-        public static byte[] Bundle(params (string name, string text)[] entries)
+        public static byte[] Bundle(params (string name, string text)[] entries) =>
+            Bundle(entries.Select(e => (e.name, Encoding.UTF8.GetBytes(e.text))).ToArray());
+
+        public static byte[] Bundle(params (string name, byte[] bytes)[] entries)
         {
             var memory = new MemoryStream();
             using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
             {
-                foreach (var (name, text) in entries)
+                foreach (var (name, bytes) in entries)
                 {
-                    using var writer = new StreamWriter(zip.CreateEntry(name).Open());
-                    writer.Write(text);
+                    using Stream entry = zip.CreateEntry(name).Open();
+                    entry.Write(bytes, 0, bytes.Length);
                 }
             }
             return memory.ToArray();
+        }
+
+        /// <summary>
+        /// Every root object, active or not, destroyed at once, so the next run starts on an empty scene.
+        /// </summary>
+        public static void DestroyAll()
+        {
+            foreach (Transform root in UnityEngine.Object.FindObjectsOfType<Transform>(true).Where(t => t.parent == null).ToList())
+                UnityEngine.Object.DestroyImmediate(root.gameObject);
         }
 
         public static RequestOperator NewOperator(int queues = 1, int maxInProgress = 5)
@@ -93,6 +116,25 @@ namespace Tests
                 eachFrame?.Invoke();
                 Thread.Sleep(1);
             }
+        }
+
+        /// <summary>
+        /// Runs until nothing has waited (input, scene load, request) for 120 frames in a row.
+        /// </summary>
+        public static void Settle()
+        {
+            int quiet = 0;
+            RunUntil(() => (quiet = EnginePlayer.IsIdle ? quiet + 1 : 0) >= 120);
+        }
+
+        /// <summary>
+        /// A click on the object, which must be there, then settles.
+        /// </summary>
+        public static void Press(GameObject target)
+        {
+            Assert.NotNull(target);
+            EnginePlayer.QueueClickOn(target);
+            Settle();
         }
     }
 

@@ -89,14 +89,8 @@ namespace Tests
 
         static byte[] StickerSheet(byte[] png)
         {
-            var memory = new System.IO.MemoryStream();
-            using (var zip = new System.IO.Compression.ZipArchive(memory, System.IO.Compression.ZipArchiveMode.Create, true))
-            {
-                foreach (var name in new[] { "3003.prefab", "st-1.prefab" })
-                    using (var w = new System.IO.StreamWriter(zip.CreateEntry(name).Open())) w.Write("Shell +UnityEngine.MeshRenderer\n");
-                using (var s = zip.CreateEntry("6012_1.png").Open()) s.Write(png, 0, png.Length);
-            }
-            return memory.ToArray();
+            byte[] shell = System.Text.Encoding.UTF8.GetBytes("Shell +UnityEngine.MeshRenderer\n");
+            return EngineFixture.Bundle(("3003.prefab", shell), ("st-1.prefab", shell), ("6012_1.png", png));
         }
 
         [Fact]

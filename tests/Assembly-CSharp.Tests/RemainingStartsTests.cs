@@ -23,25 +23,17 @@ namespace Tests
 
         public RemainingStartsTests()
         {
-            DestroyAll();
-            server = new BackendServer(Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "WebData"));
-            Environment.SetEnvironmentVariable("UNITY_WEB_BASE", server.Base);
+            EngineFixture.DestroyAll();
+            server = Example.WebScenes.StartBackend(Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "WebData"));
             EngineFixture.NewDataPath();
             Example.Scenes.RegisterAll();
         }
 
         public void Dispose()
         {
-            DestroyAll();
+            EngineFixture.DestroyAll();
             Environment.SetEnvironmentVariable("UNITY_WEB_BASE", null);
             server.Dispose();
-        }
-
-        static void DestroyAll()
-        {
-            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null))
-                UnityEngine.Object.Destroy(t.gameObject);
-            EnginePlayer.RunFrame();
         }
 
         // The launcher's Brick Validator button, then the brick asked for.
@@ -135,20 +127,13 @@ namespace Tests
         [Fact]
         public void DebugButtonOpensTheDebugCanvasWhichLogsStepsAndCounts()
         {
-            string web = Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "WebData", "Resources");
-            foreach (string file in Directory.GetFiles(web))
-                File.Copy(file, Path.Combine(Application.dataPath, "Resources", Path.GetFileName(file)), true);
-            SceneManager.LoadScene(Example.Scenes.Launcher);
-            EnginePlayer.RunFrame();
-            EnginePlayer.QueueClick("DBIX");
-            EngineFixture.RunUntil(() => UnityEngine.Object.FindObjectOfType<TesterDBIX>()?.enabled == true);
+            WebServicesTests.OpenTester(server.DataFolder);
             EnginePlayer.QueueClickOn("TesterUI/AdvancedPanelButton");
             EnginePlayer.QueueClickOn("AdvancedPanel/DebugButton");
             EngineFixture.RunUntil(() => DebugUI.Instance != null);
             Assert.Equal("Debug Button Active", GameObject.Find("AdvancedPanel/DebugButton").GetComponentInChildren<TextMeshProUGUI>().text);
 
-            EnginePlayer.QueueTextOn("TesterUI/SkuInputField", "10003");
-            EnginePlayer.QueueClickOn("TesterUI/SearchButton");
+            WebServicesTests.Search("10003");
             EngineFixture.RunUntil(() => UnityEngine.Object.FindObjectOfType<PathElement>() != null);
             EnginePlayer.QueueClickOn(UnityEngine.Object.FindObjectOfType<PathElement>().transform.Find("button").gameObject);
             Transform canvas = DebugUI.Instance.transform, log = canvas.Find("LogScrollView/Content");

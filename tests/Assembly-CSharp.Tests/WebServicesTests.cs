@@ -22,25 +22,23 @@ namespace Tests
 
         public WebServicesTests()
         {
-            string shipped = Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "WebData");
             data = Path.Combine(Path.GetTempPath(), "abtests", Guid.NewGuid().ToString("N"));
-            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
-                EngineFixture.Write(data, Path.GetRelativePath(shipped, file), File.ReadAllBytes(file));
-            server = new BackendServer(data);
-            Environment.SetEnvironmentVariable("UNITY_WEB_BASE", server.Base);
+            EngineFixture.CopyTree(Path.Combine(EngineFixture.RepositoryRoot(), "tests", "Assembly-CSharp.Tests", "WebData"), data);
+            server = Example.WebScenes.StartBackend(data);
         }
 
         public void Dispose()
         {
-            foreach (Transform t in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null))
-                UnityEngine.Object.Destroy(t.gameObject);
-            EnginePlayer.RunFrame();
+            EngineFixture.DestroyAll();
             Environment.SetEnvironmentVariable("UNITY_WEB_BASE", null);
             server.Dispose();
         }
 
-        // The launcher's DBIX button, the tester signed in by the sign-in stand-in.
-        TesterDBIX OpenTester()
+        TesterDBIX OpenTester() => OpenTester(data);
+
+        // On a new data folder with the Resources of the web data folder, the launcher's DBIX
+        // button, the tester signed in by the sign-in stand-in.
+        internal static TesterDBIX OpenTester(string data)
         {
             string path = EngineFixture.NewDataPath();
             foreach (string file in Directory.GetFiles(Path.Combine(data, "Resources")))
@@ -54,7 +52,7 @@ namespace Tests
             return tester;
         }
 
-        static void Search(string sku)
+        internal static void Search(string sku)
         {
             EnginePlayer.QueueTextOn("TesterUI/SkuInputField", sku);
             EnginePlayer.QueueClickOn("TesterUI/SearchButton");
@@ -190,7 +188,8 @@ namespace Tests
 
             Send("/avatar.example/outfits/delete/" + id);
             Assert.DoesNotContain(id, Send("/avatar.example/outfits/list"));
-            Assert.Contains("GET /avatar.example/outfits/active -> 404", Enumerable.Repeat(0, 1).Select(_ => { Send("/avatar.example/outfits/active"); return server.Log.Last(); }));
+            Send("/avatar.example/outfits/active");
+            Assert.Equal("GET /avatar.example/outfits/active -> 404", server.Log.Last());
         }
 
         [Fact]
