@@ -46,7 +46,7 @@ namespace UnityEngine
 
         // Whether the shape overlaps a world box given by its center, half extents and rotation.
         internal virtual bool OverlapsBox(Vector3 center, Vector3 halfExtents, Quaternion rotation) =>
-            Physics.BoxContains(center, halfExtents, rotation, ClosestPointOnBox(center, halfExtents, rotation, transform.position));
+            Physics.BoxContains(center, halfExtents, rotation, transform.position);
 
         internal static Vector3 ClosestPointOnBox(Vector3 center, Vector3 halfExtents, Quaternion rotation, Vector3 p)
         {
@@ -62,16 +62,7 @@ namespace UnityEngine
 
         Vector3 HalfExtents => Vector3.Scale(size * 0.5f, transform.lossyScale);
 
-        public override Bounds bounds
-        {
-            get
-            {
-                var b = new Bounds(transform.position, Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(Vector3.Scale(size * 0.5f, new Vector3((i & 1) * 2 - 1, (i >> 1 & 1) * 2 - 1, (i >> 2) * 2 - 1))));
-                return b;
-            }
-        }
+        public override Bounds bounds => transform.TransformBounds(new Bounds(Vector3.zero, size));
 
         internal override Vector3 ClosestPoint(Vector3 p) => ClosestPointOnBox(transform.position, HalfExtents, transform.rotation, p);
 
@@ -166,16 +157,7 @@ namespace UnityEngine
     {
         public Vector2 size { get; set; } = Vector2.one;
 
-        public override Bounds bounds
-        {
-            get
-            {
-                var b = new Bounds(transform.position, Vector3.zero);
-                for (int i = 0; i < 4; i++)
-                    b.Encapsulate(transform.TransformPoint(new Vector2(size.x * ((i & 1) - 0.5f), size.y * ((i >> 1) - 0.5f))));
-                return b;
-            }
-        }
+        public override Bounds bounds => transform.TransformBounds(new Bounds(Vector3.zero, size), 4);
     }
 
     public class Collision2D { }

@@ -9,30 +9,21 @@ namespace UnityEngine
 {
     internal static class Prefab
     {
-        internal static GameObject Read(string name, string text)
+        internal static GameObject Read(string name, string text) => EnginePlayer.BuildPrefab(name, root =>
         {
-            bool deferred = EnginePlayer.deferSync;
-            EnginePlayer.deferSync = true;
-            GameObject root;
-            try
+            foreach (string raw in text.Split('\n'))
             {
-                root = new GameObject(name);
-                foreach (string raw in text.Split('\n'))
-                {
-                    string line = raw.Trim();
-                    if (line.Length == 0) continue;
-                    int plus = line.StartsWith("+") ? 0 : line.IndexOf(" +", StringComparison.Ordinal);
-                    GameObject target = ChildAt(root, plus < 0 ? line : line.Substring(0, plus));
-                    if (plus < 0) continue;
-                    string typeName = line.Substring(line.IndexOf('+', plus) + 1).Trim();
-                    Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null && typeof(Component).IsAssignableFrom(t));
-                    if (type == null) Debug.LogError($"Prefab '{name}': no component type '{typeName}'.");
-                    else if (type != typeof(Transform)) target.AddComponent(type);
-                }
+                string line = raw.Trim();
+                if (line.Length == 0) continue;
+                int plus = line.StartsWith("+") ? 0 : line.IndexOf(" +", StringComparison.Ordinal);
+                GameObject target = ChildAt(root, plus < 0 ? line : line.Substring(0, plus));
+                if (plus < 0) continue;
+                string typeName = line.Substring(line.IndexOf('+', plus) + 1).Trim();
+                Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null && typeof(Component).IsAssignableFrom(t));
+                if (type == null) Debug.LogError($"Prefab '{name}': no component type '{typeName}'.");
+                else if (type != typeof(Transform)) target.AddComponent(type);
             }
-            finally { EnginePlayer.deferSync = deferred; }
-            return Detach(root);
-        }
+        });
 
         // Takes a hierarchy built with its scripts not yet woken out of every scene: it becomes a
         // prefab asset whose scripts never run.

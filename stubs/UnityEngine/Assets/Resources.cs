@@ -96,15 +96,14 @@ namespace UnityEngine
             if (kind == typeof(GameObject)) return Prefab.Read(name, System.Text.Encoding.UTF8.GetString(bytes).TrimStart((char)0xFEFF));
             if (kind == typeof(TextAsset)) return new TextAsset(bytes, name);
             if (kind != typeof(Texture2D)) return null;
-            var tex = new Texture2D(2, 2) { name = name };
-            return tex.LoadImage(bytes) ? tex : null;
+            return ImageCodec.Load(bytes, name);
         }
 
         // 4 x 4 opaque white.
         internal static Texture2D BlankTexture()
         {
             var tex = new Texture2D(4, 4);
-            Array.Fill(tex.pixels, new Color32(255, 255, 255, 255));
+            ImageCodec.Fill(tex, new Color32(255, 255, 255, 255));
             return tex;
         }
     }

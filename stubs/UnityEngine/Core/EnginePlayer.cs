@@ -28,12 +28,19 @@ namespace UnityEngine
         // scene and its scripts never run; Instantiate makes live copies.
         public static GameObject BuildPrefab(string name, Action<GameObject> build)
         {
+            GameObject root = null;
+            Deferred(() => { root = new GameObject(name); build(root); });
+            return Prefab.Detach(root);
+        }
+
+        // Runs `action` with every Sync held off (objects are built first and woken together), then
+        // puts the setting back as it was.
+        internal static void Deferred(Action action)
+        {
             bool deferred = deferSync;
             deferSync = true;
-            var root = new GameObject(name);
-            try { build(root); }
+            try { action(); }
             finally { deferSync = deferred; }
-            return Prefab.Detach(root);
         }
 
         // Sets up a listener as the editor does: the event calls this method of the target with these
@@ -153,6 +160,7 @@ namespace UnityEngine
         // Brings every behaviour under `root` in line with its active state (Awake, OnEnable, OnDisable).
         internal static void SyncTree(GameObject root)
         {
+            if (deferSync) return;
             foreach (GameObject g in root.Tree().ToList())
                 foreach (Component c in g.components.ToArray())
                     (c as MonoBehaviour)?.Sync();

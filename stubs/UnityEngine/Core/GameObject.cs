@@ -48,7 +48,7 @@ namespace UnityEngine
         {
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (GetComponent(req.type) == null) AddComponent(req.type);
-            if (type == typeof(RectTransform)) return transform is RectTransform rt ? rt : ((Transform)components[0]).ToRectTransform();
+            if (type == typeof(RectTransform)) return transform as RectTransform ?? transform.ToRectTransform();
             var c = (Component)Activator.CreateInstance(type, true);
             AttachComponent(c);
             if (c is MonoBehaviour mb) mb.Sync();

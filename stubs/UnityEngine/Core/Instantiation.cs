@@ -18,10 +18,8 @@ namespace UnityEngine
             if (source == null) throw new ArgumentException("Only GameObjects and components can be instantiated here: " + original.GetType().Name);
 
             var map = new Dictionary<Object, Object>();
-            bool deferred = EnginePlayer.deferSync;
-            EnginePlayer.deferSync = true;
-            GameObject copy;
-            try
+            GameObject copy = null;
+            EnginePlayer.Deferred(() =>
             {
                 copy = CopyTree(source, map);
                 foreach (var pair in map.ToList())
@@ -30,8 +28,7 @@ namespace UnityEngine
                 Transform t = copy.transform;
                 if (parent != null) t.SetParent(parent, worldPositionStays);
                 if (placement is var (pos, rot)) { t.position = pos; t.rotation = rot; }
-            }
-            finally { EnginePlayer.deferSync = deferred; }
+            });
             EnginePlayer.SyncTree(copy);
             return map[original];
         }
@@ -68,8 +65,17 @@ namespace UnityEngine
             if (from is Behaviour b) ((Behaviour)to).enabledFlag = b.enabledFlag;
             for (Type t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (IsSerialized(f)) f.SetValue(to, CopyValue(f.GetValue(from), map));
+                    if (IsSerialized(f) && f.GetValue(from) is var v && !IsFrameworkClass(v)) f.SetValue(to, CopyValue(v, map));
         }
+
+        // A [Serializable] class of the framework's own (System.*: Dictionary, HashSet, ...) but for
+        // strings, arrays and List<>: the engine doesn't serialize it, so a copied field keeps what the
+        // copy's initializer made, and a field of a copied class keeps the same object.
+        static bool IsFrameworkClass(object v) =>
+            v != null && !(v is string || v is Array || v is Delegate || IsList(v.GetType())) && v.GetType().IsClass && v.GetType().IsSerializable
+            && v.GetType().Namespace is string ns && (ns == "System" || ns.StartsWith("System.", StringComparison.Ordinal));
+
+        static bool IsList(Type type) => type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>);
 
         // Engine types keep all their state; script fields follow the engine's serialization rule.
         static bool IsSerialized(FieldInfo f) =>
@@ -88,13 +94,13 @@ namespace UnityEngine
                     var arr = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
                     for (int i = 0; i < a.Length; i++) arr.SetValue(CopyValue(a.GetValue(i), map), i);
                     return arr;
-                case IList list when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
+                case IList list when IsList(v.GetType()):
                     var newList = (IList)Activator.CreateInstance(v.GetType());
                     foreach (object item in list) newList.Add(CopyValue(item, map));
                     return newList;
             }
             Type type = v.GetType();
-            if (type.IsClass && type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type))
+            if (type.IsClass && type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type) && !IsFrameworkClass(v))
             {
                 object copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
                 for (Type t = type; t != null && t != typeof(object); t = t.BaseType)

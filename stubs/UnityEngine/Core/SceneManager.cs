@@ -97,10 +97,9 @@ namespace UnityEngine.SceneManagement
                 if (p.mode == LoadSceneMode.Single || active == null) active = scene;
                 // Objects are built first and woken together, as a scene file is read before Awake.
                 building = scene;
-                EnginePlayer.deferSync = true;
-                try { EnginePlayer.sceneBuilders[p.name](); }
+                try { EnginePlayer.Deferred(EnginePlayer.sceneBuilders[p.name]); }
                 catch (System.Exception e) { Debug.LogException(e); }
-                finally { EnginePlayer.deferSync = false; building = null; }
+                finally { building = null; }
                 foreach (GameObject g in new Scene(scene).GetRootGameObjects()) EnginePlayer.SyncTree(g);
                 scene.isLoaded = true;
                 sceneLoaded?.Invoke(new Scene(scene), p.mode);

@@ -49,6 +49,19 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
 
+        // The world-space axis-aligned box around a local box: its center and its corners (the first
+        // four are the face at min.z, all a flat box needs: each Encapsulate rounds, so a repeated
+        // corner is not free).
+        internal Bounds TransformBounds(Bounds local, int corners = 8)
+        {
+            Matrix4x4 m = localToWorldMatrix;
+            Vector3 min = local.min, max = local.max;
+            var b = new Bounds(m.MultiplyPoint3x4(local.center), Vector3.zero);
+            for (int i = 0; i < corners; i++)
+                b.Encapsulate(m.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z)));
+            return b;
+        }
+
         public void Translate(Vector3 v, Space relativeTo = Space.Self) => position += relativeTo == Space.Self ? rotation * v : v;
 
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
@@ -91,8 +104,9 @@ namespace UnityEngine
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (newParent == parentTransform) return;
-            Vector3 pos = position, scale = lossyScale;
-            Quaternion rot = rotation;
+            Vector3 pos = default, scale = default;
+            Quaternion rot = default;
+            if (worldPositionStays) { pos = position; rot = rotation; scale = lossyScale; }
             var scene = root.gameObject.sceneData;
             Detach();
             if (newParent != null) { parentTransform = newParent; newParent.children.Add(this); }

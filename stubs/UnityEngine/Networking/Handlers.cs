@@ -26,11 +26,7 @@ namespace UnityEngine.Networking
         public static Texture2D GetContent(UnityWebRequest www)
         {
             var handler = Of<DownloadHandlerTexture>(www);
-            if (handler.texture == null && handler.data != null)
-            {
-                var tex = new Texture2D(2, 2);
-                if (tex.LoadImage(handler.data)) handler.texture = tex;
-            }
+            if (handler.texture == null && handler.data != null) handler.texture = ImageCodec.Load(handler.data);
             return handler.texture;
         }
     }

@@ -166,6 +166,13 @@ namespace UnityEngine
             return false;
         }
 
-        static void Fill(Texture2D tex, Color32 color) => Array.Fill(tex.pixels, color);
+        internal static void Fill(Texture2D tex, Color32 color) => Array.Fill(tex.pixels, color);
+
+        // A new texture with the image in these bytes (see Decode), or null when they hold none.
+        internal static Texture2D Load(byte[] data, string name = null)
+        {
+            var tex = new Texture2D(2, 2) { name = name };
+            return tex.LoadImage(data) ? tex : null;
+        }
     }
 }

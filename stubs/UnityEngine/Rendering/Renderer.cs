@@ -56,18 +56,7 @@ namespace UnityEngine
         // The local box this renderer covers (a point by default).
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
 
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds local = LocalBounds;
-                Vector3 min = local.min, max = local.max;
-                var b = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z)));
-                return b;
-            }
-        }
+        public Bounds bounds => transform.TransformBounds(LocalBounds);
     }
 
     public class MeshRenderer : Renderer

@@ -30,7 +30,7 @@ namespace UnityEngine.UI
 
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => (RectTransform)gameObject.AddComponent(typeof(RectTransform));
+        public RectTransform rectTransform => transform as RectTransform ?? transform.ToRectTransform();
 
         public Material material
         {
