@@ -15,6 +15,7 @@ using LEGO.Base;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using static Example.Program;
 using static Example.SceneWiring;
 
 namespace Example
@@ -48,11 +49,7 @@ namespace Example
         {
             var app = new GameObject("AvatarBuilder");
             app.SetActive(false);
-            app.AddComponent<EventManager>();
-            Add<RequestOperator>(app, "NumberOfQueues", 3, "MaxSimultaneousAssetsInProgress", 5);
-            var builder = app.AddComponent<AvatarBuilder>();
-            Set(builder, "decoCutoutMaterial", new Material(Shader.Find("DecoCutout")), "overloadVertexLitShader", Shader.Find("VertexLit"),
-                "blitColorShader", Shader.Find("BlitColor"), "blitDecoShader", Shader.Find("BlitDeco"));
+            var builder = AddAvatarBuilder(app);
             app.SetActive(true);
             string outfit = System.IO.Path.Combine(Application.dataPath, "OfflineFiles", "Text", "StaticAvatarMaker", "Outfit.xml");
             Set(new GameObject("StaticAvatarMaker").AddComponent<LEGO.AvatarBuilding.StaticAvatarMakerMain>(), "AB", builder,
@@ -67,11 +64,8 @@ namespace Example
                 var app = new GameObject("AvatarBuilderApp");
                 app.AddComponent<Kept>();
                 app.SetActive(false);
-                app.AddComponent<EventManager>();
-                Add<RequestOperator>(app, "NumberOfQueues", 3, "MaxSimultaneousAssetsInProgress", 5);
                 // Its screens are found in AvatarBuilderMain once that loads (SetupDependencies).
-                Set(app.AddComponent<AvatarBuilder>(), "decoCutoutMaterial", new Material(Shader.Find("DecoCutout")), "overloadVertexLitShader", Shader.Find("VertexLit"),
-                    "blitColorShader", Shader.Find("BlitColor"), "blitDecoShader", Shader.Find("BlitDeco"));
+                AddAvatarBuilder(app);
                 app.SetActive(true);
             }
             if (UnityEngine.Object.FindObjectOfType<TesterAB>() != null) return;
@@ -84,9 +78,20 @@ namespace Example
             root.SetActive(true);
         }
 
+        // The builder singleton's components: the event manager, the request operator and the
+        // builder with its shaders (the object is inactive, or under an inactive one, until set).
+        internal static AvatarBuilder AddAvatarBuilder(GameObject app)
+        {
+            app.AddComponent<EventManager>();
+            Add<RequestOperator>(app, "NumberOfQueues", 3, "MaxSimultaneousAssetsInProgress", 5);
+            var builder = app.AddComponent<AvatarBuilder>();
+            Set(builder, "decoCutoutMaterial", new Material(Shader.Find("DecoCutout")), "overloadVertexLitShader", Shader.Find("VertexLit"),
+                "blitColorShader", Shader.Find("BlitColor"), "blitDecoShader", Shader.Find("BlitDeco"));
+            return builder;
+        }
+
         static void BuildAvatarBuilderMain()
         {
-            Companions[typeof(Selectable)] = new[] { typeof(Image) };
             var ui = new GameObject("UI", typeof(RectTransform));
             ui.AddComponent<Canvas>();
             var screen = Child(ui, "ScreenSpaceUI");
@@ -245,13 +250,8 @@ namespace Example
             var all = FindObjectsOfType<LEGO.AB.Model.Avatar>().Where(a => a.Outfit != null).OrderBy(a => a.transform.position.x);
             string list = string.Join(" | ", all.Select(a => $"{a.Outfit.Name} ({a.Outfit.FigureType})" +
                 (a == LEGO.AB.Model.Avatar.Active ? " active" : "") + (a == LEGO.AB.Model.Avatar.Profile ? " profile" : "")));
-            if (list != avatars && list.Length > 0) Console.WriteLine("Wardrobe: " + list);
-            avatars = list;
-            var popups = AvatarBuilder.Instance ? AvatarBuilder.Instance.PopupGUI : null;
-            var shown = popups ? (PopupGUIBase.SpawnedPopup)ActivePopup.GetValue(popups) : null;
-            string p = shown?.PanelName ?? "";
-            if (p != popup && p.Length > 0) Console.WriteLine("Popup: " + p);
-            popup = p;
+            Report(ref avatars, "Wardrobe", list);
+            Report(ref popup, "Popup", DbixScenes.ShownPopup(AvatarBuilder.Instance ? AvatarBuilder.Instance.PopupGUI : null)?.PanelName ?? "");
             Report(ref outfit, "Outfit", Describe(LEGO.AB.Model.Avatar.Active));
             // A rig left on its own in the scene (the static maker's) and what is equipped on it.
             Report(ref rigs, "Rig", string.Join(" | ", FindObjectsOfType<Transform>().Where(t => t.parent == null && t.name.StartsWith("AnimatedAvatar"))
@@ -272,12 +272,6 @@ namespace Example
 
         static readonly System.Reflection.FieldInfo TutorialState = typeof(ABTutorial).GetField("_tutorialState", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
-        static void Report(ref string last, string what, string now)
-        {
-            if (now != last && now.Length > 0) Console.WriteLine(what + ": " + now);
-            last = now;
-        }
-
         // The active avatar's outfit: its items as they hang on each other, its skin, and whether
         // its rig is built.
         static string Describe(LEGO.AB.Model.Avatar a) => a == null || a.ItemTree == null || a.ItemTree.Value == null ? "" :
@@ -285,7 +279,5 @@ namespace Example
 
         static string Items(Node<BaseItem> node) => node.Value.draft.itemName +
             (node.Children.Count() > 0 ? " [" + string.Join(", ", node.Children.Select(Items)) + "]" : "");
-
-        static readonly System.Reflection.FieldInfo ActivePopup = typeof(PopupGUIBase).GetField("_activePopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
     }
 }

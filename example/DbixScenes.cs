@@ -73,15 +73,17 @@ namespace Example
             bagShown = bag;
             string c = string.Join(" | ", UnityEngine.Object.FindObjectsOfType<BaseElement>().Select(e =>
                 e is SubmodelElement m ? "submodel " + m.Submodel.Name : "path " + ((PathElement)e).SubmodelPath.PathName));
-            if (c != cards && c.Length > 0) Console.WriteLine("Cards: " + c);
-            cards = c;
+            Program.Report(ref cards, "Cards", c);
             DBIXPopupGUI popups = DbixApplication.Instance ? DbixApplication.Instance.PopupGUI : null;
-            var shown = popups ? (PopupGUIBase.SpawnedPopup)ActivePopup.GetValue(popups) : null;
+            var shown = ShownPopup(popups);
             string p = shown == null ? "" : shown.PanelName;
             if (p != popup && p.Length > 0)
                 Console.WriteLine($"Popup {p}: {popups.PopupsCanvasGroup.transform.Find(p + "/TextTitle").GetComponent<TextMeshProUGUI>().text}");
             popup = p;
         }
+
+        // The popup a popup GUI shows (its private _activePopup), if any.
+        internal static PopupGUIBase.SpawnedPopup ShownPopup(PopupGUIBase popups) => popups ? (PopupGUIBase.SpawnedPopup)ActivePopup.GetValue(popups) : null;
 
         static readonly System.Reflection.FieldInfo ActivePopup = typeof(PopupGUIBase).GetField("_activePopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
@@ -115,7 +117,7 @@ namespace Example
             settings.LogLevel = LEGOLogger.LogCategory.Info;
             settings.DbixApplicationPrefab = Prefab("DbixApplication", BuildApplication);
             settings.StepPanelUIPrefab = Prefab("StepPanelUI", BuildStepPanel);
-            settings.DebugCanvasPrefab = Prefab("DebugCanvas", go => Add<DBIXDebugUI>(go));
+            settings.DebugCanvasPrefab = Prefab("DebugCanvas", RemainingStarts.BuildDebugCanvas);
             return settings;
         }
 
@@ -173,11 +175,12 @@ namespace Example
             var info = Child(root, "infoPanel");
             Add<InformationPanel>(info);
             info.SetActive(false);
-            Add<HoldButton>(Child(root, "moreButton"));
-            Add<ClickSlider>(Child(root, "stepsSlider"));
+            var more = Child(root, "moreButton");
+            Add<HoldButton>(more);
+            var steps = Child(root, "stepsSlider");
+            Add<ClickSlider>(steps);
             Add<StepPanelUI>(root, "pathCompleteButton", Add<Button>(complete), "infoPanel", info,
-                "moreButton", Add<Button>(root.transform.Find("moreButton").gameObject),
-                "stepsSlider", Add<Slider>(root.transform.Find("stepsSlider").gameObject));
+                "moreButton", Add<Button>(more), "stepsSlider", Add<Slider>(steps));
         }
 
         // Sets a game object link to the object when it wakes.

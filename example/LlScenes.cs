@@ -3,9 +3,7 @@
 // screens, the dummy camera, the interface objects), and under it the avatar builder's singleton
 // with the event manager and request operator that ABManager registers with as Main starts (kept
 // with Main across scene loads). The rest is filled as an empty scene entry gives it (SceneWiring).
-using LEGO.AB;
 using LEGO.AvatarBuilding;
-using LEGO.Base;
 using LEGO.DBIX.UI;
 using UnityEngine;
 using static Example.SceneWiring;
@@ -14,7 +12,7 @@ namespace Example
 {
     public static class LlScenes
     {
-        public const string EntryLl = "EntryPoint_LL";
+        public static readonly string EntryLl = LEGO.DBIX.Scenes.SCENE_ENTRY_LL;
 
         public static void Register() => EnginePlayer.RegisterScene(EntryLl, BuildEntryPointLl);
 
@@ -26,11 +24,7 @@ namespace Example
             abLoading.SetActive(false);
             var dbixLoading = Child(root, "DbixLoadingScreen");
             Add<LoadingScreen>(Child(dbixLoading, "LoadingScreen"));
-            var app = Child(root, "AvatarBuilderApp");
-            app.AddComponent<EventManager>();
-            Add<RequestOperator>(app, "NumberOfQueues", 3, "MaxSimultaneousAssetsInProgress", 5);
-            Set(app.AddComponent<AvatarBuilder>(), "decoCutoutMaterial", new Material(Shader.Find("DecoCutout")), "overloadVertexLitShader", Shader.Find("VertexLit"),
-                "blitColorShader", Shader.Find("BlitColor"), "blitDecoShader", Shader.Find("BlitDeco"));
+            AbScenes.AddAvatarBuilder(Child(root, "AvatarBuilderApp"));
             Add<Main>(root, "DbixAppConfig", DbixScenes.Settings(), "ABLoadingScreenGO", abLoading, "DbixLoadingScreenGO", dbixLoading);
             root.SetActive(true);
         }

@@ -43,7 +43,6 @@ namespace Example
             string start = Scenes.Launcher;
             int frames = 600;
             var inputs = new Queue<(string what, Action give)>();
-            Backend.BackendServer backend = null;
             try
             {
                 for (int i = 0; i < args.Length; i++)
@@ -60,7 +59,7 @@ namespace Example
                     else if (a == "--choose" && i + 2 < args.Length) { string path = args[++i], option = args[++i]; inputs.Enqueue(($"choose {option} in {path}", () => WebScenes.Choose(Find(path), option))); }
                     else if (a == "--frames" && i + 1 < args.Length) frames = int.Parse(args[++i]);
                     else if (a == "--data" && i + 1 < args.Length) UseDataFolder(args[++i]);
-                    else if (a == "--backend" && i + 1 < args.Length) backend = WebScenes.StartBackend(args[++i]);
+                    else if (a == "--backend" && i + 1 < args.Length) WebScenes.StartBackend(args[++i]);
                     else if (a == "--sign-in-fails") IntegrationHubStandIn.FailSignIn = true;
                     else if (a == "--tutorial") AbScenes.Tutorial = true;
                     else if (a == "--init-dbix" && i + 1 < args.Length) NativeAppStandIn.Messages.Enqueue(("InitDBIX", args[++i]));
@@ -89,12 +88,8 @@ namespace Example
                 // Requests run on the clock, not on frames: a busy run gives them a moment each frame.
                 if (!EnginePlayer.IsIdle) System.Threading.Thread.Sleep(1);
                 DbixScenes.PrintSteps();
-                string b = string.Join(" | ", EnginePlayer.ButtonsDrawn);
-                if (b != buttons && b.Length > 0) Console.WriteLine("Buttons: " + b);
-                buttons = b;
-                string s = ScreenState();
-                if (s != screen) Console.WriteLine("Screen: " + s);
-                screen = s;
+                Report(ref buttons, "Buttons", string.Join(" | ", EnginePlayer.ButtonsDrawn));
+                Report(ref screen, "Screen", ScreenState());
                 settled = EnginePlayer.IsIdle ? settled + 1 : 0;
                 if (settled < SettleFrames) continue;
                 string o = RootObjects();
@@ -114,26 +109,20 @@ namespace Example
             return EnginePlayer.IsIdle && inputs.Count == 0 ? 0 : 1;
         }
 
-        // The active objects at a path as GameObject.Find takes it (names from the leaf up), in
-        // creation order.
-        static GameObject[] FindAll(string path)
+        // Prints what changed, unless it is now empty.
+        internal static void Report(ref string last, string what, string now)
         {
-            string[] parts = path.Trim('/').Split('/');
-            return UnityEngine.Object.FindObjectsOfType<Transform>().Where(t =>
-            {
-                Transform at = t;
-                for (int i = parts.Length - 1; i >= 0; i--, at = at.parent)
-                    if (at == null || at.name != parts[i]) return false;
-                return !path.StartsWith("/") || at == null;
-            }).Select(t => t.gameObject).ToArray();
+            if (now != last && now.Length > 0) Console.WriteLine(what + ": " + now);
+            last = now;
         }
 
-        // PATH#N picks the N-th of the objects at PATH.
+        // PATH#N picks the N-th of the active objects at PATH (as GameObject.Find takes it), in
+        // creation order.
         static GameObject Find(string path)
         {
             int hash = path.LastIndexOf('#');
             int n = hash > 0 ? int.Parse(path.Substring(hash + 1)) : 0;
-            GameObject[] found = FindAll(hash > 0 ? path.Substring(0, hash) : path);
+            GameObject[] found = GameObject.FindAll(hash > 0 ? path.Substring(0, hash) : path).ToArray();
             if (n < found.Length) return found[n];
             Console.WriteLine($"Nothing active at '{path}'.");
             return null;
@@ -156,8 +145,7 @@ namespace Example
         // A finger down and up at a point of the screen.
         static void Tap(string at)
         {
-            float[] xy = at.Split(',').Select(float.Parse).ToArray();
-            var point = new Vector2(xy[0], xy[1]);
+            Vector2 point = RemainingStarts.Point(at);
             EnginePlayer.QueueTouch(0, TouchPhase.Began, point);
             EnginePlayer.QueueTouch(0, TouchPhase.Ended, point);
         }

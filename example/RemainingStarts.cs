@@ -16,6 +16,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using static Example.SceneWiring;
+using static Example.WebScenes;
 
 namespace Example
 {
@@ -23,31 +24,20 @@ namespace Example
     {
         public const string BrickValidatorScene = "BrickValidator";
 
-        public static void Register()
-        {
-            EnginePlayer.RegisterScene(BrickValidatorScene, BuildBrickValidator);
-            DbixScenes.Settings().DebugCanvasPrefab = debugCanvas ??= Prefab("DebugCanvas", BuildDebugCanvas);
-        }
+        public static void Register() => EnginePlayer.RegisterScene(BrickValidatorScene, BuildBrickValidator);
 
-        static GameObject debugCanvas;
-
-        // The panel's texts, its two buttons and toggles (named after the fields), and the log: lines
-        // (copies of LogLine) under LogScrollView/Content, the view hidden until Logs is pressed.
-        static void BuildDebugCanvas(GameObject go)
+        // The settings' debug canvas prefab: the panel's texts, its two buttons and toggles (named
+        // after the fields), and the log: lines (copies of LogLine) under LogScrollView/Content, the
+        // view hidden until Logs is pressed.
+        internal static void BuildDebugCanvas(GameObject go)
         {
             go.AddComponent<RectTransform>();
             go.AddComponent<Canvas>();
-            Button Labelled(string name, string label)
-            {
-                var b = Child(go, name);
-                Child(b, "Text").AddComponent<TextMeshProUGUI>().text = label;
-                return Add<Button>(b);
-            }
             var view = Child(go, "LogScrollView");
             var scroll = view.AddComponent<ScrollRect>();
             scroll.content = (RectTransform)Child(view, "Content").transform;
             view.SetActive(false);
-            Add<DBIXDebugUI>(go, "toggleLogs", Labelled("LogsButton", "Logs"), "clearLogs", Labelled("ClearLogsButton", "Clear"),
+            Add<DBIXDebugUI>(go, "toggleLogs", Control<Button>(go, "LogsButton", "Logs"), "clearLogs", Control<Button>(go, "ClearLogsButton", "Clear"),
                 "scrollRect", scroll, "logLinePrefab", Prefab("LogLine", line => line.AddComponent<TextMeshProUGUI>()));
             go.AddComponent<DebugCanvasPrinted>();
         }
@@ -88,18 +78,12 @@ namespace Example
 
             var ui = new GameObject("ValidatorUI", typeof(RectTransform));
             ui.AddComponent<Canvas>();
-            T Control<T>(string name, string label = null) where T : Component
-            {
-                var go = Child(ui, name);
-                if (label != null) Child(go, "Text").AddComponent<TextMeshProUGUI>().text = label;
-                return Add<T>(go);
-            }
             var root = new GameObject("BrickValidator");
             root.SetActive(false);
             Add<BrickValidator>(root, "Environment", WebBackend.LIVE, "validatorCamera", validatorCamera,
-                "brickId", Control<TMP_InputField>("BrickIdInputField"), "brickRevision", Control<TMP_InputField>("RevisionInputField"),
-                "goButton", Control<Button>("GoButton", "Go"), "backButton", Control<Button>("BackButton", "Back"),
-                "errorLabel", Control<TextMeshProUGUI>("ErrorLabel"));
+                "brickId", Control<TMP_InputField>(ui, "BrickIdInputField"), "brickRevision", Control<TMP_InputField>(ui, "RevisionInputField"),
+                "goButton", Control<Button>(ui, "GoButton", "Go"), "backButton", Control<Button>(ui, "BackButton", "Back"),
+                "errorLabel", Control<TextMeshProUGUI>(ui, "ErrorLabel"));
             root.AddComponent<ValidatorPrinted>();
             root.SetActive(true);
         }

@@ -1,6 +1,6 @@
 // The start's scene builders: what each scene the code loads holds when the engine loads it.
-// The launcher holds the project's TesterStarter; the viewer's scenes are built in DbixScenes; the
-// other scenes stay empty until their parts come in.
+// The launcher (the project's TesterStarter) and ModelGeneratorTester are built here, the other
+// scenes in DbixScenes, WebScenes, AbScenes, LlScenes and RemainingStarts.
 using LEGO;
 using LEGO.Base;
 using LEGO.Base.Assets;
@@ -12,19 +12,12 @@ namespace Example
     {
         public const string Launcher = "EntryPoint_Standalone";
 
-        static readonly string[] Names =
-        {
-            Launcher, "EntryPoint_AB", "EntryPoint_DBIX", "EntryPoint_JAWS", "EntryPoint_LL",
-            "BrickValidator", "AvatarBuilderMain", "DBIXMain", "DBIX_CYP", "IntegrationHub", ModelGeneratorTester
-        };
-
         // The developer screen over the model generator service; the scene holds the service set
         // to load bricks from the offline files, as the scene's inspector values would.
         public const string ModelGeneratorTester = "ModelGeneratorTester";
 
         public static void RegisterAll()
         {
-            foreach (string name in Names) EnginePlayer.RegisterScene(name, () => { });
             EnginePlayer.RegisterScene(Launcher, BuildLauncher);
             EnginePlayer.RegisterScene(ModelGeneratorTester, BuildModelGeneratorTester);
             DbixScenes.Register();

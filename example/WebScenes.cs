@@ -26,8 +26,6 @@ namespace Example
 {
     public static class WebScenes
     {
-        public const string EntryDbix = "EntryPoint_DBIX";
-
         // The quick-load list of the web tester, as its scene lists it.
         public static readonly TesterDBIX.SkuListing[] QuickLoad =
         {
@@ -37,7 +35,7 @@ namespace Example
 
         public static void Register()
         {
-            EnginePlayer.RegisterScene(EntryDbix, BuildEntryPointDbix);
+            EnginePlayer.RegisterScene(LEGO.DBIX.Scenes.SCENE_ENTRY_DBIX, BuildEntryPointDbix);
             EnginePlayer.RegisterScene(LEGO.DBIX.Scenes.SCENE_INTEGRATION_HUB, () => new GameObject("IntegrationHub").AddComponent<IntegrationHubStandIn>());
         }
 
@@ -89,41 +87,50 @@ namespace Example
             var root = new GameObject("TesterDBIX", typeof(RectTransform));
             root.SetActive(false);
             root.AddComponent<Canvas>();
+            // A button labelled with its name less "Button".
+            Button Labelled(GameObject parent, string name) => Control<Button>(parent, name, name.Replace("Button", ""));
             var ui = Child(root, "TesterUI");
-            Control<TMP_Dropdown>(ui, "EnvironmentDropdown");
-            Control<TMP_Dropdown>(ui, "FranchiseDropdown");
-            Control<TMP_InputField>(ui, "SkuInputField");
-            Control<TextMeshProUGUI>(ui, "ErrorText");
-            foreach (string b in new[] { "SearchButton", "RevisionsButton", "InterruptOnFailButton", "ClearSavedDataButton", "ClearAssetsCacheButton", "AdvancedPanelButton", "BackButton" })
-                Control<Button>(ui, b, true);
+            var environment = Control<TMP_Dropdown>(ui, "EnvironmentDropdown");
+            var franchise = Control<TMP_Dropdown>(ui, "FranchiseDropdown");
+            var sku = Control<TMP_InputField>(ui, "SkuInputField");
+            var error = Control<TextMeshProUGUI>(ui, "ErrorText");
+            Button search = Labelled(ui, "SearchButton"), revisions = Labelled(ui, "RevisionsButton"), interrupt = Labelled(ui, "InterruptOnFailButton"),
+                clearSaved = Labelled(ui, "ClearSavedDataButton"), clearCache = Labelled(ui, "ClearAssetsCacheButton"),
+                advancedButton = Labelled(ui, "AdvancedPanelButton"), back = Labelled(ui, "BackButton");
             var content = Child(Child(ui, "QuickLoad"), "Content");
             var advanced = Child(root, "AdvancedPanel");
             advanced.AddComponent<Animator>();
             advanced.SetActive(false);
-            Control<TMP_InputField>(advanced, "TokenInputField");
-            foreach (string b in new[] { "DebugButton", "StatsButton", "CloseButton" }) Control<Button>(advanced, b, true);
+            var token = Control<TMP_InputField>(advanced, "TokenInputField");
+            Button debug = Labelled(advanced, "DebugButton"), stats = Labelled(advanced, "StatsButton"), close = Labelled(advanced, "CloseButton");
             var loading = Child(root, "LoadingScreen");
             Add<LoadingScreen>(loading);
 
             DBIXAppSettings settings = DbixScenes.Settings();
-            var environments = new[] { WebBackend.LIVE, WebBackend.WEBQA, WebBackend.DEV }.Select(e => Named<EnvironmentUI_SO>(e.ToString(), so => so.backendEnv = e)).ToList();
-            var franchises = Enum.GetValues<TesterDBIX.SkuListing.Franchise>().Select(f => Named<FranchiseUI_SO>(f.ToString(), so => so.franchise = f)).ToList();
+            var environments = new[] { WebBackend.LIVE, WebBackend.WEBQA, WebBackend.DEV }.Select(e =>
+            {
+                var so = Asset<EnvironmentUI_SO>(e.ToString());
+                so.backendEnv = e;
+                return so;
+            }).ToList();
+            var franchises = Enum.GetValues<TesterDBIX.SkuListing.Franchise>().Select(f =>
+            {
+                var so = Asset<FranchiseUI_SO>(f.ToString());
+                so.franchise = f;
+                return so;
+            }).ToList();
             var tester = root.AddComponent<TesterDBIX>();
             tester.UseIntegrationHub = true;
             tester.loadingScreenGo = loading;
             tester.skuList = QuickLoad.ToList();
-            T Find<T>(string path) where T : Component => root.transform.Find(path).GetComponent<T>();
-            Add<TesterDBIX>(root, "testerUI", ui, "environmentDropDown", Find<TMP_Dropdown>("TesterUI/EnvironmentDropdown"), "environmentUIList", environments,
-                "franchiseDropDown", Find<TMP_Dropdown>("TesterUI/FranchiseDropdown"), "franchiseUIList", franchises,
-                "skuIDInputField", Find<TMP_InputField>("TesterUI/SkuInputField"), "errorTextUI", Find<TextMeshProUGUI>("TesterUI/ErrorText"),
-                "searchButton", Find<Button>("TesterUI/SearchButton"), "revisionsButton", Find<Button>("TesterUI/RevisionsButton"),
+            Add<TesterDBIX>(root, "testerUI", ui, "environmentDropDown", environment, "environmentUIList", environments,
+                "franchiseDropDown", franchise, "franchiseUIList", franchises, "skuIDInputField", sku, "errorTextUI", error,
+                "searchButton", search, "revisionsButton", revisions,
                 "revisionsOffColor", new Color(0.6f, 0.6f, 0.6f), "revisionsOnColor", new Color(0.2f, 0.8f, 0.2f),
-                "interruptOnFailButton", Find<Button>("TesterUI/InterruptOnFailButton"), "clearSavedDataButton", Find<Button>("TesterUI/ClearSavedDataButton"),
-                "clearAssetsCacheButton", Find<Button>("TesterUI/ClearAssetsCacheButton"), "advancedPanelButton", Find<Button>("TesterUI/AdvancedPanelButton"),
-                "backButton", Find<Button>("TesterUI/BackButton"), "advancedPanel", advanced, "tokenInputField", Find<TMP_InputField>("AdvancedPanel/TokenInputField"),
-                "debugButton", Find<Button>("AdvancedPanel/DebugButton"), "statsButton", Find<Button>("AdvancedPanel/StatsButton"),
-                "closeButton", Find<Button>("AdvancedPanel/CloseButton"), "scrollviewContentTransform", content.transform,
-                "quickLoadSkuButtonPrefab", Prefab("QuickLoadSku", go => { go.AddComponent<RectTransform>(); Control<Button>(go, null, true); }),
+                "interruptOnFailButton", interrupt, "clearSavedDataButton", clearSaved, "clearAssetsCacheButton", clearCache,
+                "advancedPanelButton", advancedButton, "backButton", back, "advancedPanel", advanced, "tokenInputField", token,
+                "debugButton", debug, "statsButton", stats, "closeButton", close, "scrollviewContentTransform", content.transform,
+                "quickLoadSkuButtonPrefab", Prefab("QuickLoadSku", go => { go.AddComponent<RectTransform>(); Control<Button>(go, null, ""); }),
                 "DbixAppConfig", settings, "DbixApplication", settings.DbixApplicationPrefab);
             root.AddComponent<TextsPrinted>();
             root.SetActive(true);
@@ -145,20 +152,13 @@ namespace Example
             }
         }
 
-        // A uGUI control on a new child (or on the object itself when name is null), with a text child.
-        static T Control<T>(GameObject parent, string name, bool text = false) where T : Component
+        // A uGUI control on a new child (or on the object itself when name is null), with a text
+        // child showing the label when there is one.
+        internal static T Control<T>(GameObject parent, string name, string label = null) where T : Component
         {
             GameObject go = name == null ? parent : Child(parent, name);
-            if (text) Child(go, "Text").AddComponent<TextMeshProUGUI>().text = name?.Replace("Button", "");
+            if (label != null) Child(go, "Text").AddComponent<TextMeshProUGUI>().text = label;
             return Add<T>(go);
-        }
-
-        static T Named<T>(string name, Action<T> set) where T : ScriptableObject
-        {
-            var so = ScriptableObject.CreateInstance<T>();
-            so.name = name;
-            set(so);
-            return so;
         }
 
         // --type: the text typed into the input field at the path, editing then ends.

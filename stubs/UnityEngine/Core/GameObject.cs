@@ -87,18 +87,21 @@ namespace UnityEngine
         }
 
         // By name, or by a path of names ("A/B"; a leading '/' asks for a root); active objects only.
-        public static GameObject Find(string name)
+        public static GameObject Find(string name) => FindAll(name).FirstOrDefault();
+
+        // Every object Find could give for the name or path, in creation order (for the start's
+        // PATH#N; not an engine member).
+        public static IEnumerable<GameObject> FindAll(string name)
         {
             bool rooted = name.StartsWith("/");
             string[] parts = name.Trim('/').Split('/');
-            foreach (GameObject g in all.Where(g => g.activeInHierarchy).ToList())
+            return all.Where(g => g.activeInHierarchy).ToList().Where(g =>
             {
                 Transform t = g.transform;
                 int i = parts.Length - 1;
                 while (i >= 0 && t != null && t.name == parts[i]) { t = t.parent; i--; }
-                if (i < 0 && (!rooted || t == null)) return g;
-            }
-            return null;
+                return i < 0 && (!rooted || t == null);
+            });
         }
 
         internal void RemoveComponent(Component c)
