@@ -33,11 +33,13 @@ namespace Example
             Companions[typeof(SnapshotCamera)] = new[] { typeof(Camera) };
             Companions[typeof(EopCamera)] = new[] { typeof(Camera) };
             Companions[typeof(Onboarding)] = new[] { typeof(Animator) };
+            Companions[typeof(MoreButtons)] = new[] { typeof(Animator) };
             Companions[typeof(ConfettiPainter)] = new[] { typeof(ParticleSystem) };
             FieldCompanions["moreButtonImage"] = new[] { typeof(Image) };
             AssetsByField.Add(typeof(GameObjectLink));
             AssetsByField.Add(typeof(CanvasGroupSO));
             EnginePlayer.RegisterScene(LEGO.DBIX.Scenes.SCENE_ENTRY_JAWS, BuildEntryPointJaws);
+            EnginePlayer.RegisterScene(nameof(TesterJawsClean), BuildTesterJawsClean);
             EnginePlayer.RegisterScene(LEGO.DBIX.Scenes.SCENE_DBIX_MAIN, BuildDbixMain);
             EnginePlayer.RegisterScene(LEGO.DBIX.Scenes.SCENE_DBIX_CYP, BuildChoosePath);
         }
@@ -46,11 +48,11 @@ namespace Example
         static SkuDraft skuLoaded;
         static readonly List<int> stepsReached = new List<int>();
         static bool bagShown;
-        static string cards = "", popup = "";
+        static string cards = "", popup = "", menu = "";
 
         // What a run of the viewer is checked by, printed as it changes: the SKU loaded (its recipe
         // and covers), the cards of the choose-your-path screen, each step reached (placed bricks, parts list, explosion arrows,
-        // camera), the bag screen and the popup shown.
+        // camera), the bag screen, the choose-your-path screen's state and more-buttons menu, and the popup shown.
         public static void PrintSteps()
         {
             BiPlayer player = DbixApplication.Instance ? DbixApplication.Instance.BiPlayer : null;
@@ -74,6 +76,9 @@ namespace Example
             string c = string.Join(" | ", UnityEngine.Object.FindObjectsOfType<BaseElement>().Select(e =>
                 e is SubmodelElement m ? "submodel " + m.Submodel.Name : "path " + ((PathElement)e).SubmodelPath.PathName));
             Program.Report(ref cards, "Cards", c);
+            var more = UnityEngine.Object.FindObjectOfType<MoreButtonsChoosePath>();
+            Program.Report(ref menu, "Choose path", more ? $"{UnityEngine.Object.FindObjectOfType<ChoosePathUI>().CurrentState}, more buttons " +
+                $"{((bool)MenuOpen.GetValue(more) ? "open" : "closed")}, delete progress button {(more.transform.Find("deleteButton").gameObject.activeSelf ? "shown" : "hidden")}" : "");
             DBIXPopupGUI popups = DbixApplication.Instance ? DbixApplication.Instance.PopupGUI : null;
             var shown = ShownPopup(popups);
             string p = shown == null ? "" : shown.PanelName;
@@ -84,6 +89,8 @@ namespace Example
 
         // The popup a popup GUI shows (its private _activePopup), if any.
         internal static PopupGUIBase.SpawnedPopup ShownPopup(PopupGUIBase popups) => popups ? (PopupGUIBase.SpawnedPopup)ActivePopup.GetValue(popups) : null;
+
+        static readonly System.Reflection.FieldInfo MenuOpen = typeof(MoreButtons).GetField("state", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
         static readonly System.Reflection.FieldInfo ActivePopup = typeof(PopupGUIBase).GetField("_activePopup", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 
@@ -99,12 +106,19 @@ namespace Example
                 $"parts list {parts}, arrows {arrows}, camera ({camera.x:0.##}, {camera.y:0.##}, {camera.z:0.##})");
         }
 
+        // The testers' ShowDebugUI as their scenes set it (the start's --debug-ui).
+        public static bool ShowDebugUI;
+
         // The offline tester, as its scene sets it: the viewer's scenes load beside it.
         static void BuildEntryPointJaws()
         {
             var tester = new GameObject("TesterJaws").AddComponent<TesterJaws>();
-            Set(tester, "DbixAppConfig", Settings());
+            Set(tester, "DbixAppConfig", Settings(), "ShowDebugUI", ShowDebugUI);
         }
+
+        // The second offline tester's own start scene, with the same settings.
+        static void BuildTesterJawsClean() =>
+            Set(new GameObject(nameof(TesterJawsClean)).AddComponent<TesterJawsClean>(), "DBIXAppSettings", Settings(), "ShowDebugUI", ShowDebugUI);
 
         public static DBIXAppSettings Settings()
         {
@@ -247,10 +261,14 @@ namespace Example
             var rect = scroll.AddComponent<ScrollRect>();
             rect.content = (RectTransform)content.transform;
             rect.viewport = (RectTransform)scroll.transform;
-            var animator = Add<ScrollViewContentsAnimator>(content, "parentCanvas", canvas);
+            // The content holds only the cards; the trash can of the delete-progress view stands beside the list.
+            var animator = Add<ScrollViewContentsAnimator>(content, "parentCanvas", canvas, "cg_Content", content.AddComponent<CanvasGroup>());
             Add<ScrollViewController>(scroll, "scrollViewContentsAnimator", animator, "choosePathUI", choosePath);
-            Add<ScrollViewContentsDeleteProgress>(content, "choosePathUI", choosePath, "scrollRect", rect);
-            Add<ChoosePathUI>(root, "contentParentRect", content.transform, "scrollViewContentsDeleteProgress", content.GetComponent<ScrollViewContentsDeleteProgress>(),
+            var trashcan = Child(root, "trashcan");
+            var deleteProgress = Add<ScrollViewContentsDeleteProgress>(content, "choosePathUI", choosePath, "scrollRect", rect,
+                "trashcanAnimator", trashcan.AddComponent<Animator>(), "trashcanController", Add<TrashcanController>(trashcan));
+            Add<MoreButtonsChoosePath>(Child(root, "moreButtonsChoosePath"), "deleteProgressAnimator", deleteProgress, "choosePathUI", choosePath);
+            Add<ChoosePathUI>(root, "contentParentRect", content.transform, "scrollViewContentsDeleteProgress", deleteProgress,
                 "submodelElementPrefab", Prefab("SubmodelElement", go => Card<SubmodelElement>(go)),
                 "pathElementPrefab", Prefab("PathElement", go => Card<PathElement>(go)));
         }

@@ -9,7 +9,7 @@
 // over it (DIR is laid out like Assets/: OfflineFiles, StreamingAssets, Resources).
 //   dotnet run --project example -- [start] [--click LABEL] [--press PATH] [--slide PATH VALUE]
 //       [--tap X,Y] [--swipe X,Y X,Y] [--pan X,Y X,Y] [--pinch X,Y FROM TO] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR]
-//       [--backend DIR] [--sign-in-fails] [--tutorial] [--init-dbix ARGS] [--init-ab ARGS]
+//       [--backend DIR] [--sign-in-fails] [--tutorial] [--debug-ui] [--init-dbix ARGS] [--init-ab ARGS]
 // --click presses an IMGUI button by its label; --press clicks the uGUI object at PATH (as
 // GameObject.Find takes it; PATH#N is the N-th of several, from 0); --slide drags the slider at PATH
 // from its value to VALUE; --tap touches the screen at a point; --swipe drags one finger from a
@@ -19,7 +19,7 @@
 // OPTION of the dropdown at PATH. --backend DIR starts the web services' stand-in (stubs/Backend) on
 // the data folder DIR (port: the setting BACKEND_PORT, else a free one) and sends the run's https
 // requests to it (UNITY_WEB_BASE); --sign-in-fails makes the sign-in stand-in fail; --tutorial
-// sets TesterAB's EnableABTutorial. With the start
+// sets TesterAB's EnableABTutorial; --debug-ui sets the offline testers' ShowDebugUI. With the start
 // scene EntryPoint_LL the native app's stand-in (NativeAppStandIn) serves the bridges, and once the
 // engine is ready sends --init-dbix ARGS to Main.InitDBIX and --init-ab ARGS to Main.InitializeAB.
 using System;
@@ -36,7 +36,7 @@ namespace Example
     {
         const int SettleFrames = 120;
 
-        const string Usage = "usage: example [start scene] [--click LABEL] [--press PATH] [--slide PATH VALUE] [--tap X,Y] [--swipe X,Y X,Y] [--pan X,Y X,Y] [--pinch X,Y FROM TO] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR] [--backend DIR] [--sign-in-fails] [--tutorial] [--init-dbix ARGS] [--init-ab ARGS]";
+        const string Usage = "usage: example [start scene] [--click LABEL] [--press PATH] [--slide PATH VALUE] [--tap X,Y] [--swipe X,Y X,Y] [--pan X,Y X,Y] [--pinch X,Y FROM TO] [--key KEY] [--type PATH TEXT] [--choose PATH OPTION]... [--frames N] [--data DIR] [--backend DIR] [--sign-in-fails] [--tutorial] [--debug-ui] [--init-dbix ARGS] [--init-ab ARGS]";
 
         static int Main(string[] args)
         {
@@ -62,6 +62,7 @@ namespace Example
                     else if (a == "--backend" && i + 1 < args.Length) WebScenes.StartBackend(args[++i]);
                     else if (a == "--sign-in-fails") IntegrationHubStandIn.FailSignIn = true;
                     else if (a == "--tutorial") AbScenes.Tutorial = true;
+                    else if (a == "--debug-ui") DbixScenes.ShowDebugUI = true;
                     else if (a == "--init-dbix" && i + 1 < args.Length) NativeAppStandIn.Messages.Enqueue(("InitDBIX", args[++i]));
                     else if (a == "--init-ab" && i + 1 < args.Length) NativeAppStandIn.Messages.Enqueue(("InitializeAB", args[++i]));
                     else if (!a.StartsWith("--")) start = a;

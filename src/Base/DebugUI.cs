@@ -30,7 +30,6 @@ namespace LEGO.Base
         [SerializeField] protected Button clearLogs;
         [SerializeField] protected ScrollRect scrollRect;
         [SerializeField] protected TextMeshProUGUI logLinePrefab;
-        [SerializeField] protected Color warningColor = Color.yellow;
 
         /// <summary>
         /// Seconds between refreshes of the counters.
@@ -52,7 +51,7 @@ namespace LEGO.Base
         }
 
         /// <summary>
-        /// Adds a line to the log, warnings in their own colour, and to the app's log.
+        /// Adds a line to the log, and to the app's log.
         /// </summary>
         public void Log(string message, LogLevel level)
         {
@@ -60,19 +59,13 @@ namespace LEGO.Base
                 LEGOLogger.LogWarning(message);
             else
                 LEGOLogger.LogInfo(message);
-            if (logLinePrefab == null || scrollRect == null)
-                return;
             TextMeshProUGUI line = Instantiate(logLinePrefab, scrollRect.content, false);
             line.text = message;
-            if (level == LogLevel.Warning)
-                line.color = warningColor;
             line.gameObject.SetActive(true);
         }
 
         public void ClearLogs()
         {
-            if (scrollRect == null)
-                return;
             foreach (Transform line in scrollRect.content)
             {
                 var text = line.GetComponent<TextMeshProUGUI>();

@@ -62,7 +62,7 @@ namespace Tests
         /// A fresh start of EntryPoint_JAWS on a new instruction set, run until the tester lists the
         /// submodels; saved progress is kept unless asked otherwise.
         /// </summary>
-        static void Start(bool keepProgress = false, bool damagedShark = false)
+        static void Start(bool keepProgress = false, bool damagedShark = false, string scene = "EntryPoint_JAWS")
         {
             EngineFixture.DestroyAll();
             AssetCache.ClearCache();
@@ -70,7 +70,7 @@ namespace Tests
             WriteSku(EngineFixture.NewDataPath(), Recipe, new[] { "boat", "hull", "cabin", "shark", "fin" }, new[] { "3001", "3020", "3003" },
                 ("Boat", Boat), ("Shark", damagedShark ? Shark.Substring(0, Shark.Length / 2) : Shark));
             Example.Scenes.RegisterAll();
-            SceneManager.LoadScene("EntryPoint_JAWS");
+            SceneManager.LoadScene(scene);
             EngineFixture.RunUntil(() => EnginePlayer.ButtonsDrawn.Contains("Shark"));
         }
 
@@ -198,6 +198,39 @@ namespace Tests
             Assert.Equal(new[] { "Boat", "Reset : 0.00", "Shark", "Reset : 0.00" }, EnginePlayer.ButtonsDrawn.Skip(3));
             Click("Boat");
             Assert.Equal(0, Player.CurrentStep);
+        }
+
+        [Fact]
+        public void TheSecondTesterListsOpensKeepsAndResetsFromItsOwnScene()
+        {
+            Start(scene: "TesterJawsClean");
+            Click("Shark");
+            Assert.Equal(("Fin", 0, 1), (Player.CurrentPathName, Player.CurrentStep, Placed));
+            Press("nextStepButton");
+            Leave();
+            Assert.Equal(new[] { "Boat", "Reset : 0.00", "Shark", "Reset : 1.00" }, EnginePlayer.ButtonsDrawn.Skip(3));
+            Click("Reset : 1.00");
+            Assert.Equal(new[] { "Boat", "Reset : 0.00", "Shark", "Reset : 0.00" }, EnginePlayer.ButtonsDrawn.Skip(3));
+        }
+
+        [Fact]
+        public void TheMoreButtonsMenuOpensClosesAndItsDeleteButtonEntersTheResetView()
+        {
+            Start();
+            Click("Shark");
+            Press("nextStepButton");
+            Press("exitBiButton");
+            var choosePath = Object.FindObjectOfType<ChoosePathUI>();
+            GameObject delete = GameObject.Find("ChoosePathUI/moreButtonsChoosePath/deleteButton");
+            Image menuImage = GameObject.Find("ChoosePathUI/moreButtonsChoosePath/moreButtonImage").GetComponent<Image>();
+            Press("moreButton");
+            Assert.Equal("menuOpenSprite", menuImage.sprite.name);
+            Press("moreButton");
+            Assert.Equal("menuClosedSprite", menuImage.sprite.name);
+
+            Press("moreButton");
+            EngineFixture.Press(delete);
+            Assert.Equal((ChoosePathUI.State.PROGRESS_RESET_VIEW, "menuClosedSprite", false), (choosePath.CurrentState, menuImage.sprite.name, delete.activeSelf));
         }
 
         [Fact]
