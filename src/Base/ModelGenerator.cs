@@ -93,8 +93,8 @@ namespace LEGO.Frontend
                         if (pair.Value == null)
                             continue;
                         var brickObject = new GameObject(pair.Key.Design.Id.ToString());
-                        brickObject.AddComponent<SceneBrick>().Setup(pair.Value, pair.Key, true);
                         brickObject.transform.SetParent(model.transform, true);
+                        brickObject.AddComponent<SceneBrick>().Setup(pair.Value, pair.Key, true);
                     }
                 }
                 catch (Exception e)

@@ -174,6 +174,7 @@ namespace LEGO.Base
                         else
                         {
                             resultDraft.UnloadResources();
+                            LEGO.Base.Assets.AssetCache.ClearCache();
                         }
                         order.finishedGO(resultGO);
                     });

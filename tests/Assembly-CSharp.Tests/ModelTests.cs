@@ -118,6 +118,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedOrderLeavesNothingBehindAndTheNextOrderIsPlaced()
+        {
+            string data = Scene("3001", "3020");
+            EngineFixture.Write(data, "OfflineFiles/Models/missing.lxfml", Model("9999"));
+            EngineFixture.Write(data, "Resources/Models/buggy.xml", Model());
+
+            Assert.Null(Order("Models/missing.lxfml", LoadMethod.FILESYSTEM).model);
+            Assert.DoesNotContain(Object.FindObjectsOfType<SceneBrick>(true), b => b.name == "9999");
+            var (model, _) = Order("Models/buggy", LoadMethod.RESOURCES);
+            Assert.Equal(new[] { "3001", "3020" }, model.GetComponentsInChildren<SceneBrick>().Select(b => b.name));
+        }
+
+        [Fact]
         public void TesterButtonsPlaceAndUnloadModels()
         {
             string data = Scene("3001", "3020");
