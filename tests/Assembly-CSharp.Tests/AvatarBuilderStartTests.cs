@@ -192,6 +192,17 @@ namespace Tests
         });
 
         [Fact]
+        public void EditingPutsAnItemOnAnEmptyField() => InWardrobe((output, _) =>
+        {
+            Press("EditOutfitButton");
+            Press(ItemPanel + "ItemGUIPhone/Categories/NeckAccessory");
+            Assert.False(GameObject.Find(ItemPanel + "ItemGUIPhone/Items/BeltItem(Clone)").GetComponent<Toggle>().isOn);
+            Press(ItemPanel + "ItemGUIPhone/Items/BeltItem(Clone)");
+            var scarf = Avatar.Active.GetItemsForItemType(BaseItem.ItemType.NeckAccessory).Single();
+            Assert.Equal(("redscarf", "torso2"), (scarf.draft.itemName, scarf.baseConnection.GetParentItem().draft.itemName));
+        });
+
+        [Fact]
         public void TheTutorialRunsToItsEndAndTellsTheHost() => InWardrobe((output, tester) =>
         {
             Press("EditOutfitButton");
@@ -244,6 +255,16 @@ namespace Tests
             Assert.DoesNotContain("<OutfitId>o1</OutfitId>", Stored("list"));
             Assert.Equal(new[] { "o2" }, UnityEngine.Object.FindObjectsOfType<Avatar>().Select(a => a.Outfit.GUID));
             Assert.Equal("o2", Avatar.Profile.Outfit.GUID);
+        }, web: true);
+
+        [Fact]
+        public void WebDeletesTheProfileOutfitShownSinceTheWardrobeOpened() => InWardrobe((output, _) =>
+        {
+            PressOn("o2", "DeleteOutfitButton");
+            Assert.NotNull(GameObject.Find("UI/PopUpsCanvas/Popups/" + WardrobeGUI.DELETE_AVATAR + "/OutfitImage").GetComponent<Image>().sprite);
+            Press("UI/PopUpsCanvas/Popups/" + WardrobeGUI.DELETE_AVATAR + "/SecondButton");
+            Assert.DoesNotContain("<OutfitId>o2</OutfitId>", Stored("list"));
+            Assert.Equal("o1", Avatar.Profile.Outfit.GUID);
         }, web: true);
 
         [Fact]

@@ -128,6 +128,8 @@ namespace Tests
                 $"<Item id='{i[0]}' name='{i[1]}1' type='{i[1]}' figureType='Minifigure' externalIP='false' timeStamp='2020-01-01T00:00:00Z' url='{i[0]}' thumbnail='{i[0]}.png'/>")) + "</Items>");
             EngineFixture.Write(web, "avatar.example/outfits/list", "<Outfits>" + Outfit("o2", "First") + Outfit("o1", "Second") + "</Outfits>");
             EngineFixture.Write(web, "avatar.example/outfits/active", Outfit("o1", "Second"));
+            foreach (string id in new[] { "o1", "o2" })
+                EngineFixture.Write(web, $"avatar.example/images/{id}.png", new Texture2D(1, 1).EncodeToPNG());
             using var server = WebScenes.StartBackend(web);
             try
             {

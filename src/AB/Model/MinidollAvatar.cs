@@ -448,11 +448,13 @@ namespace LEGO.AB.Model
         // to the head mesh above. The Waist, default, Cape and missing-HeadAccessory paths leave
         // equippedItem null, and then no offset applies.
         if (equippedItem != null)
-        foreach (KeyValuePair<BaseItem, Dictionary<GameObject, ItemDraft.TransformEffect>> transformEffect in transformEffects)
         {
-          if (itemType != ItemType.Head && transformEffect.Value.ContainsKey(equippedItem.bi.baseConnection.gameObject))
+          foreach (KeyValuePair<BaseItem, Dictionary<GameObject, ItemDraft.TransformEffect>> transformEffect in transformEffects)
           {
-            equippedItem.transform.Translate(transformEffect.Value[equippedItem.bi.baseConnection.gameObject].translate, Space.Self);
+            if (itemType != ItemType.Head && transformEffect.Value.ContainsKey(equippedItem.bi.baseConnection.gameObject))
+            {
+              equippedItem.transform.Translate(transformEffect.Value[equippedItem.bi.baseConnection.gameObject].translate, Space.Self);
+            }
           }
         }
       }

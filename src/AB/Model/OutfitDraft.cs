@@ -168,9 +168,14 @@ namespace LEGO.AB.Model
                 Thumbnail = MakeThumbnail();
         }
 
+        /// <summary>
+        /// An outfit that includes its thumbnail loads it with its items, as an item draft does.
+        /// </summary>
         protected override void PopulateBaseEntities()
         {
-            baseEntities = GetItemDrafts().Distinct().ToArray<Entity>();
+            if (IncludeThumbnail)
+                CreateThumbnail();
+            baseEntities = GetItemDrafts().Distinct().Concat(IncludeThumbnail ? new Entity[] { Thumbnail } : new Entity[0]).ToArray();
         }
 
         protected override void ReadRecipe()

@@ -33,7 +33,7 @@ namespace LEGO.AB.Storage
             {
                 DateTime.TryParse(node["Created"]?.InnerText, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out DateTime created);
                 _outfits.Add(new OutfitDraft(AvatarBuilder.Instance.Provider, node["OutfitId"]?.InnerText, null, AvatarType.Undefined, false, created,
-                    node["Items"]?.InnerText, node["ImageUrl"]?.InnerText ?? string.Empty, Utils.ConvertStringToBool(node["IsCustom"]?.InnerText)));
+                    node["Items"]?.InnerText, node["ImageUrl"]?.InnerText ?? string.Empty, Utils.ConvertStringToBool(node["IsCustom"]?.InnerText)) { IncludeThumbnail = true });
             }
         }
 

@@ -355,7 +355,7 @@ namespace LEGO.AB.UI
                     // avatar.
                     item.transform.SetParent(collisionTestParent.transform, false);
 
-                    avatar.SetupAndConnectBaseItem(selectedField, item);
+                    avatar.SetupAndConnectBaseItem(selectedField, item, true);
                     collisionTestItems.Add(item.CollisionItem);
 
                     // create toggle
