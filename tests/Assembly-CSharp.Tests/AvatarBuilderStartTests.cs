@@ -225,13 +225,12 @@ namespace Tests
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(Path.Combine(Services.DataFolder, "avatar.example", "outfits", "images", "o2.png")).Take(4));
             Assert.Contains($"New Path {Services.Base}/avatar.example/outfits/images/o2.png", output.ToString());
 
-            // Shown again, the saved outfit's thumbnail is that PNG, read once it leaves the middle.
+            // Shown again, the saved outfit's thumbnail is that PNG, read with the outfit.
             Press("UI/ScreenSpaceUI/DoneButton");
             Click("Show");
             EngineFixture.RunUntil(() => Avatar.Active?.AnimatedGO != null);
             var o2 = Avatar.Active;
-            Example.RemainingStarts.Drag(1, new Vector2(900, 1000), new Vector2(100, 1000));
-            EngineFixture.RunUntil(() => o2.Outfit.Thumbnail?.IsComplete() == true);
+            Assert.True(o2.Outfit.Thumbnail.IsComplete());
             Assert.Equal((1, 1), (o2.Outfit.Thumbnail.Texture.width, o2.Outfit.Thumbnail.Texture.height));
         }, web: true);
 
