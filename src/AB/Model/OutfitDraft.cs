@@ -173,9 +173,13 @@ namespace LEGO.AB.Model
         /// </summary>
         protected override void PopulateBaseEntities()
         {
+            var entities = GetItemDrafts().Distinct().ToList<Entity>();
             if (IncludeThumbnail)
+            {
                 CreateThumbnail();
-            baseEntities = GetItemDrafts().Distinct().Concat(IncludeThumbnail ? new Entity[] { Thumbnail } : new Entity[0]).ToArray();
+                entities.Add(Thumbnail);
+            }
+            baseEntities = entities.ToArray();
         }
 
         protected override void ReadRecipe()
