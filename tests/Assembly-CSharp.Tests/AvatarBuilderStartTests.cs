@@ -86,9 +86,9 @@ namespace Tests
         {
             NewData();
             if (web) Services = WebBackend();
-            var output = new StringWriter();
+            var output = new Printed();
             TextWriter console = Console.Out;
-            Console.SetOut(output);
+            Console.SetOut(output.Console);
             // The OFFLINE button is offered off mobile devices only.
             Environment.SetEnvironmentVariable("UNITY_PLATFORM", "LinuxPlayer");
             try
@@ -115,6 +115,15 @@ namespace Tests
                 Environment.SetEnvironmentVariable("UNITY_PLATFORM", null);
                 Console.SetOut(console);
             }
+        }
+
+        // The run's output. The backend's threads print too: it is read under the lock that the
+        // console's synchronized writer takes for each write.
+        sealed class Printed : StringWriter
+        {
+            public readonly TextWriter Console;
+            public Printed() => Console = TextWriter.Synchronized(this);
+            public override string ToString() { lock (Console) return base.ToString(); }
         }
 
         // A web run's services: the stand-in on AbData laid over with AbWebData (configuration,
