@@ -167,10 +167,11 @@ namespace Example
             itemGo.AddComponent<CanvasGroup>();
             var phone = Child(itemGo, "ItemGUIPhone");
             var categories = Child(phone, "Categories");
+            var categoryGroup = categories.AddComponent<ToggleGroup>();
             foreach (var type in BaseItem.AllItemTypes.Where(t => t != BaseItem.ItemType.Undefined))
             {
                 var category = Child(categories, type.ToString());
-                Add<Toggle>(category);
+                Add<Toggle>(category).group = categoryGroup;
                 category.AddComponent<ItemCategoryEventHelper>().itemGUI = items;
             }
             var list = Child(phone, "Items");

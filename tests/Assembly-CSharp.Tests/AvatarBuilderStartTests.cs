@@ -212,6 +212,21 @@ namespace Tests
         });
 
         [Fact]
+        public void OpeningACategoryClosesTheOpenOneGoingBackShowsItsBeltAndPressingItClosesTheDrawer() => InWardrobe((output, _) =>
+        {
+            string phone = ItemPanel + "ItemGUIPhone/";
+            string[] Belt() => GameObject.Find(phone + "Items").GetComponentsInChildren<BeltItemEventHelper>().Select(b => b.ci.bi.draft.itemName).ToArray();
+            Press("EditOutfitButton");
+            Press(phone + "Categories/HeadAccessory");
+            Press(phone + "Categories/NeckAccessory");
+            Assert.False(GameObject.Find(phone + "Categories/HeadAccessory").GetComponent<Toggle>().isOn);
+            Press(phone + "Categories/HeadAccessory");
+            Assert.Equal(new[] { "hat2", "hat1" }, Belt());
+            Press(phone + "Categories/HeadAccessory");
+            Assert.Empty(Belt());
+        });
+
+        [Fact]
         public void TheTutorialRunsToItsEndAndTellsTheHost() => InWardrobe((output, tester) =>
         {
             Press("EditOutfitButton");
