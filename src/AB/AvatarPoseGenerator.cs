@@ -187,7 +187,7 @@ namespace LEGO.AB {
 			// fallback frame is used. frameNr and targetExpression are then left unchanged, so
 			// they can still hold values from an earlier call.
 			if (_expressionsForPose.ContainsKey(registerID)) {
-				if (_expressionsForPose[registerID].ContainsKey(targetPose)) {
+				if (_expressionsForPose[registerID].ContainsKey(targetPose) && _expressionsForPose[registerID][targetPose].Count > 0) {
 					Dictionary<string, float> candidates = _expressionsForPose[registerID][targetPose];
 					
 					List<string> possibleCandidates = new List<string>(candidates.Keys);
