@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using LEGO.AB.Model;
 using LEGO.Base;
@@ -150,9 +151,9 @@ namespace LEGO.AB
 					XmlNode chanceNode = expression.SelectSingleNode("ChancePerSec");
 					if (chanceNode != null)
 					{
-						// The number is parsed with the current culture, so a decimal separator
-						// that does not match is dropped and the default is kept.
-						if (float.TryParse(chanceNode.InnerText, out var chance))
+						// The number is parsed with the invariant culture, so a point is the
+						// decimal separator on every machine.
+						if (float.TryParse(chanceNode.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out var chance))
 						{
 							entry.chancePerSec = chance;
 						}
@@ -169,7 +170,7 @@ namespace LEGO.AB
 					XmlNode waitNode = expression.SelectSingleNode("WaitTimeOnMiddle");
 					if (waitNode != null)
 					{
-						if (float.TryParse(waitNode.InnerText, out var wait))
+						if (float.TryParse(waitNode.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out var wait))
 						{
 							entry.waitTimeOnMiddle = wait;
 						}
@@ -179,7 +180,7 @@ namespace LEGO.AB
 					XmlNode waitFrameNode = expression.SelectSingleNode("WaitFrame");
 					if (waitFrameNode != null)
 					{
-						if (float.TryParse(waitFrameNode.InnerText, out var wframe))
+						if (float.TryParse(waitFrameNode.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out var wframe))
 						{
 							entry.waitFrame = wframe;
 						}
@@ -189,7 +190,7 @@ namespace LEGO.AB
 					XmlNode fpsNode = expression.SelectSingleNode("TargetFPS");
 					if (fpsNode != null)
 					{
-						if (float.TryParse(fpsNode.InnerText, out var fps))
+						if (float.TryParse(fpsNode.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out var fps))
 						{
 							entry.targetFPS = fps;
 						}
