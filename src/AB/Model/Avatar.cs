@@ -738,7 +738,10 @@ namespace LEGO.AB.Model
 			if (!EssentialItemTypes.Contains(draft.itemType))
 			{
 				var node = GetSingleItemNodeWithDraft(draft);
-				RemoveItemNode(node);
+				if (node != null)
+				{
+					RemoveItemNode(node);
+				}
 			}
 		}
 
