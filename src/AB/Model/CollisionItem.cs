@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using LEGO.Base;
 using System.Xml;
+using System.Globalization;
 namespace LEGO.AB.Model
 {
     /// <summary>
@@ -116,7 +117,9 @@ namespace LEGO.AB.Model
                         else if (collider is SphereCollider)
                         {
                             var sphereCollider = (collider as SphereCollider);
-                            if (Physics.CheckSphere(collisionPart.TransformPoint(sphereCollider.center), sphereCollider.radius, 1 << layerParam))
+                            Vector3 lossy = collisionPart.lossyScale;
+                            float worldRadius = sphereCollider.radius * Mathf.Max(Mathf.Abs(lossy.x), Mathf.Abs(lossy.y), Mathf.Abs(lossy.z));
+                            if (Physics.CheckSphere(collisionPart.TransformPoint(sphereCollider.center), worldRadius, 1 << layerParam))
                             {
                                 return true;
                             }
@@ -196,19 +199,19 @@ namespace LEGO.AB.Model
                             // The sizes are doubled into full extents. Since a default BoxCollider
                             // spans its object's scale, the scale is the box size. For example, sX
                             // 0.4 gives 0.8, then 0.68 after Tolerance 0.85.
-                            float sX = Convert.ToSingle(childNode.Attributes["sX"].Value) * 2;
-                            float sY = Convert.ToSingle(childNode.Attributes["sY"].Value) * 2;
-                            float sZ = Convert.ToSingle(childNode.Attributes["sZ"].Value) * 2;
+                            float sX = Convert.ToSingle(childNode.Attributes["sX"].Value, CultureInfo.InvariantCulture) * 2;
+                            float sY = Convert.ToSingle(childNode.Attributes["sY"].Value, CultureInfo.InvariantCulture) * 2;
+                            float sZ = Convert.ToSingle(childNode.Attributes["sZ"].Value, CultureInfo.InvariantCulture) * 2;
                             Vector3 localScale = new Vector3(sX, sY, sZ);
-                            float angle = Convert.ToSingle(childNode.Attributes["angle"].Value);
-                            float ax = Convert.ToSingle(childNode.Attributes["ax"].Value);
-                            float ay = Convert.ToSingle(childNode.Attributes["ay"].Value);
-                            float az = Convert.ToSingle(childNode.Attributes["az"].Value);
+                            float angle = Convert.ToSingle(childNode.Attributes["angle"].Value, CultureInfo.InvariantCulture);
+                            float ax = Convert.ToSingle(childNode.Attributes["ax"].Value, CultureInfo.InvariantCulture);
+                            float ay = Convert.ToSingle(childNode.Attributes["ay"].Value, CultureInfo.InvariantCulture);
+                            float az = Convert.ToSingle(childNode.Attributes["az"].Value, CultureInfo.InvariantCulture);
                             // x is negated to move positions from the lxfml frame into Unity's.
                             // The same is done for spheres.
-                            float tx = -Convert.ToSingle(childNode.Attributes["tx"].Value);
-                            float ty = Convert.ToSingle(childNode.Attributes["ty"].Value);
-                            float tz = Convert.ToSingle(childNode.Attributes["tz"].Value);
+                            float tx = -Convert.ToSingle(childNode.Attributes["tx"].Value, CultureInfo.InvariantCulture);
+                            float ty = Convert.ToSingle(childNode.Attributes["ty"].Value, CultureInfo.InvariantCulture);
+                            float tz = Convert.ToSingle(childNode.Attributes["tz"].Value, CultureInfo.InvariantCulture);
                             Vector3 localPos = new Vector3(tx, ty, tz);
 
                             Vector3 unityAxis = new Vector3(ax, ay, az);
@@ -231,10 +234,10 @@ namespace LEGO.AB.Model
                             container.transform.localPosition = localPos;
                             break;
                         case "Sphere":
-                            float radius = Convert.ToSingle(childNode.Attributes["radius"].Value) * 2 * Tolerance;
-                            float xS = -Convert.ToSingle(childNode.Attributes["tx"].Value);
-                            float yS = Convert.ToSingle(childNode.Attributes["ty"].Value);
-                            float zS = Convert.ToSingle(childNode.Attributes["tz"].Value);
+                            float radius = Convert.ToSingle(childNode.Attributes["radius"].Value, CultureInfo.InvariantCulture) * 2;
+                            float xS = -Convert.ToSingle(childNode.Attributes["tx"].Value, CultureInfo.InvariantCulture);
+                            float yS = Convert.ToSingle(childNode.Attributes["ty"].Value, CultureInfo.InvariantCulture);
+                            float zS = Convert.ToSingle(childNode.Attributes["tz"].Value, CultureInfo.InvariantCulture);
                             Vector3 sphereVector = new Vector3(xS, yS, zS);
 
                             container = new GameObject("SphereCollider" + i);
