@@ -294,7 +294,7 @@ namespace LEGO.AB.Model
 						newEquippedItem.PopulateRigidItem();
 					
 						Vector3 storePos4 = hipT.position;
-						Vector3 storePos5 = spine1T.position;
+						Vector3 storePos5 = detachTorsoT.position;
 					
 						// The hip is moved to its rest position and the detach-torso group to its
 						// rest position plus the first transform effect's offset, so the waist
@@ -314,9 +314,7 @@ namespace LEGO.AB.Model
 						newEquippedItem.transform.parent = detachTorsoT;
 					
 						hipT.position = storePos4;
-						// The detach-torso group is restored from spine01's saved position, not
-						// its own, so after a waist item is equipped it ends up at spine01's
-						// current world position.
+						// The detach-torso group is restored to its own saved position.
 						detachTorsoT.position = storePos5;
 					
 					
