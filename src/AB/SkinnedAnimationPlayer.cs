@@ -68,6 +68,7 @@ namespace LEGO.AB
 
         public void ReturnToIdleAnimation()
         {
+            StopAllCoroutines();
             animating = false;
             Update();
         }
