@@ -83,7 +83,9 @@ namespace LEGO.AB
                     backgroundTex.name = backgroundTexture.name;
                 }
 
-                snapshot = Utils.BlitTextures(backgroundTex, blitMat);
+                Texture2D blitted = Utils.BlitTextures(backgroundTex, blitMat);
+                Destroy(snapshot);
+                snapshot = blitted;
             }
 
             return snapshot;
