@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Xml;
+using System.Globalization;
 using UnityEngine;
 using LEGO.AB.Model;
 using LEGO.Base;
@@ -77,7 +78,7 @@ namespace LEGO.AB.Storage
                 partConnections[designID] = new List<ConnectionInfo>();
                 foreach (XmlNode connection in connections)
                 {
-                    // int.Parse and float.Parse follow the current culture's number format.
+                    // int.Parse follows the current culture's number format; float.Parse uses the invariant culture.
                     int ID = int.Parse(connection.Attributes["ID"].Value);
                     BaseItem.ItemType type = LEGO.Base.Utils.TryParseEnum<BaseItem.ItemType>(connection.SelectSingleNode("Type").InnerText);
                     XmlNode position = connection.SelectSingleNode("Position");
@@ -94,19 +95,19 @@ namespace LEGO.AB.Storage
 
                     if (xyAttr != null)
                     {
-                        xy = float.Parse(xyAttr.Value);
+                        xy = float.Parse(xyAttr.Value, CultureInfo.InvariantCulture);
                     }
                     
                     if (xzAttr != null)
                     {
                         // The stored XZ is offset by 180, so an XZ of 0 gives 180, the same as an
                         // absent attribute; XY and dist are stored unchanged.
-                        xz = float.Parse(xzAttr.Value) + 180f;
+                        xz = float.Parse(xzAttr.Value, CultureInfo.InvariantCulture) + 180f;
                     }
 
                     if (distAttr != null)
                     {
-                        dist = float.Parse(distAttr.Value);
+                        dist = float.Parse(distAttr.Value, CultureInfo.InvariantCulture);
                     }
 
                     partConnections[designID].Add (new ConnectionInfo{ ID = ID, itemType = type, localPosition = localPosition, XY = xy, XZ = xz, dist = dist });
