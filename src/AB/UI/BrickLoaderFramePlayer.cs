@@ -87,6 +87,10 @@ namespace LEGO.AB.UI
 			}
 
 			// Each cycle starts a new coroutine instead of looping inside this one.
+			if (loaderFrames.Length < 2)
+			{
+				yield break;
+			}
 			StartCoroutine("AnimationRoutine", 0);
 		} //END AnimationRoutine
 	} //END BrickLoaderFramePlayer
