@@ -301,6 +301,7 @@ namespace LEGO.AB.UI
                         // sounds.
                         ignoreSkinColorToggle = true;
                         t.GetComponent<Toggle>().isOn = t.gameObject.name.EndsWith(activeAvatar.CurrentSkinMat.ToString());
+                        ignoreSkinColorToggle = false;
                     }
                 }
             }
@@ -881,6 +882,7 @@ namespace LEGO.AB.UI
 						// handler, which must skip the change and clear the flag.
 						ignoreSkinColorToggle = true;
 						t.GetComponent<Toggle>().isOn = t.gameObject.name.EndsWith(avatar.CurrentSkinMat.ToString());
+						ignoreSkinColorToggle = false;
 					}
 					if (avatar.SkinnedAnimationPlayer != null)
 					{
