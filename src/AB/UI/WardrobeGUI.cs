@@ -699,7 +699,10 @@ namespace LEGO.AB.UI
 						}
 					}
 				} else {
-					Touch touch = Input.GetTouch(_touchId);
+					Touch touch = new Touch { phase = TouchPhase.Canceled };
+					foreach (Touch t in Input.touches) {
+						if (t.fingerId == _touchId) { touch = t; break; }
+					}
 					switch (touch.phase) {
 						case TouchPhase.Moved:
 							OnDragWardrobe(new Vector3(touch.position.x, touch.position.y));
@@ -1165,7 +1168,7 @@ namespace LEGO.AB.UI
 				_hitAvatar = null;
 				OnCeaseDragWardrobe(); // Update avatar selection
 				interfaceLockHandler?.Invoke();
-			} else if (idx == _allAvatars.Count - 1) {
+			} else if (idx == _allAvatars.Count) {
 				_scrollXTarget = _allAvatars.Last().transform.parent.position.x;
 				_hitAvatar = null;
 				OnCeaseDragWardrobe(); // Update avatar selection
