@@ -1,5 +1,6 @@
 namespace LEGO.Base.Assets
 {
+  using System.Collections.Generic;
   using UnityEngine;
 
   public sealed class BrickGeometryAsset : BundleAsset
@@ -43,6 +44,9 @@ namespace LEGO.Base.Assets
     public bool CustomGeometry { get; private set; }
 
     public static bool OffsetDecorationSurfaces = false;
+
+    // Cached custom geometry is shared, so it is postprocessed only once.
+    private static readonly HashSet<GameObject> ProcessedCustomGeometry = new HashSet<GameObject>();
 
     // Check if we have custom geometry for the particular part
     private void HandleCustomGeometry()
@@ -89,14 +93,16 @@ namespace LEGO.Base.Assets
                     return false;
                 }
 
-                if (ScaleDownBricks)
+                bool alreadyProcessed = CustomGeometry && !ProcessedCustomGeometry.Add(FbxGeom);
+
+                if (ScaleDownBricks && !alreadyProcessed)
                 {
                     // Must run before OffsetSurfaces, so the surface offset is applied in the
                     // scaled space.
                     Utils.ScaleDownTransform(FbxGeom, 0.006f);
                 }
 
-                if (OffsetDecorationSurfaces)
+                if (OffsetDecorationSurfaces && !alreadyProcessed)
                 {
                     OffsetSurfaces(FbxGeom);
                 }
