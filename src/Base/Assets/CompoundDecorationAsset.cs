@@ -24,7 +24,7 @@ namespace LEGO.Base.Assets
             {
                 // Names are compared exactly and case-sensitively; an id with no match returns
                 // null.
-                return _decorations.FirstOrDefault(d => d.name.Equals(id));
+                return _decorations?.FirstOrDefault(d => d.name.Equals(id));
             }
             else
             {
