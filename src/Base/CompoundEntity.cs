@@ -75,7 +75,7 @@ namespace LEGO.Base
 
                 PopulateBaseEntities();
 
-                EntityStatus = EntityStatus.Init | EntityStatus.Progress;
+                EntityStatus = EntityStatus.Progress;
 
                 RequestOperator.Instance.ScheduleMany(baseEntities, null, Priority, status =>
                 {
