@@ -93,8 +93,8 @@ namespace LEGO.Base.Model
                         BrickStore.AddBrickDraft(brickType, brickDraft);
                     }
                 }
-                // A sticker brick without both ids gets no draft, so it maps to null here and the
-                // null also ends up in dataEntities.
+                // A sticker brick without both ids gets no draft, so it maps to null here; the
+                // null is left out of dataEntities.
                 BricksMap[brick] = brickDraft;
             }
 
@@ -103,7 +103,7 @@ namespace LEGO.Base.Model
             BrickStore.ClearStore();
 
             //Get Unique bricks to create bricksCreators only once
-            this.dataEntities = this.BricksMap.Values.Distinct().ToArray();
+            this.dataEntities = this.BricksMap.Values.Where(d => d != null).Distinct().ToArray();
         }
 
         public void SetBrickDraftsState(EntityStatus targetStatus)
