@@ -154,9 +154,11 @@ namespace LEGO.Base
 
         void ProcessOrders(bool initSuccess)
         {
-            // Iterates over the shared static list, so a callback that places or cancels an order
-            // while this loop runs makes the enumeration throw.
-            foreach (ModelOrder order in Orders)
+            // Iterates over a copy of the shared static list, so a callback may place or cancel an
+            // order while this loop runs.
+            List<ModelOrder> pendingOrders = new List<ModelOrder>(Orders);
+            Orders.Clear();
+            foreach (ModelOrder order in pendingOrders)
             {
                 if (initSuccess)
                 {
@@ -189,8 +191,6 @@ namespace LEGO.Base
                     order.finishedDraft(null);
                 }
             }
-
-            Orders.Clear();
         }
 
         //SceneMgr holds onto bags and needs to Destroy the game object after this call.
