@@ -45,6 +45,7 @@ namespace LEGO.Base {
         /// </summary>
         protected bool InputLocked = false;
         private SpawnedPopup _activePopup = null;
+        private bool _hidingPopup = false;
         private bool setupDone;
 
         // Code ----------
@@ -183,6 +184,10 @@ namespace LEGO.Base {
                 return;
             }
             if (closesPopup) {
+                if (_hidingPopup) {
+                    return;
+                }
+                _hidingPopup = true;
                 // The callback runs after the panel has slid out and _activePopup is cleared, so
                 // it may open a new popup.
                 StartCoroutine(HidePopUpPanelRoutine(_activePopup.FirstCallback));
@@ -194,6 +199,10 @@ namespace LEGO.Base {
 
         public virtual void SecondActionHandler(bool closesPopup) {
             if (closesPopup) {
+                if (_hidingPopup) {
+                    return;
+                }
+                _hidingPopup = true;
                 StartCoroutine(HidePopUpPanelRoutine(_activePopup.SecondCallback));
             } else {
                 _activePopup.SecondCallback?.Invoke();
@@ -211,6 +220,7 @@ namespace LEGO.Base {
             // Cleared before the callback so a popup opened from inside the callback is not
             // rejected as already active.
             _activePopup = null;
+            _hidingPopup = false;
             callback?.Invoke();
         }
     }

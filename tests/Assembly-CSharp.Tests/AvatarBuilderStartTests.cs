@@ -274,8 +274,11 @@ namespace Tests
             PressOn("o1", "DeleteOutfitButton");
             Assert.Contains("Popup: " + WardrobeGUI.DELETE_AVATAR, output.ToString());
             Assert.Contains("<OutfitId>o1</OutfitId>", Stored("list"));
+            // a second press while the popup slides out does not run the delete again
+            EnginePlayer.QueueClickOn("UI/PopUpsCanvas/Popups/" + WardrobeGUI.DELETE_AVATAR + "/SecondButton");
             Press("UI/PopUpsCanvas/Popups/" + WardrobeGUI.DELETE_AVATAR + "/SecondButton");
             Assert.DoesNotContain("<OutfitId>o1</OutfitId>", Stored("list"));
+            Assert.DoesNotContain("Exception", output.ToString());
             Assert.Equal(new[] { "o2" }, UnityEngine.Object.FindObjectsOfType<Avatar>().Select(a => a.Outfit.GUID));
             Assert.Equal("o2", Avatar.Profile.Outfit.GUID);
         }, web: true);
