@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml;
 using UnityEngine;
 
@@ -10,12 +11,12 @@ namespace LEGO.Base {
         }
 
         /// <summary>
-        /// Missing or unparsable values log a warning and return 0; parsing uses the current
+        /// Missing or unparsable values log a warning and return 0; parsing uses the invariant
         /// culture's number format.
         /// </summary>
         public float GetPrefAsFloat(string prefPath) {
             float result = 0f;
-            if (float.TryParse(GetPrefAsString(prefPath), out result)) {
+            if (float.TryParse(GetPrefAsString(prefPath), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result)) {
                 return result;
             }
             DisplayPrefWarning(prefPath);
