@@ -74,7 +74,6 @@ namespace LEGO.Base {
         /// tiers before its callback fires at once.
         /// </summary>
         public void ScheduleSingle(Entity entity, OnEntityResult callback, int priority = 1) {
-            entity.Priority = priority;
             SetPriority(entity, priority);
 
             if (!entity.IsComplete()) {
@@ -257,7 +256,7 @@ namespace LEGO.Base {
                         // cleared flag it would set it again.
                         entity.EntityStatus ^= EntityStatus.Scheduled;
                         entity.EntityStatus |= EntityStatus.Cancelled;
-                        entity.FinishedCallback(EntityStatus.Cancelled, entity);
+                        entity.FinishedCallback?.Invoke(EntityStatus.Cancelled, entity);
                         // Replaced with an empty delegate so a later completion can't report to
                         // the caller twice.
                         entity.FinishedCallback = (EntityStatus a, Entity b) => { };
@@ -279,7 +278,7 @@ namespace LEGO.Base {
                                 asset.EntityStatus = EntityStatus.Cancelled;
 
                                 // We already know it's in Cancelled state, so we call the FinishedCallback ourselves.
-                                asset.FinishedCallback(EntityStatus.Cancelled, asset);
+                                asset.FinishedCallback?.Invoke(EntityStatus.Cancelled, asset);
 
                                 asset.FinishedCallback = null;
 
@@ -292,7 +291,7 @@ namespace LEGO.Base {
                         case EntityStatus.Scheduled: {
                                 asset.EntityStatus = EntityStatus.Cancelled;
                                 // See above comments on 'FinishedCallback'
-                                asset.FinishedCallback(EntityStatus.Cancelled, asset);
+                                asset.FinishedCallback?.Invoke(EntityStatus.Cancelled, asset);
                                 asset.FinishedCallback = null;
                                 tier.Remove(entity);
                                 break;
