@@ -7,6 +7,8 @@ public class CustomRenderQueue : MonoBehaviour
 {
 	private Image image;
 
+	private Material renderMaterial;
+
 	public bool apply;
 
 	public CompareFunction comparison = CompareFunction.Always;
@@ -23,11 +25,14 @@ public class CustomRenderQueue : MonoBehaviour
 		apply = false;
 
 		Material material = image.materialForRendering;
-		// A new material copy is made every frame from the material currently being rendered.
-		Material material2 = new Material(material);
+		// A material copy is made once from the material currently being rendered, then reused.
+		if (renderMaterial == null)
+		{
+			renderMaterial = new Material(material);
+		}
 		// Sets the UI shader's depth test to the chosen comparison; the default Always draws this
 		// image regardless of depth.
-		material2.SetInt("unity_GUIZTestMode", (int)comparison);
-		image.material = material2;
+		renderMaterial.SetInt("unity_GUIZTestMode", (int)comparison);
+		image.material = renderMaterial;
 	}
 }
