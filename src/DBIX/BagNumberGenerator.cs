@@ -30,13 +30,13 @@ namespace LEGO.DBIX
         {
             GameObject prefabClone = Instantiate(bagNumberPrefab, transform);
             prefabClone.transform.localPosition = cameraObjectOffset;
-            // Zero gives blank text. The first TextMeshPro found under this object is used, which
-            // may not be the new clone.
-            GetComponentInChildren<TextMeshPro>().text = number == 0 ? string.Empty : number.ToString();
+            // Zero gives blank text. The first TextMeshPro found under the new clone is used.
+            prefabClone.GetComponentInChildren<TextMeshPro>().text = number == 0 ? string.Empty : number.ToString();
 
             Texture2D snapshot = snapshotCamera.TakeSnapshot(textureWidth, textureHeight);
 
             // The texture has already been captured, so the temporary clone can be destroyed.
+            prefabClone.SetActive(false);
             Destroy(prefabClone);
             return snapshot;
         }
