@@ -139,7 +139,7 @@ namespace LEGO.DBIX
                 lastStartIndex += Mathf.CeilToInt(amount);
 
                 // Each colour gets at least one exploding piece. The loop repeats only once the
-                // index passes bagSize - 1, so extra pieces beyond the colour count all take the
+                // index passes the colour count - 1, so extra pieces beyond the colour count all take the
                 // current colour.
                 do
                 {
@@ -149,7 +149,7 @@ namespace LEGO.DBIX
                             item.Key;
                         lastExplodeIndex++;
                     }
-                } while (lastExplodeIndex < explodingBricksList.Count && lastExplodeIndex > bagSize - 1);
+                } while (lastExplodeIndex < explodingBricksList.Count && lastExplodeIndex > colorMaterialsMp.Count - 1);
             }
         }
     }
