@@ -108,6 +108,10 @@ namespace LEGO.DBIX
             {
                 CreateDbixApplicationObject(DBIXAppConfig.DbixApplicationPrefab);
             }
+            else
+            {
+                _loadingScreen = DbixApplication.Instance.GetComponentInChildren<LoadingScreen>(true);
+            }
             // Always points the shared application at this manager, so the most recently built
             // manager receives callbacks.
             DbixApplication.Instance.Main = this;
