@@ -143,6 +143,8 @@ namespace LEGO.DBIX
             _bricksRootTransform.position = _targetPosition;
             _bricksRootTransform.rotation = _targetRotation;
 
+            DbixApplication.Instance.AudioManager.ToggleOnTurn(false);
+
             onCompleteEMTTransform?.Invoke();
             IsEmtAnimationRunning = false;
             emtTranformCoroutine = null;
