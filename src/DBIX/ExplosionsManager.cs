@@ -73,8 +73,8 @@ namespace LEGO.DBIX
                     var expRoot = new GameObject("Explosion_" + explode.Name);
                     expRoot.transform.SetParent(_biPlayer.BricksRoot.transform, true);
 
-                    expRoot.transform.position = explode.RigTransformation.Position.UnityValue.ToUnityVector3();
-                    expRoot.transform.rotation = explode.RigTransformation.Rotation.UnityValue.ToUnityQuaternion();
+                    expRoot.transform.localPosition = explode.RigTransformation.Position.UnityValue.ToUnityVector3();
+                    expRoot.transform.localRotation = explode.RigTransformation.Rotation.UnityValue.ToUnityQuaternion();
 
                     _explosionRoots.Add(explode, expRoot.transform);
                 }
@@ -172,6 +172,9 @@ namespace LEGO.DBIX
 
                 foreach (ExplodedPart explodedPart in stepExplode.ExplodedParts)
                 {
+                    if (!_parts.ContainsKey(explodedPart.Part))
+                        continue;
+
                     foreach (var arrow in explodedPart.Arrows)
                     {
                         // Arrow anchors are parented to the part before it moves, so after the
@@ -181,7 +184,7 @@ namespace LEGO.DBIX
                         GameObject headTangent = new GameObject();
                         GameObject tailTangent = new GameObject();
 
-                        // Indexes _parts with no containment check, unlike the loops below.
+                        // Indexes _parts; parts missing from the model are skipped above.
                         tailTangentParent.transform.SetParent(_parts[explodedPart.Part].transform, false);
                         tailTangentParent.transform.localPosition += arrow.Position.UnityValue.ToUnityVector3();
 
@@ -223,7 +226,7 @@ namespace LEGO.DBIX
 
                 foreach (var explodedPart in stepExplode.ExplodedParts)
                 {
-                    if (explodedPart.PartDeformation is SkeletalDeformation)
+                    if (explodedPart.PartDeformation is SkeletalDeformation && _parts.ContainsKey(explodedPart.Part))
                     {
                         var skeletalDeformation = explodedPart.PartDeformation as SkeletalDeformation;
 
@@ -292,7 +295,7 @@ namespace LEGO.DBIX
 
                 foreach (var explodedPart in stepExplode.ExplodedParts)
                 {
-                    if (explodedPart.PartDeformation is SkeletalDeformation)
+                    if (explodedPart.PartDeformation is SkeletalDeformation && _parts.ContainsKey(explodedPart.Part))
                     {
                         var skeletalDeformation = explodedPart.PartDeformation as SkeletalDeformation;
 
