@@ -19,11 +19,14 @@ namespace LEGO.DBIX
         }
 
         /// <summary>
-        /// Clears the link even if another setter has taken it over since.
+        /// Clears the link only if this object still holds it.
         /// </summary>
         private void OnDestroy() 
         {
-            gameObjectLink.gameObject = null;
+            if (gameObjectLink.gameObject == gameObject)
+            {
+                gameObjectLink.gameObject = null;
+            }
         }
 
         /// <summary>
