@@ -149,9 +149,9 @@ namespace LEGO.DBIX
         #region Public Methods
         public void Initialize(BoundsTracker boundsTracker)
         {
-            // Cleared first so RegisterGestures subscribes again instead of returning early on a
-            // stale flag.
-            gesturesRegistered = false;
+            // Unregistered first so RegisterGestures subscribes again without adding handlers
+            // twice.
+            RegisterGestures(false);
             RegisterGestures();
 
             _boundsTracker = boundsTracker;
@@ -238,6 +238,10 @@ namespace LEGO.DBIX
         {
             _step = step;
             _cameraInfo = step.Camera;
+            if (_cameraInfo == null)
+            {
+                return false;
+            }
             // Tweening happens only when the step has camera info and animation was requested.
             bool tween = _cameraInfo != null && playAnimation;
 
