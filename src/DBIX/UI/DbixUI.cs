@@ -181,7 +181,7 @@ namespace LEGO.DBIX.UI
             franchiseDataHolder.loadingBarEmptyColor = finalFranchise.loadingBarEmptyColor;
             franchiseDataHolder.loadingBarFullColor = finalFranchise.loadingBarFullColor;
 			
-			if (DbixApplication.Instance.DbixAppConfig.HasChooseYourPath)
+			if (DbixApplication.Instance.DbixAppConfig.HasChooseYourPath && franchiseDataHolder.backgroundTextureName != null)
 			{
 				// Background path is app name, then "FranchiseBackgrounds/", then the texture
 				// name.
