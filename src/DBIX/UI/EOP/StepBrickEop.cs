@@ -86,6 +86,7 @@ namespace LEGO.DBIX.UI.EOP
 			// unsubscribes, and removing a handler that was never added does nothing.
 			if (register && onboarding.DragHorizontallyAllowed() && onboarding.DragVerticallyAllowed())
 			{
+				InputManager.Instance.FullscreenSwipeGestureRecognized -= Rotate;
 				InputManager.Instance.FullscreenSwipeGestureRecognized += Rotate;
 			}
 			else
@@ -187,7 +188,7 @@ namespace LEGO.DBIX.UI.EOP
 				progress = Mathf.Clamp01(progress);
 
 				relative.ToAngleAxis(out float angle, out Vector3 axis);
-				Pivot.Rotate(axis, angle * (progress - lastProgress));
+				Pivot.Rotate(axis, angle * (progress - lastProgress), Space.World);
 
 				lastProgress = progress;
 			}
@@ -208,6 +209,12 @@ namespace LEGO.DBIX.UI.EOP
 		{
 			if (!StepBrick.Brick.IsStickerBrick())
 				RegisterGestures(false);
+		}
+
+		void OnDisable()
+		{
+			RegisterGestures(false);
+			rotationCoroutine = null;
 		}
 
 		// Draw bounds
