@@ -381,6 +381,10 @@ namespace LEGO.DBIX.UI
 
         private void OnDestroy()
         {
+            if (showingTrashcan)
+            {
+                InputManager.Instance.AnyTouchEnterRecognized -= ClickDetected;
+            }
             ResetProgressEvent = null;
         }
         #endregion
