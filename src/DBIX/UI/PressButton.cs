@@ -31,6 +31,8 @@ namespace LEGO.DBIX.UI
         public void SetColor(Color color)
         {
             this.color = color;
+            if (currentSelectionState != SelectionState.Disabled)
+                buttonImage.color = color;
         }
 
         public void SetupClickListener()
@@ -40,6 +42,7 @@ namespace LEGO.DBIX.UI
 
         protected override void OnDisable()
         {
+            base.OnDisable();
             // Restores the color saved when the button was disabled.
             buttonImage.color = color;
         }

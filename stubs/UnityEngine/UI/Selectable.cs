@@ -43,8 +43,8 @@ namespace UnityEngine.UI
         protected override void OnEnable() => Transition(true);
         protected override void OnDisable() { pressed = false; }
 
-        SelectionState Current => !IsInteractable() ? SelectionState.Disabled : pressed ? SelectionState.Pressed : SelectionState.Normal;
-        void Transition(bool instant) { if (isActiveAndEnabled) DoStateTransition(Current, instant); }
+        protected SelectionState currentSelectionState => !IsInteractable() ? SelectionState.Disabled : pressed ? SelectionState.Pressed : SelectionState.Normal;
+        void Transition(bool instant) { if (isActiveAndEnabled) DoStateTransition(currentSelectionState, instant); }
 
         protected virtual void DoStateTransition(SelectionState state, bool instant) { }
 
