@@ -98,6 +98,8 @@ namespace LEGO.DBIX.UI
             }
             // Coroutines are stopped first so no AnimateItem step can write to transformsList
             // after it is cleared.
+            scrollRect.enabled = true;
+            trashcanAnimator.SetTrigger(TrashcanIdleNoShowID);
             EndExitProgressReset();
 
             transformsList.Clear();
@@ -123,13 +125,14 @@ namespace LEGO.DBIX.UI
             scrollViewController.IgnoreScreenTouched();
             choosePathUI.EnterResetProgressView();
             // Wait for an open trashcan to close before continuing
-            for(int i = 0; i < transformsList.Count; i++)
+            for(int i = 0; i < transform.childCount; i++)
             {
                 // Only the first element with its trashcan open is waited on; the scroll to item 0
                 // then happens inside ContinueBunchInAnimation.
-                if(transformsList[i].GetComponent<PathElement>().ShowingTrashcan == true)
+                PathElement pathElement = transform.GetChild(i).GetComponent<PathElement>();
+                if(transform.GetChild(i).gameObject.activeInHierarchy && pathElement != null && pathElement.ShowingTrashcan == true)
                 {
-                    transformsList[i].GetComponent<PathElement>().CloseProgressAnimationEndEvent += ContinueBunchInAnimation;
+                    pathElement.CloseProgressAnimationEndEvent += ContinueBunchInAnimation;
                     return;
                 }
             }
@@ -271,12 +274,13 @@ namespace LEGO.DBIX.UI
                 return;
             }
             
-            for (int i = 0; i < transformsList.Count; i++)
+            for (int i = 0; i < transform.childCount; i++)
             {
-                if (transformsList[i].GetComponent<PathElement>().ShowingTrashcan == true)
+                PathElement pathElement = transform.GetChild(i).GetComponent<PathElement>();
+                if (pathElement != null)
                 {
-                    // Only handlers on elements still showing their trashcan are removed.
-                    transformsList[i].GetComponent<PathElement>().CloseProgressAnimationEndEvent -= ContinueBunchInAnimation;
+                    // Handlers are removed from every element, including one that has just closed.
+                    pathElement.CloseProgressAnimationEndEvent -= ContinueBunchInAnimation;
                 }
             }
 
