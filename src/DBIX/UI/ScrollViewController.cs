@@ -69,6 +69,7 @@ namespace LEGO.DBIX.UI
             if (gotoItemCoroutine != null)
             {
                 StopCoroutine(gotoItemCoroutine);
+                gotoItemCoroutine = null;
                 gotoItemStarted = false;
                 // Interrupted scrolls still raise the done event, so waiters such as the bunch-in
                 // are not left hanging.
@@ -124,6 +125,7 @@ namespace LEGO.DBIX.UI
             if (gotoItemCoroutine != null)
             {
                 StopCoroutine(gotoItemCoroutine);
+                gotoItemCoroutine = null;
                 gotoItemStarted = false;
                 if(GotoItemDoneEvent != null)
                 {
