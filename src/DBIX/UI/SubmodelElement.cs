@@ -32,7 +32,7 @@ namespace LEGO.DBIX.UI
         {
             // Restores the completed look on re-enable only after the celebration has already
             // played.
-            if (_submodelProgress.IsSubmodelCompleted() && _submodelProgress.playedCompletedAnimation)
+            if (_submodelProgress != null && _submodelProgress.IsSubmodelCompleted() && _submodelProgress.playedCompletedAnimation)
             {
                 animator.SetTrigger(completeTriggerID);
             }
