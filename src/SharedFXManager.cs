@@ -89,6 +89,7 @@ namespace LEGO
             if (reveal == null)
             {
                 reveal = CreateRevealVFX();
+                reveal.gameObject.SetActive(true);
             }
 
             reveal.ToggleRevealer(e.avatar);
