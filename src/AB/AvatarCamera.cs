@@ -472,7 +472,11 @@ namespace LEGO.AB
 				}
 				else
 				{
-					Touch t = Input.GetTouch(cameraTouchId);
+					Touch t = new Touch { phase = TouchPhase.Canceled };
+					foreach (Touch touch in Input.touches)
+					{
+						if (touch.fingerId == cameraTouchId) { t = touch; break; }
+					}
 					switch (t.phase)
 					{
 						case TouchPhase.Moved:
