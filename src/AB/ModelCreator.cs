@@ -39,17 +39,17 @@ namespace LEGO.AB
             GameObject model = new GameObject { }; //We spawn the new model with a dummy object.
             ItemBrick[] itemBricks = new ItemBrick[lxfml.bricks.Length]; //We hold all the bricks inside the lxfml structure for customization purposes.
 
-            for (int brickLength = 0; brickLength < itemBricks.Length; brickLength++)
+            for (int brickIndex = 0; brickIndex < itemBricks.Length; brickIndex++)
             {
-                Lxfml.Brick brick = lxfml.bricks[brickLength];
+                Lxfml.Brick brick = lxfml.bricks[brickIndex];
                 bool positioned = false;
 
                 GameObject itemBrickObject = new GameObject(brick.designId);//We create a new empty gameObject for the item brick.
                 ItemBrick itemBrick = itemBrickObject.AddComponent<ItemBrick>();
                 itemBrick.parts = new ItemPart[brick.parts.Length];
-                for (int partsLength = 0; partsLength < brick.parts.Length; partsLength++)
+                for (int partIndex = 0; partIndex < brick.parts.Length; partIndex++)
                 {
-                    Lxfml.Brick.Part part = brick.parts[partsLength];                       // Loop through every part on the brick.
+                    Lxfml.Brick.Part part = brick.parts[partIndex];                       // Loop through every part on the brick.
                     string designID = part.designId;
 
                     GameObject loadedPart = null;
@@ -111,9 +111,9 @@ namespace LEGO.AB
                     spawnedItemBrickPart.transform.parent = itemBrickObject.transform;
 
                     // Add current part to current ItemBrick.
-                    itemBrick.parts[partsLength] = itemPart;
+                    itemBrick.parts[partIndex] = itemPart;
                 }
-                itemBricks[brickLength] = itemBrick;    //Add current itemBick to the list of itemBricks.
+                itemBricks[brickIndex] = itemBrick;    //Add current itemBick to the list of itemBricks.
             }
 
             // The model takes the first brick's pose as its origin; every brick keeps its world

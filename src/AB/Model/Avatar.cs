@@ -669,13 +669,13 @@ namespace LEGO.AB.Model
 			// Single throws unless exactly one torso part matches IsTorsoMainPartName.
 			var torsoMainPart = (GetFirstItemForItemType(BaseItem.ItemType.Torso).bricks[0].parts).Single(d => IsTorsoMainPartName(d.lxfmlPart.designId));
 
-			var bricksGO = torsoMainPart.transform.Find("CollisionPart");
+			var collisionFolder = torsoMainPart.transform.Find("CollisionPart");
 
 			// Throws if the torso has no "CollisionPart" child or that child has no children.
-			var bounds = bricksGO.GetChild(0).GetComponent<Collider>().bounds;
-			for (int i = 1; i < bricksGO.childCount; i++)
+			var bounds = collisionFolder.GetChild(0).GetComponent<Collider>().bounds;
+			for (int i = 1; i < collisionFolder.childCount; i++)
 			{
-				bounds.Encapsulate( bricksGO.GetChild(i).GetComponent<Collider>().bounds);
+				bounds.Encapsulate( collisionFolder.GetChild(i).GetComponent<Collider>().bounds);
 			}
 			return bounds.center;
 		}
@@ -708,7 +708,7 @@ namespace LEGO.AB.Model
 			// brick model faces the camera, then the position and rotation are put back.
 			transform.RotateAround( GetTorsoMainPartBounds(), Vector3.up, 180);
 
-			int bone_id = 0;
+			int brickRefId = 0;
 			int part_ID = 0;
 			int bone_ID = 0;
 
@@ -716,7 +716,7 @@ namespace LEGO.AB.Model
 			{
 				// The ID counters go by ref through every node, so IDs stay unique across the
 				// whole model.
-				node.Value.GenerateLxfml(transform.position.x, ref xmlWriter, ref bone_id,
+				node.Value.GenerateLxfml(transform.position.x, ref xmlWriter, ref brickRefId,
 										 ref part_ID, ref bone_ID);
 			}
 

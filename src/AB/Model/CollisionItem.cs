@@ -140,8 +140,8 @@ namespace LEGO.AB.Model
                 {
                     // Toggles every collision volume of this item at once, which also stops their
                     // trigger callbacks while they are inactive.
-                    foreach (Transform collisionponpart in part.transform.Find("CollisionPart"))
-                        collisionponpart.gameObject.SetActive(state);
+                    foreach (Transform collisionPart in part.transform.Find("CollisionPart"))
+                        collisionPart.gameObject.SetActive(state);
                 }
             }
         }
@@ -170,17 +170,17 @@ namespace LEGO.AB.Model
             // the part's GameObject name. It must be a BrickGeometryAsset, and the Collision node
             // must exist, or this throws.
             List<ItemPart> allParts = bi.GetAllParts();
-            foreach (ItemPart collisionpart in allParts)
+            foreach (ItemPart part in allParts)
             {
 
                 // Create a new GameObject to hold the collision geometry
                 GameObject go = new GameObject("CollisionPart");
                 Transform tr = go.transform;
-                tr.transform.parent = collisionpart.transform;
+                tr.transform.parent = part.transform;
                 tr.transform.localPosition = Vector3.zero;
                 tr.transform.localRotation = Quaternion.identity;
 
-                var designIdAsset = bi.draft.GetBundleAssetWithID(collisionpart.gameObject.name);
+                var designIdAsset = bi.draft.GetBundleAssetWithID(part.gameObject.name);
 
                 string xml = (designIdAsset as Base.Assets.BrickGeometryAsset).MetaXml;
                 XmlDocument xmlDocument = OtherExtensions.GetXmlDocument(xml);

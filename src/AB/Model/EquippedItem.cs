@@ -158,7 +158,7 @@ namespace LEGO.AB.Model
         /// </summary>
         public void SetMaterials(GameObject partGO, int[] matIds)
         {
-            int lastMaterdId = 0;
+            int lastMaterialId = 0;
 
             if (matIds.Length > 0)
             {
@@ -168,20 +168,20 @@ namespace LEGO.AB.Model
                     {
                         if (matIds[i] != 0)
                         {
-                            lastMaterdId = matIds[i];
+                            lastMaterialId = matIds[i];
                         }
 
                         Transform surfaceGo = partGO.transform.Find("Material_" + i);
                         if (surfaceGo)
                         {
-                            Material mat = AssetCache.GetResourceEntity<Material>(lastMaterdId.ToString());
+                            Material mat = AssetCache.GetResourceEntity<Material>(lastMaterialId.ToString());
                             if (mat != null)
                             {
                                 surfaceGo.gameObject.GetComponent<Renderer>().material = mat;
                             }
                             else
                             {
-                                LEGOLogger.LogWarning("missing material {0} on geometry ID {1}", lastMaterdId.ToString(), partGO.name);
+                                LEGOLogger.LogWarning("missing material {0} on geometry ID {1}", lastMaterialId.ToString(), partGO.name);
                             }
                         }
                         else
@@ -391,14 +391,14 @@ namespace LEGO.AB.Model
         /// </summary>
         public static void ApplyNormalMap(Renderer renderer, Lxfml.Brick.Part lxfmlPart, string surface = "")
         {
-            Material matUfB = renderer.material;
+            Material material = renderer.material;
             string normalMapID = FindNormalMap(lxfmlPart.designId + "_" + surface);
             Texture2D normalMap = AssetCache.GetLazyLoadResourceEntity<Texture2D>(AvatarBuilder.Instance.AppName + "/NormalMaps/" + normalMapID);
             if (normalMap != null)
             {
-                matUfB.EnableKeyword("_NORMALMAP");
-                matUfB.SetTexture("_BumpMap", normalMap);
-                renderer.material = matUfB;
+                material.EnableKeyword("_NORMALMAP");
+                material.SetTexture("_BumpMap", normalMap);
+                renderer.material = material;
                 return;
             }
             LEGOLogger.LogWarning("Could not find normal map for part '{0}'", normalMapID);

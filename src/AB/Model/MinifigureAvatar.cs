@@ -559,8 +559,8 @@ namespace LEGO.AB.Model
 			}
 						
 			// equip each item
-			BaseItem headItem = GetFirstItemForItemType(BaseItem.ItemType.HeadAccessory);
-			EquipAnimatedItem(headItem, animGO, addMiscComponents);
+			BaseItem headAccessoryItem = GetFirstItemForItemType(BaseItem.ItemType.HeadAccessory);
+			EquipAnimatedItem(headAccessoryItem, animGO, addMiscComponents);
 			
 			BaseItem headBaseItem = GetFirstItemForItemType(BaseItem.ItemType.Head);
 			EquipAnimatedItem(headBaseItem, animGO, addMiscComponents);

@@ -164,18 +164,18 @@ namespace LEGO.AB.Storage
                         // The side is computed once per part: 0 when the part lies at positive
                         // local x of the item, otherwise 1. Only the HandAccessory connection
                         // whose ID equals the side is created; e.g. local x 0.4 keeps ID 0.
-                        int headTransformSide = -1;
+                        int handSide = -1;
                         for (int i = 0; i < connections.Count; i++)
                         {
                             ConnectionInfo connection = connections[i];
                             if(connection.itemType == BaseItem.ItemType.HandAccessory)
                             {
-                                if(headTransformSide < 0)
+                                if(handSide < 0)
                                 {
                                     //world space to local
-                                    headTransformSide = item.transform.InverseTransformPoint(part.transform.position).x > 0 ? 0 : 1;
+                                    handSide = item.transform.InverseTransformPoint(part.transform.position).x > 0 ? 0 : 1;
                                 }
-                                if(headTransformSide != connection.ID)
+                                if(handSide != connection.ID)
                                 {
                                     continue;
                                 }

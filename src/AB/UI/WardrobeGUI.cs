@@ -1210,8 +1210,8 @@ namespace LEGO.AB.UI
 				OnActiveToggleValueChanged(toggle, avatar);
 			});
 
-			Button editBut = bt.transform.Find("DeleteOutfitButton").GetComponent<Button>();
-			editBut.onClick.AddListener(delegate () {
+			Button deleteBut = bt.transform.Find("DeleteOutfitButton").GetComponent<Button>();
+			deleteBut.onClick.AddListener(delegate () {
 				DeleteAvatarButtonHandler(avatar);
 			});
 
