@@ -183,21 +183,21 @@ public class TesterJaws : Tester
 	{
 		// Both branches replace the 20. The shorter side is measured against 1080: at 1920x1080
 		// with FontSize 20 this gives 20; at 1280x720 it gives 13 after truncation.
-		int CONST_GUI_TEXTSIZE = 20;
+		int textSize = 20;
 
 		// Use 1080 as a reference heigh / width  to get screen Width - Height relation
 		if (Screen.width > Screen.height)
 		{
-			CONST_GUI_TEXTSIZE = (int)((Screen.height / 1080f) * FontSize);
+			textSize = (int)((Screen.height / 1080f) * FontSize);
 		}
 		else
 		{
-			CONST_GUI_TEXTSIZE = (int)((Screen.width / 1080f) * FontSize);
+			textSize = (int)((Screen.width / 1080f) * FontSize);
 		}
 
-		GUI.skin.button.fontSize = CONST_GUI_TEXTSIZE;
-		GUI.skin.label.fontSize = CONST_GUI_TEXTSIZE;
-		GUI.skin.textField.fontSize = CONST_GUI_TEXTSIZE;
+		GUI.skin.button.fontSize = textSize;
+		GUI.skin.label.fontSize = textSize;
+		GUI.skin.textField.fontSize = textSize;
 		GUI.skin.label.alignment = TextAnchor.MiddleRight;
 
 

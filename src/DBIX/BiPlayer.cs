@@ -481,11 +481,10 @@ namespace LEGO.DBIX
                 return;
             }
 
-            // The value is true when the camera will not move, despite its name. With no camera
-            // move and no change to the model matrix, the step completes at once.
-            bool cameraMoved = !_stepCamera.WillMove(TargetBiStep.Camera);
+            // With no camera move and no change to the model matrix, the step completes at once.
+            bool cameraStays = !_stepCamera.WillMove(TargetBiStep.Camera);
             bool emtMatrixChanged = CurrentBiStep.ModelTransformation.ToTRSMatrix4x4() != TargetBiStep.ModelTransformation.ToTRSMatrix4x4();
-            if (cameraMoved && !emtMatrixChanged)
+            if (cameraStays && !emtMatrixChanged)
             {
                 _stepCamera.PlaceBiCamera(TargetBiStep, playAnimation: false);
                 onCompleted?.Invoke();

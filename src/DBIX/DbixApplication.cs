@@ -168,7 +168,7 @@ namespace LEGO.DBIX
             _franchiseMapping.Add(name, id);
         }
 
-        private void LoadSku(string skuNr, WebBackend assetProvider)
+        private void LoadSku(string skuNr, WebBackend backend)
         {
             SkuDraft = new SkuDraft(Provider, skuNr);
 

@@ -210,13 +210,13 @@ namespace LEGO.DBIX
 
                     if (explodedPart.Variant != null)
                     {
-                        var variant = _explosionsVariantMapping[stepExplode];
+                        var variantMapping = _explosionsVariantMapping[stepExplode];
                         // Swap in the variant before reparenting, so the variant is the object
                         // that moves with the explosion root.
-                        ReplacePartWithVariant(currentPart, variant[currentPart]);
+                        ReplacePartWithVariant(currentPart, variantMapping[currentPart]);
 
-                        _activeVariants.Add(currentPart, variant[currentPart]);
-                        currentPart = variant[currentPart];
+                        _activeVariants.Add(currentPart, variantMapping[currentPart]);
+                        currentPart = variantMapping[currentPart];
                     }
 
                     // The key is the Part, so a part listed twice in one explosion throws here.

@@ -47,8 +47,7 @@ namespace LEGO.Base.Assets
             // The HTTP verb comes from Args.operationType, so Args must not be null when a request
             // is built.
             WebRequest = new UnityWebRequest(url, Args.operationType.ToString());
-            var dcture = new DownloadHandlerBuffer();
-            WebRequest.downloadHandler = dcture;
+            WebRequest.downloadHandler = new DownloadHandlerBuffer();
         }
 
 	    public override bool OnFinishedSuccessful()

@@ -12,7 +12,7 @@ namespace LEGO.DBIX.UI
 	public class ChoosePathUI : CYP_Base
 	{
 		private Submodel loadedSubmodel;
-		private int loadedSubmodelIndex;
+		private int loadingPathIndex;
 		private Coroutine loadBIPathCoroutine;
 		private Coroutine showLoadAnimationCoroutine;
 		[SerializeField] private Image backgroundImage = default;
@@ -286,7 +286,7 @@ namespace LEGO.DBIX.UI
 		private void DisplaySubmodels()
 		{
 			loadedSubmodel = null;
-			loadedSubmodelIndex = -1;
+			loadingPathIndex = -1;
 			ToggleMoreButtonsPanel(false);
 			// With one submodel the submodel list is skipped and its paths are shown directly, so
 			// back from paths then exits the app.
@@ -397,9 +397,8 @@ namespace LEGO.DBIX.UI
 			{
 				case State.LOADING_PATH_VIEW:
 					Application.targetFrameRate = 60;
-					// loadedSubmodelIndex holds the path index from GetPathIndex while a path
-					// loads, so it doubles as the path to return focus to.
-					_lastSelectedPathIndex = loadedSubmodelIndex;
+					// The path that loads is the one to return focus to.
+					_lastSelectedPathIndex = loadingPathIndex;
 					DisplayPaths(loadedSubmodel, _lastSelectedSubmodelIndex, true);
 					// The path's main image stays hidden until ShowBackFromLoadingCoroutine
 					// finishes, and the callback shows it again.
@@ -527,7 +526,7 @@ namespace LEGO.DBIX.UI
 			_state = State.LOADING_PATH_VIEW;
 			// Stored before the loading animation runs so a back press during it can return focus
 			// to this path.
-			loadedSubmodelIndex = DbixApplication.Instance.BuildingInstruction.RootSubBuild.GetPathIndex(path.PathName);
+			loadingPathIndex = DbixApplication.Instance.BuildingInstruction.RootSubBuild.GetPathIndex(path.PathName);
 			yield return StartCoroutine(ShowLoadingCoroutine(pathSprite, imageSize, startPosition));
 
 			_activePath = DbixApplication.Instance.BiPlayer.LoadBI(path, () =>
@@ -536,7 +535,7 @@ namespace LEGO.DBIX.UI
 				// reports complete.
 				if (_activePath.IsComplete())
 				{
-					_lastSelectedPathIndex = loadedSubmodelIndex;
+					_lastSelectedPathIndex = loadingPathIndex;
 					DbixApplication.Instance.DbixUI.SetStepUIVisible(true);
 					gameObject.SetActive(false);
 					HideLoading(true);

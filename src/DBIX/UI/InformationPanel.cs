@@ -41,13 +41,13 @@ namespace LEGO.DBIX.UI
 			
 			// The code is the product id, then "-submodel" when a submodel is set, then
 			// "-path-step" when a path name exists, for example "12345-2-0-7".
-			var submodelIsNull = DbixApplication.Instance.Submodel == null ? null : DbixApplication.Instance.Submodel.Index.ToString();
-			var pathIsNull = DbixApplication.Instance.BiPlayer == null || DbixApplication.Instance.BiPlayer.CurrentPathName == null ? null : DbixApplication.Instance.BiPlayer.CurrentPathIndex.ToString();
-			var stepIsNull = DbixApplication.Instance.BiPlayer == null ? null : DbixApplication.Instance.BiPlayer.CurrentStep.ToString();
+			var submodelText = DbixApplication.Instance.Submodel == null ? null : DbixApplication.Instance.Submodel.Index.ToString();
+			var pathText = DbixApplication.Instance.BiPlayer == null || DbixApplication.Instance.BiPlayer.CurrentPathName == null ? null : DbixApplication.Instance.BiPlayer.CurrentPathIndex.ToString();
+			var stepText = DbixApplication.Instance.BiPlayer == null ? null : DbixApplication.Instance.BiPlayer.CurrentStep.ToString();
 			
 			skuText.text = DbixApplication.Instance.SkuDraft.SkuId;
-			if (submodelIsNull != null) skuText.text += "-" + submodelIsNull;
-			if (pathIsNull != null) skuText.text += "-" + pathIsNull + "-" + stepIsNull;
+			if (submodelText != null) skuText.text += "-" + submodelText;
+			if (pathText != null) skuText.text += "-" + pathText + "-" + stepText;
 
 			// Registered on enable and removed on disable, so the shared back action closes this
 			// panel only while it is visible.

@@ -203,12 +203,12 @@ namespace LEGO.DBILib.Internal.Loader
                 }
                 else
                 {
-                    List<DecorationDescription> where = GenericParser.ReadDecorationDescriptions(partNode, "decoration");
-                    if (where.Count != 1)
-                        throw new FormatException("Sticker parts must contain exactly one decoration: " + part.Design + " has invalid decorations: " + where.Count);
+                    List<DecorationDescription> decorations = GenericParser.ReadDecorationDescriptions(partNode, "decoration");
+                    if (decorations.Count != 1)
+                        throw new FormatException("Sticker parts must contain exactly one decoration: " + part.Design + " has invalid decorations: " + decorations.Count);
                     var sticker = new StickerDescription();
                     sticker.StickerSheet = ReadIdentifier(partNode, "stickerSheetId", "stickerSheetVersion");
-                    sticker.Decoration = where[0];
+                    sticker.Decoration = decorations[0];
                     if (sticker.StickerSheet.Id == default(int))
                     {
                         // At this point we have no other option but to hack the sticker sheet Id from the image id
