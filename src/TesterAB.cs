@@ -255,11 +255,11 @@ namespace LEGO
 
             if (Screen.width > Screen.height)
             {
-                multiplier = ((float)Screen.height / (float)1080) * FontSize;
+                multiplier = ((float)Screen.height / 1080f) * FontSize;
             }
             else
             {
-                multiplier = ((float)Screen.width / (float)1080) * FontSize;
+                multiplier = ((float)Screen.width / 1080f) * FontSize;
             }
 
             GUI.skin.button.fontSize = (int)multiplier;

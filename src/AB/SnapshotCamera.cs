@@ -40,11 +40,10 @@ namespace LEGO.AB
                 // Lights with a parent other than this camera are turned off so they don't light
                 // the avatar. Root-level lights and this camera's own child lights stay on. Each
                 // disabled light's previous state is restored after the render.
-                if((light as Light).transform.parent != null && (light as Light).transform.parent != this.transform)
+                if(light.transform.parent != null && light.transform.parent != this.transform)
                 {
-                    var l = (Light)light;
-                    prevLightsState.Add(new KeyValuePair<Light, bool>(l, l.enabled));
-                    l.enabled = false;
+                    prevLightsState.Add(new KeyValuePair<Light, bool>(light, light.enabled));
+                    light.enabled = false;
                 }
             }
 

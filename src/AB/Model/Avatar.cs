@@ -408,7 +408,7 @@ namespace LEGO.AB.Model
 				{
 					// The path is brick design ID / part design ID / the colour-change child name,
 					// taken from the first brick and part. A missing child throws on tField.
-					var tField = targetItem.transform.Find(item.bricks[0].designId + "/" + item.bricks[0].parts[0].lxfmlPart.designId + "/" + colorChange.Value) as Transform;
+					var tField = targetItem.transform.Find(item.bricks[0].designId + "/" + item.bricks[0].parts[0].lxfmlPart.designId + "/" + colorChange.Value);
 
 					tField.GetComponent<MeshRenderer>().material.color = skinMat.color;
 				}

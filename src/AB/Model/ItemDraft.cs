@@ -320,8 +320,8 @@ namespace LEGO.AB.Model
             {
                 if (target != null)
                 {
-                    target.transform.Translate(translate * (float)sign, Space.Self);
-                    target.transform.Rotate(rotate * (float)sign, Space.Self);
+                    target.transform.Translate(translate * sign, Space.Self);
+                    target.transform.Rotate(rotate * sign, Space.Self);
                 }
             }
         }

@@ -288,7 +288,7 @@ namespace LEGO.AB.Model
               parentT2.gameObject.SetActive(value: true);
               Lxfml.Brick.Part lxfmlPartForID = item.GetLxfmlPartForID(skinnedGeometryID);
               equippedItem = DestroyAndAddEquippedItem(parentT2.gameObject, item);
-              Texture2D texture2D = (((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID.decorations[0].ToString())).Decoration as Texture2D);
+              Texture2D texture2D = ((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID.decorations[0].ToString())).Decoration;
               Material material3 = new Material(skinMat);
               material3.mainTexture = Utils.BlitTextureWithColor(texture2D, Avatar.BlitColorMat);
               material3.color = Color.white;
@@ -300,11 +300,11 @@ namespace LEGO.AB.Model
               texture2D = null;
               if (partForID.decorations != null)
               {
-                texture2D = (((DecorationAsset)item.draft.GetBundleAssetWithID(partForID.decorations[0].ToString())).Decoration as Texture2D);
+                texture2D = ((DecorationAsset)item.draft.GetBundleAssetWithID(partForID.decorations[0].ToString())).Decoration;
               }
               else if (partForID2.decorations != null)
               {
-                texture2D = (((DecorationAsset)item.draft.GetBundleAssetWithID(partForID2.decorations[0].ToString())).Decoration as Texture2D);
+                texture2D = ((DecorationAsset)item.draft.GetBundleAssetWithID(partForID2.decorations[0].ToString())).Decoration;
               }
               if ((bool)texture2D)
               {
@@ -383,7 +383,7 @@ namespace LEGO.AB.Model
                 Material material5 = AssetCache.GetClonedMaterial(lxfmlPartForID2.materials[1]);
                 if (lxfmlPartForID2.decorations != null && lxfmlPartForID2.decorations.Length > 0 && lxfmlPartForID2.decorations[0] != 0)
                 {
-                  texture2D2 = (((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID2.decorations[0].ToString())).Decoration as Texture2D);
+                  texture2D2 = ((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID2.decorations[0].ToString())).Decoration;
                   Avatar.BlitDecoMat.SetTexture("_DecoTexture", texture2D2);
                   material5.mainTexture = texture2D2;
                   material5.color = Color.white;
@@ -395,7 +395,7 @@ namespace LEGO.AB.Model
                 // decoration index 1. This assumes that array has at least two entries.
                 if (!texture2D2)
                 {
-                  texture2D2 = (((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID2.decorations[1].ToString())).Decoration as Texture2D);
+                  texture2D2 = ((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID2.decorations[1].ToString())).Decoration;
                 }
                 Material material6 = new Material(skinMat);
                 // Only textures with alpha are blitted over the skin colour; opaque ones are used
@@ -418,7 +418,7 @@ namespace LEGO.AB.Model
                 SkinnedMeshRenderer component = gameObject.GetComponent<SkinnedMeshRenderer>();
                 if (lxfmlPartForID3.decorations != null)
                 {
-                  Texture2D texture2D3 = (((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID3.decorations[0].ToString())).Decoration as Texture2D);
+                  Texture2D texture2D3 = ((DecorationAsset)item.draft.GetBundleAssetWithID(lxfmlPartForID3.decorations[0].ToString())).Decoration;
                   component.sharedMaterial = EquippedItem.SetupDecorationMaterial(texture2D3, -1f);
                 }
                 else
@@ -475,7 +475,7 @@ namespace LEGO.AB.Model
       int[] decos = item.bricks[0].parts[0].lxfmlPart.decorations;
       if (decos != null)
       {
-        Texture2D value = ((DecorationAsset)item.draft.GetBundleAssetWithID(decos[0].ToString())).Decoration as Texture2D;
+        Texture2D value = ((DecorationAsset)item.draft.GetBundleAssetWithID(decos[0].ToString())).Decoration;
         capeMat.mainTexture = value;
         capeMat.color = Color.white;
       }

@@ -343,7 +343,7 @@ namespace LEGO.AB.Model
 						Material matForHead =  new Material(skinMat);
 						matForHead.SetFloat(glossinessID, 0.45f);
 						
-						SkinnedMeshRenderer smrForHead = (SkinnedMeshRenderer)headGameObject.GetComponent<SkinnedMeshRenderer>();
+						SkinnedMeshRenderer smrForHead = headGameObject.GetComponent<SkinnedMeshRenderer>();
 						smrForHead.material = matForHead;
 					
 						EquippedItem.ApplyNormalMap(smrForHead, item.bricks[0].parts[0].lxfmlPart, string.Empty);

@@ -57,7 +57,7 @@ namespace LEGO.AB.UI
         /// <param name="idx">Index.</param>
         private IEnumerator AnimationRoutine(int idx)
 		{
-			float frameTime = 1.0f / (float)this.targetFps;
+			float frameTime = 1.0f / this.targetFps;
 			float accumFrameTime = 0.0f;
 
 			// The loop stops once it reaches the last index, shows that frame for one step, then

@@ -816,7 +816,7 @@ namespace LEGO.AB.UI
 						foreach (ConnectionField cf in this.fieldSelection)
 						{
 							Vector3 cfPos = cf.WorldPosition;
-							GameObject connectionFieldButtonGO = GameObject.Instantiate(this.connectionFieldButtonPrefab) as GameObject;
+							GameObject connectionFieldButtonGO = GameObject.Instantiate(this.connectionFieldButtonPrefab);
 							connectionFieldButtonGO.transform.position = cfPos;
 							ConnectionFieldButton cnComp = connectionFieldButtonGO.GetComponent<ConnectionFieldButton>();
 							cnComp.targetField = cf;

@@ -58,7 +58,7 @@ namespace LEGO.Base.Assets
         if (customGeomFbx != null)
         {
             CustomGeometry = true;
-            FbxGeom = customGeomFbx as GameObject;
+            FbxGeom = customGeomFbx;
         }
     }
 

@@ -131,7 +131,7 @@ namespace LEGO.DBILib.Internal
             if (node == null || node.Attributes[attributeName] == null)
                 return 0f;
             // Invariant culture, so "1.5" parses the same whatever the machine's locale.
-            return (float)Single.Parse(node.Attributes[attributeName].Value, CultureInfo.InvariantCulture);
+            return Single.Parse(node.Attributes[attributeName].Value, CultureInfo.InvariantCulture);
         }
 
         internal static Vector3 ReadVector3(XmlNode node, string attributeName)

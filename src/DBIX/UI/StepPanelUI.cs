@@ -542,7 +542,7 @@ namespace LEGO.DBIX.UI
 		pathCompleteConfetti.gameObject.SetActive(true);
 		// Waits until the last particle dies: for example a 0.5 s delay plus a 2 s duration plus a
 		// 1.5 s lifetime gives 4 s.
-		float duration = (float)_confettiParticleSystem.main.startDelay.constant + _confettiParticleSystem.main.duration + (float)_confettiParticleSystem.main.startLifetime.constant;
+		float duration = _confettiParticleSystem.main.startDelay.constant + _confettiParticleSystem.main.duration + _confettiParticleSystem.main.startLifetime.constant;
 		yield return LEGO.Base.Utils.WaitCO(duration);
 		pathCompleteConfetti.gameObject.SetActive(false);
 		DbixApplication.Instance.AudioManager.PlayCheckmark();
