@@ -331,7 +331,6 @@ namespace LEGO.AB
 		{
 			// This relies on RecordActiveAvatars having filled movedAvatars during the earlier
 			// StartItemGUI call.
-			var movAvatars = movedAvatars.Keys;
 
 			float elapsed = 0f;
 			float elapsedRange = 0f;
@@ -501,8 +500,7 @@ namespace LEGO.AB
 				if (!AvatarBuilderGUI.InterfaceLock && Input.GetMouseButtonDown(0) && !EventSystem.current.IsPointerOverGameObject())
 				{
 					draggingLock = avatarGUI.LockAndHandler();
-					Vector2 mPos = Utils.InputToScreen(Input.mousePosition);
-					lastRecordedInputPosition = mPos;
+					lastRecordedInputPosition = Utils.InputToScreen(Input.mousePosition);
 
 				}
 				else if (Input.GetMouseButton(0) && lastRecordedInputPosition != Vector2.zero)

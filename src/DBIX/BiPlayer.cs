@@ -905,8 +905,7 @@ namespace LEGO.DBIX
 
         public bool StepHasSticker(int stepIndex)
         {
-            Step step = StepsList[stepIndex];
-            return step.StepHasSticker();
+            return StepsList[stepIndex].StepHasSticker();
         }
 
         /// <summary>

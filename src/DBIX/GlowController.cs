@@ -272,8 +272,6 @@ namespace LEGO.DBIX
 
 		private float GetBestHue()
 		{
-			Color bestColor = Color.green;
-
 			// With no colors the hue defaults to green (0.33).
 			if (colorList.Count == 0)
 				return 0.33f;
@@ -588,7 +586,6 @@ namespace LEGO.DBIX
 			public static Color MakeColor(float h, float l)
 			{
 				Color returnColor = Color.HSVToRGB(h, 1, l);
-				ColorData col = new ColorData(returnColor);
 				return returnColor;
 			}
 		}

@@ -707,9 +707,8 @@ namespace LEGO.DBIX
             // colour.
             Gizmos.color = Color.red;
 
-            var camFitting = fitting;
-            Vector3 min = camFitting.Min.UnityValue.ToUnityVector3();
-            Vector3 max = camFitting.Max.UnityValue.ToUnityVector3();
+            Vector3 min = fitting.Min.UnityValue.ToUnityVector3();
+            Vector3 max = fitting.Max.UnityValue.ToUnityVector3();
             Gizmos.DrawSphere(min, 0.25f);
             Gizmos.color = c;
             Gizmos.DrawSphere(max, 0.25f);

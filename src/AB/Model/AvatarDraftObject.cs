@@ -94,9 +94,7 @@ namespace LEGO.AB.Model
 
             // The as-cast gives null instead of throwing when the asset is not a TextureAsset, so
             // callers must handle a null thumbnail.
-            var texture = t as TextureAsset;
-
-            return texture;
+            return t as TextureAsset;
         }
         #endregion Methods
 

@@ -36,9 +36,7 @@ namespace LEGO.AB.Model
         /// <returns>the part</returns>
         public ItemPart GetParentPart()
         {
-            ItemPart part;
-            part = Utils.FindRecursivelyUpward<ItemPart>(transform);
-            return part;
+            return Utils.FindRecursivelyUpward<ItemPart>(transform);
         }
 
         /// <summary>
@@ -58,9 +56,7 @@ namespace LEGO.AB.Model
         /// </summary>
         public BaseItem GetParentItem()
         {
-            BaseItem parentItem;
-            parentItem = Utils.FindRecursivelyUpward<BaseItem>(transform);
-            return parentItem;
+            return Utils.FindRecursivelyUpward<BaseItem>(transform);
         }
 
         /// <summary>

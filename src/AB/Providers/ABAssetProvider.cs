@@ -68,8 +68,7 @@ namespace LEGO.AB.Providers
 			// Close flushes the writer. Rewinding then lets ReadToEnd read the whole document
 			// instead of nothing.
 			memoryStream.Position = 0L;
-			var text = new StreamReader(memoryStream).ReadToEnd();
-			return text;
+			return new StreamReader(memoryStream).ReadToEnd();
 		}
 
 		protected string GenerateSetOutfitRequest(string id)
@@ -84,8 +83,7 @@ namespace LEGO.AB.Providers
 			xmlWriter.WriteEndElement();
 			xmlWriter.Close();
 			memoryStream.Position = 0L;
-			var text = new StreamReader(memoryStream).ReadToEnd();
-			return text;
+			return new StreamReader(memoryStream).ReadToEnd();
 		}
 
 		protected string GenerateShareAvatarRequest(string outfitXml, string culture)
@@ -114,8 +112,7 @@ namespace LEGO.AB.Providers
 			xmlWriter.WriteEndElement();
 			xmlWriter.Close();
 			memoryStream.Position = 0L;
-			var text = new StreamReader(memoryStream).ReadToEnd();
-			return text;
+			return new StreamReader(memoryStream).ReadToEnd();
 		}
 
 		/// <summary>

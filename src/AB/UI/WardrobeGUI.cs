@@ -453,7 +453,7 @@ namespace LEGO.AB.UI
 
 			// The wait is slightly longer than the 0.4 s puff delay in PostChangeAvatarRoutine, so
 			// the renderers are visible before the snapshot.
-			yield return Utils.WaitCO(0.4f + 0.01f); // Wait for animation to play and removes jump			
+			yield return Utils.WaitCO(DELAY_ON_CHANGE_AVATAR + 0.01f); // Wait for animation to play and removes jump			
 			Texture2D snapshot = AvatarBuilder.SnapshotCamera.TakeSnapshot(avatar.AnimatedGO);
 
 			OutfitDraft newDraft  = avatar.Outfit;
@@ -480,7 +480,7 @@ namespace LEGO.AB.UI
 
 			if (EventManager.Instance != null) {
 				EventManager.Instance.TriggerEvent(new MakePuffyCloudEvent(avatar));
-				yield return Utils.WaitCO(0.4f);
+				yield return Utils.WaitCO(DELAY_ON_CHANGE_AVATAR);
 			}
 
 			avatar.ShowAnimatedGORenderers();

@@ -70,7 +70,6 @@ namespace LEGO.DBIX.UI
 			scrollViewController.GotoItemDoneEvent += ScrollViewController_GotoItemDoneEvent;
 			backButton.onClick.RemoveAllListeners();
 			backButton.onClick.AddListener(BackButtonPressed);
-			DbixApplication app = DbixApplication.Instance;
 			// Removing before adding keeps a single subscription on this static event if Awake
 			// runs again.
 			BiPlayer.BiLoadedWaitingEvent -= BiPlayer_BiLoadedWaitingEvent;

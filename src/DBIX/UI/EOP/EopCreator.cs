@@ -132,8 +132,7 @@ namespace LEGO.DBIX.UI.EOP
                     newBrickEop.BrickParent.Rotate(Vector3.left, 90.0f - _eopCamera.CameraAngle);
                     newBrickEop.BrickParent.Rotate(Vector3.up * angleInDegreesInDesigner, Space.Self);
 
-                    var eopStickerLayer = Instantiate(eopStickerLayerPrefab);
-                    newEopStickerLayer = eopStickerLayer;
+                    newEopStickerLayer = Instantiate(eopStickerLayerPrefab);
                 }
                 else
                 {
