@@ -402,8 +402,8 @@ namespace LEGO.AB {
 			_expressionsForPose[poseID_11][AvatarPose.Idle] = new Dictionary<string, float>();
 			_expressionsForPose[poseID_11][AvatarPose.Idle][blinkTwice] = 0.0f;
 			_expressionsForPose[poseID_11][AvatarPose.IdleNoHandAcc] = new Dictionary<string, float>();
-			// With, for example, 25 frames, 0.32 gives round(8.0) = frame 8. 0.56 on line 323
-			// gives round(14.0) = frame 14.
+			// With, for example, 25 frames, 0.32 gives round(8.0) = frame 8, and 0.56 gives
+			// round(14.0) = frame 14.
 			_expressionsForPose[poseID_11][AvatarPose.IdleNoHandAcc][sleepy] = 0.32f;
 			_expressionsForPose[poseID_11][AvatarPose.IdleNoHandAcc][blinkTwice] = 0.0f;
 			_expressionsForPose[poseID_11][AvatarPose.Wave] = new Dictionary<string, float>();
