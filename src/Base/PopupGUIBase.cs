@@ -184,10 +184,6 @@ namespace LEGO.Base {
                 return;
             }
             if (closesPopup) {
-                if (_hidingPopup) {
-                    return;
-                }
-                _hidingPopup = true;
                 // The callback runs after the panel has slid out and _activePopup is cleared, so
                 // it may open a new popup.
                 StartCoroutine(HidePopUpPanelRoutine(_activePopup.FirstCallback));
@@ -199,10 +195,6 @@ namespace LEGO.Base {
 
         public virtual void SecondActionHandler(bool closesPopup) {
             if (closesPopup) {
-                if (_hidingPopup) {
-                    return;
-                }
-                _hidingPopup = true;
                 StartCoroutine(HidePopUpPanelRoutine(_activePopup.SecondCallback));
             } else {
                 _activePopup.SecondCallback?.Invoke();
@@ -214,6 +206,11 @@ namespace LEGO.Base {
         }
 
         public IEnumerator HidePopUpPanelRoutine(Action callback) {
+            // A second close while the panel slides out is ignored, so the callback runs once.
+            if (_hidingPopup) {
+                yield break;
+            }
+            _hidingPopup = true;
             StartCoroutine(ScreenDim(false));
             yield return StartCoroutine(SlidePanel(false));
             PopupsCanvasGroup.blocksRaycasts = false;
