@@ -149,8 +149,8 @@ namespace LEGO.DBIX
             startPos = arrowRenderer.gameObject.transform.Find("HeadTip").transform.position;
             endPos = arrowRenderer.gameObject.transform.Find("TailTip").transform.position;
 
-            // Tangents run from tangent point to tip, so they point out of the curve at both ends.
-            startTg = startPos - arrowRenderer.gameObject.transform.Find("HeadTangent").transform.position;
+            // Tangents follow the curve: from the start into it, and from the inside out to the end.
+            startTg = arrowRenderer.gameObject.transform.Find("HeadTangent").transform.position - startPos;
             endTg = endPos - arrowRenderer.gameObject.transform.Find("TailTangent").transform.position;
 
             if (arrow.StartTip)

@@ -33,7 +33,7 @@ namespace Tests
 
         static readonly string Boat = Lxfml("Boat", Brick(0, 3001) + Brick(1, 3020) + Brick(2, 3003) + Brick(3, 3001) + Brick(4, 3020),
             @"<SubBuild refID='0' name='Hull'><Step refID='1'><In brickRef='0'/></Step><Step refID='2'><In brickRef='1'/></Step>
-  <Step refID='3' cameraRef='0'><In brickRef='2'/><Explode refID='0' explosionPosition='0,5,0'><Parts partRefs='2'/><Arrow boneRef='2' position='0,1,0' headTip='true' tailTangent='0,1,0'/></Explode></Step></SubBuild>
+  <Step refID='3' cameraRef='0'><In brickRef='2'/><Explode refID='0' explosionPosition='0,5,0'><Parts partRefs='2'/><Arrow boneRef='2' position='0,1,0' headTip='true' headTangent='0,1,0' tailTangent='0,1,0'/></Explode></Step></SubBuild>
 <SubBuild refID='1' name='Cabin'><Step refID='4'><In brickRef='3'/></Step><Step refID='5'><In brickRef='4'/></Step></SubBuild>",
             "<Cameras><Camera refID='0' fieldOfView='60' distance='80' position='60,40,60' rotation='0,0.3826834,0,0.9238795'/></Cameras>" +
             "<GroupSystems><BrickGroupSystem name='Bags'><Group name='1' brickRefs='1'/></BrickGroupSystem></GroupSystems>");
@@ -157,7 +157,11 @@ namespace Tests
             Press("nextStepButton");
             Assert.Equal((2, 3), (Player.CurrentStep, Placed));
             Assert.NotEqual(firstCamera, camera.position);
-            Assert.Single(Object.FindObjectsOfType<LineRenderer>(), l => l.enabled && l.name == "ArrowRenderer");
+            LineRenderer arrow = Assert.Single(Object.FindObjectsOfType<LineRenderer>(), l => l.enabled && l.name == "ArrowRenderer");
+            // the line leaves its head toward the head's tangent point, not backwards out of the curve
+            var line = (Vector3[])typeof(LineRenderer).GetField("positions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(arrow);
+            Vector3 inward = arrow.transform.Find("HeadTangent").position - arrow.transform.Find("HeadTip").position;
+            Assert.True(Vector3.Dot(line[1] - line[0], inward) > 0);
 
             Press("prevStepButton");
             Assert.Equal((1, 2), (Player.CurrentStep, Placed));
