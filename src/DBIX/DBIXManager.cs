@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
+using System.Threading;
 
 using UnityEngine;
 
@@ -33,6 +34,8 @@ namespace LEGO.DBIX
         private GameObject _dbixAppObject;
         private Action<bool> _skuLoadedCallback;
         private LoadingScreen _loadingScreen;
+        // The engine's main thread, where the finalizer hands its destroy.
+        private readonly SynchronizationContext _mainThread = SynchronizationContext.Current;
         #endregion Fields
         
         #region MainAPI
@@ -144,10 +147,11 @@ namespace LEGO.DBIX
         /// </summary>
         ~DBIXManager()
         {
-            // Only the manager that created the application object owns it and destroys it.
-            if (_dbixAppObject != null)
+            // Only the manager that created the application object owns it and destroys it, on the
+            // main thread, since the engine's API can't be called from the finalizer thread.
+            if (_dbixAppObject is not null)
             {
-                GameObject.Destroy(_dbixAppObject);
+                _mainThread?.Post(appObject => GameObject.Destroy((GameObject)appObject), _dbixAppObject);
             }
         }
 
